@@ -1,0 +1,3 @@
+namespace MaintenanceMachine.App.Controls;
+
+public partial class BusySpinner { public BusySpinner() => InitializeComponent(); }

@@ -1,0 +1,8 @@
+using MaintenanceMachine.App.Support;
+
+namespace MaintenanceMachine.App.Services;
+
+public interface IUrlOpener
+{
+    void Open(string url);
+}

@@ -1,0 +1,13 @@
+using System.Windows;
+using MaintenanceMachine.Platform.Restart;
+using MaintenanceMachine.Processes;
+
+namespace MaintenanceMachine.App.ViewModels.Repair;
+
+/// <summary>
+/// Asks the user to confirm a restart, giving the reason, and restarts when they agree.
+/// </summary>
+public interface IRestartService
+{
+    Task<bool> ConfirmAndRestartAsync(string reason);
+}

@@ -1,0 +1,3 @@
+namespace MaintenanceMachine.Core.Repair;
+
+public sealed record RepairStepUpdate(int Index, RepairStep Step, StepStatus Status, StepOutcome? Outcome = null);

@@ -1,0 +1,22 @@
+namespace MaintenanceMachine.Core.Network;
+
+/// <summary>
+/// Keeps what a DNS change replaced, so it can be put back.
+/// </summary>
+public interface IDnsUndoStore
+{
+    /// <summary>
+    /// The record.
+    /// </summary>
+    DnsUndo Load();
+
+    /// <summary>
+    /// Writes the record.
+    /// </summary>
+    void Save(DnsUndo undo);
+
+    /// <summary>
+    /// Removes it.
+    /// </summary>
+    void Clear();
+}

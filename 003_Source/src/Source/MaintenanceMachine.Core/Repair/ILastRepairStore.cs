@@ -1,0 +1,17 @@
+namespace MaintenanceMachine.Core.Repair;
+
+/// <summary>
+/// The record of the last finished repair run.
+/// </summary>
+public interface ILastRepairStore
+{
+    /// <summary>
+    /// The record.
+    /// </summary>
+    LastRepairRun Load();
+
+    /// <summary>
+    /// Writes the record.
+    /// </summary>
+    void Save(LastRepairRun run);
+}
