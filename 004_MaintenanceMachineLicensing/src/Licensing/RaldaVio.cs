@@ -164,8 +164,8 @@ public sealed class License : IDisposable
         }
 
         if (s.Token is null)
-            return new LicenseStatus(LicenseState.NoLicense, "no_token", [], 0, false,
-                LicenseCopy.For(LicenseState.NoLicense, "no_token", 0, _cfg.ProductName), null, null, s.LatestVersion, false, null, null, noAddons);
+            return new LicenseStatus(LicenseState.Unlicensed, "no_token", [], 0, false,
+                LicenseCopy.For(LicenseState.Unlicensed, "no_token", 0, _cfg.ProductName), null, null, s.LatestVersion, false, null, null, noAddons);
 
         var p = LicenseToken.Verify(s.Token, _keys, out var reason);
         string? invalid = null;
@@ -173,8 +173,8 @@ public sealed class License : IDisposable
         else if (p.Prod != _cfg.ProductSlug) invalid = "wrong_product"; // defence in depth: a genuine token for a different product never unlocks this one
 
         if (invalid is not null)
-            return new LicenseStatus(LicenseState.NoLicense, invalid, [], 0, false,
-                LicenseCopy.For(LicenseState.NoLicense, invalid, 0, _cfg.ProductName), null, null, s.LatestVersion, false, null, null, noAddons);
+            return new LicenseStatus(LicenseState.Unlicensed, invalid, [], 0, false,
+                LicenseCopy.For(LicenseState.Unlicensed, invalid, 0, _cfg.ProductName), null, null, s.LatestVersion, false, null, null, noAddons);
 
         // Staleness guard: a non-trial token whose updates window ended before this build was made
         // does not unlock this build.

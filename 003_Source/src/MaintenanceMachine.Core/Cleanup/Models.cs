@@ -79,14 +79,3 @@ public sealed class CleanupScanResult
     public long RemovableBytes => Categories.Sum(c => c.RemovableBytes);
     public long RemovableCount => Categories.Sum(c => c.RemovableCount);
 }
-
-/// <summary>What actually happened for one category during a clean.</summary>
-public sealed class CategoryCleanResult
-{
-    public CategoryCleanResult(CleanupCategory category) => Category = category;
-
-    public CleanupCategory Category { get; }
-
-    /// <summary>What was removed, skipped, or failed, in the shape the standard results table renders.</summary>
-    public OperationReport Report { get; } = new();
-}

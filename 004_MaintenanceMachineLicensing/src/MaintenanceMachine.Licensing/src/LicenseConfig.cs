@@ -108,7 +108,7 @@ public static class LicenseCopy
 
     /// <summary>The headline message for a state, its reason and the outdated flag.</summary>
     public static string For(LicenseState state, string reason, int daysLeft, string productName,
-        DateTimeOffset? since, bool outdated, string? latestOkVersion = null)
+        DateTimeOffset? since = null, bool outdated = false, string? latestOkVersion = null)
     {
         var msg = state switch
         {
