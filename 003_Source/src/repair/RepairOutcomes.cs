@@ -116,7 +116,7 @@ public static partial class RepairOutcomes
     /// </summary>
     private static (StepOutcome Outcome, bool Resolved) SfcResult(RepairMode mode, int exitCode, SfcConsole? verdict, SfcLog log)
     {
-        if (mode == RepairMode.Check)
+        if (mode == RepairMode.CheckOnly)
         {
             var damaged = verdict == SfcConsole.Found || (verdict is null && log.Damaged > 0);
             if (damaged)

@@ -33,7 +33,7 @@ public sealed record LastRepairRun(
             finishedAt,
             FullSequence: tool is null,
             Tool: tool,
-            Mode: any.Any(s => s.Mode == RepairMode.Repair) ? RepairMode.Repair : RepairMode.Check,
+            Mode: any.Any(s => s.Mode == RepairMode.Repair) ? RepairMode.Repair : RepairMode.CheckOnly,
             Overall: overall,
             RepairedSomething: results.Any(r => r.Outcome.RepairedSomething))
         {

@@ -44,7 +44,7 @@ public static class NextSteps
                 NextAction.ScheduleFileSystemFix, drive.Step.Volume));
 
         // Whether a check with this tool found damage.
-        bool CheckFound(RepairStepKind kind) => results.Any(r => r.Step.Kind == kind && r.Step.Mode == RepairMode.Check
+        bool CheckFound(RepairStepKind kind) => results.Any(r => r.Step.Kind == kind && r.Step.Mode == RepairMode.CheckOnly
             && r.Outcome.Status == StepStatus.Attention);
 
         bool dismFound = CheckFound(RepairStepKind.Dism);

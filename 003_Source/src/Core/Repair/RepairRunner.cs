@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Linq;
-using MaintenanceMachine.Core.Findings;
 using MaintenanceMachine.Core.Progress;
 
 namespace MaintenanceMachine.Core.Repair;

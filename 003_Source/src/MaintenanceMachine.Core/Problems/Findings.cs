@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MaintenanceMachine.Core.Machine.Activity;
 
 namespace MaintenanceMachine.Core.Problems;
 

@@ -1,5 +1,3 @@
-using MaintenanceMachine.Core.Outcomes;
-
 namespace MaintenanceMachine.Core.Repair;
 
 /// <summary>

@@ -49,7 +49,7 @@ public sealed class RepairTimeEstimator
     /// <summary>Typical numbers, used when this machine has no history yet.</summary>
     public static (TimeSpan Low, TimeSpan High) Typical(RepairStep step) => (step.Kind, step.Mode) switch
     {
-        (RepairStepKind.Dism, RepairMode.ScanOnly) => (TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(10)),
+        (RepairStepKind.Dism, RepairMode.CheckOnly) => (TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(10)),
         (RepairStepKind.Dism, _) => (TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(20)),
         (RepairStepKind.Sfc, _) => (TimeSpan.FromMinutes(3), TimeSpan.FromMinutes(15)),
         (RepairStepKind.Chkdsk, _) => (TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(10)),

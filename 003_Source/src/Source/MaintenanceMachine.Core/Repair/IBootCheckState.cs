@@ -6,9 +6,10 @@ namespace MaintenanceMachine.Core.Repair;
 public interface IBootCheckState
 {
     /// <summary>
-    /// The boot programs waiting to run - the same list Windows runs at startup.
+    /// The boot programs waiting to run - the same list Windows runs at startup. Null when
+    /// the list couldn't be read.
     /// </summary>
-    IReadOnlyList<string> BootExecute();
+    IReadOnlyList<string>? BootExecute();
 
     /// <summary>
     /// Whether a drive will be checked at the next restart.

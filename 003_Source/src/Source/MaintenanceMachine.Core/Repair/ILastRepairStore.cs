@@ -6,9 +6,9 @@ namespace MaintenanceMachine.Core.Repair;
 public interface ILastRepairStore
 {
     /// <summary>
-    /// The record.
+    /// The record, or null when no run has finished yet.
     /// </summary>
-    LastRepairRun Load();
+    LastRepairRun? Load();
 
     /// <summary>
     /// Writes the record.

@@ -6,9 +6,9 @@ namespace MaintenanceMachine.Core.Repair;
 public interface IPendingRepairStore
 {
     /// <summary>
-    /// The record.
+    /// The record, or null when no repair is waiting.
     /// </summary>
-    PendingRepair Load();
+    PendingRepair? Load();
 
     /// <summary>
     /// Writes the record.

@@ -9,7 +9,7 @@ public interface IRestorePoint
     /// Creates one with this description - or skips, or fails.
     /// </summary>
     /// <returns>
-    /// The result, and the system's message when there is one.
+    /// The result, and the system's message when there is one (null when there is none).
     /// </returns>
-    Task<(RestorePointResult Result, string Message)> CreateAsync(string description, CancellationToken cancellationToken);
+    Task<(RestorePointResult Result, string? Message)> CreateAsync(string description, CancellationToken cancellationToken);
 }
