@@ -43,11 +43,11 @@ public static class SystemInsights
             insights.Add(new Insight(
                 InsightKind.MemorySlowerThanRated,
                 Title: "Your memory runs slower than it's rated for",
-                Explanation:
+                Text:
                     $"Your memory is running at {stick.RunningMHz} MHz, but it's sold as {stick.RatedMHz} MHz memory. " +
                     "Turning on the memory speed profile in the BIOS (called XMP, DOCP or EXPO) usually lets it run " +
                     "at full speed, for free. Do this only if you're comfortable changing BIOS settings.",
-                Detail: $"Running speed from Windows; rated speed from the part number {stick.PartNumber}.",
+                Evidence: $"Running speed from Windows; rated speed from the part number {stick.PartNumber}.",
                 Action: InsightAction.None));
         }
 
@@ -58,10 +58,10 @@ public static class SystemInsights
             insights.Add(new Insight(
                 InsightKind.LowDiskSpace,
                 Title: $"Your Windows drive ({os.Letter}) is nearly full",
-                Explanation:
+                Text:
                     $"Only {Gb(os.FreeBytes)} of {Gb(os.TotalBytes)} is free. Windows slows down and updates can fail " +
                     "when it gets this low. Junk cleanup can free space safely.",
-                Detail: "Free space reported by Windows.",
+                Evidence: "Free space reported by Windows.",
                 Action: InsightAction.OpenCleanup));
         }
 
@@ -73,11 +73,11 @@ public static class SystemInsights
             insights.Add(new Insight(
                 InsightKind.LongUptime,
                 Title: "Your PC hasn't been restarted in a while",
-                Explanation:
+                Text:
                     $"It's been running for {(int)(now - lastBoot).TotalDays} days. Restarting finishes updates " +
                     "and clears out programs that slowly use more memory. Shutting down isn't the same: Fast " +
                     "Startup keeps parts of Windows running, so choose Restart.",
-                Detail: "Last start time reported by Windows.",
+                Evidence: "Last start time reported by Windows.",
                 Action: InsightAction.None));
         }
 
@@ -86,10 +86,10 @@ public static class SystemInsights
             insights.Add(new Insight(
                 InsightKind.NotActivated,
                 Title: "Windows isn't activated",
-                Explanation:
+                Text:
                     "Some settings are locked and Windows shows reminders until it's activated. Go to Settings → " +
                     "System → Activation to fix it.",
-                Detail: "Licence status reported by Windows.",
+                Evidence: "Licence status reported by Windows.",
                 Action: InsightAction.None));
         }
 
@@ -98,12 +98,12 @@ public static class SystemInsights
             insights.Add(new Insight(
                 InsightKind.OldBios,
                 Title: "Your BIOS is a few years old",
-                Explanation:
+                Text:
                     $"It's from {released.ToString("MMMM yyyy", CultureInfo.CurrentCulture)}. PC and motherboard " +
                     "makers release BIOS updates for security and stability. It's worth checking their support " +
                     "page for your model, but there's no need to update unless there's a newer version that fixes " +
                     "something.",
-                Detail: "BIOS release date reported by Windows.",
+                Evidence: "BIOS release date reported by Windows.",
                 Action: InsightAction.None));
         }
 
@@ -117,25 +117,25 @@ public static class SystemInsights
             insights.Add(new Insight(
                 InsightKind.SecureBootOff,
                 Title: "Secure Boot is turned off",
-                Explanation:
+                Text:
                     "Secure Boot stops malicious software from loading before Windows starts. It can usually " +
                     "be turned on in the BIOS settings. Leave it if you deliberately turned it off, for " +
                     "example to run another operating system.",
-                Detail: "Secure Boot setting reported by Windows.",
+                Evidence: "Secure Boot setting reported by Windows.",
                 Action: InsightAction.None));
         }
 
         if (pc.Security.TpmPresent is false || pc.Security.TpmEnabled is false)
         {
             insights.Add(new Insight(
-                InsightKind.TpmUnavailable,
+                InsightKind.TpmMissing,
                 Title: pc.Security.TpmPresent is false
                     ? "No security chip (TPM) found"
                     : "The security chip (TPM) is turned off",
-                Explanation:
+                Text:
                     "Windows 11 and features like BitLocker and Windows Hello need a TPM. On most PCs it's a " +
                     "BIOS setting (called TPM, PTT or fTPM).",
-                Detail: "TPM status reported by Windows.",
+                Evidence: "TPM status reported by Windows.",
                 Action: InsightAction.None));
         }
 
@@ -144,10 +144,10 @@ public static class SystemInsights
             insights.Add(new Insight(
                 InsightKind.Windows10EndOfSupport,
                 Title: "Windows 10 no longer gets security updates",
-                Explanation:
+                Text:
                     $"Microsoft ended support for Windows 10 on {Windows10SupportEnded.ToString("d MMMM yyyy", CultureInfo.CurrentCulture)}. Upgrading to Windows 11 (free on " +
                     "supported PCs) keeps it protected.",
-                Detail: $"Windows build {pc.Windows.Build}.",
+                Evidence: $"Windows build {pc.Windows.Build}.",
                 Action: InsightAction.None));
         }
 
@@ -158,10 +158,10 @@ public static class SystemInsights
             insights.Add(new Insight(
                 InsightKind.LowMemory,
                 Title: "This PC has little memory",
-                Explanation:
+                Text:
                     $"It has {Gb(measured)} of memory. 8 GB or more makes everyday use with several apps and " +
                     $"browser tabs much smoother.",
-                Detail: pc.InstalledMemoryBytes is null
+                Evidence: pc.InstalledMemoryBytes is null
                     ? "Memory Windows can use, as reported by Windows (how much is installed couldn't be read)."
                     : "Installed memory reported by Windows.",
                 Action: InsightAction.None));
