@@ -45,7 +45,7 @@ public sealed class HttpFeedbackSender : IFeedbackSender, IDisposable
     {
         if (_endpoint is null)
         {
-            return new FeedbackSendResult(FeedbackSendOutcome.Offline, null);
+            return new FeedbackSendResult(FeedbackSendOutcome.NotSwitchedOn, null);
         }
 
         try
@@ -55,16 +55,16 @@ public sealed class HttpFeedbackSender : IFeedbackSender, IDisposable
 
             return response.IsSuccessStatusCode
                 ? new FeedbackSendResult(FeedbackSendOutcome.Sent, $"HTTP {(int)response.StatusCode}")
-                : new FeedbackSendResult(FeedbackSendOutcome.NotDelivered, $"HTTP {(int)response.StatusCode}");
+                : new FeedbackSendResult(FeedbackSendOutcome.Failed, $"HTTP {(int)response.StatusCode}");
         }
         catch (HttpRequestException ex)
         {
-            return new FeedbackSendResult(FeedbackSendOutcome.NotDelivered, ex.HttpRequestError.ToString());
+            return new FeedbackSendResult(FeedbackSendOutcome.Failed, ex.HttpRequestError.ToString());
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             // The HttpClient timeout, not the caller's cancellation.
-            return new FeedbackSendResult(FeedbackSendOutcome.NotDelivered, $"No answer within {_http.Timeout.TotalSeconds:0} s");
+            return new FeedbackSendResult(FeedbackSendOutcome.Failed, $"No answer within {_http.Timeout.TotalSeconds:0} s");
         }
     }
 

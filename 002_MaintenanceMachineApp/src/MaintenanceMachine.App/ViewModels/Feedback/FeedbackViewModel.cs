@@ -313,7 +313,7 @@ public sealed partial class FeedbackViewModel : ObservableObject
                 Step = FeedbackStep.Sent;
                 break;
 
-            case FeedbackSendOutcome.NotConfigured:
+            case FeedbackSendOutcome.NotSwitchedOn:
                 _logger.LogInformation(
                     "Feedback not sent ({Kind}): sending from the app isn't switched on; offered Copy the message",
                     kindName);

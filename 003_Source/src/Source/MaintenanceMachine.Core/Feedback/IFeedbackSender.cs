@@ -33,3 +33,8 @@ public enum FeedbackSendOutcome
     /// </summary>
     NotSwitchedOn
 }
+
+/// <summary>
+/// What became of a send, with a short technical note for the log (such as "HTTP 503").
+/// </summary>
+public sealed record FeedbackSendResult(FeedbackSendOutcome Outcome, string? Detail);
