@@ -70,12 +70,12 @@ public sealed class JunkArea : IHealthArea
             return Task.FromResult(new AreaResult(
                 Area, AreaStatus.Good,
                 removable == 0 ? "No junk to clean." : $"Only {ByteSize.Format(removable)} of junk: nothing worth cleaning yet.",
-                items));
+                items, [], []));
         }
 
         OpenProgramsChoice? open = OpenPrograms(scan);
 
-        AreaStatus status = driveIsTight ? AreaStatus.Warning : AreaStatus.Attention;
+        AreaStatus status = driveIsTight ? AreaStatus.ActNow : AreaStatus.NeedsAttention;
 
         string assessment;
         if (open is null)
@@ -107,19 +107,18 @@ public sealed class JunkArea : IHealthArea
                 ? $"No. This also empties the Recycle Bin ({ByteSize.Format(recycleBin)}), so files you deleted earlier are gone for good. Look in it first if you might want something back."
                 : "No, but nothing personal is in it (the Recycle Bin is already empty).",
             "About a minute",
-            SafeToDismiss: true,
             OpenPrograms: open);
 
         return Task.FromResult(new AreaResult(
             Area, status, assessment, items,
-            fixes: [fix.Choose(false)]));
+            [fix.Choose(false)], []));
     }
 
     public Task<HealthFixOutcome> ApplyAsync(HealthFix fix, IProgress<OperationProgress>? progress, CancellationToken cancellationToken)
     {
         if (_scan is null)
         {
-            return Task.FromResult(new HealthFixOutcome(false, "Check my PC has to run first.", MachineChanged: false, AllDone: false));
+            return Task.FromResult(new HealthFixOutcome(false, "Check my PC has to run first.", NeedsRestart: false, Skipped: false));
         }
 
         var closed = new List<string>();
@@ -198,7 +197,7 @@ public sealed class JunkArea : IHealthArea
         }
 
         bool allDone = !cleanedAnything && stillLocked.Count > 0 && run.FailedCount == 0;
-        return Task.FromResult(new HealthFixOutcome(cleanedAnything, summary, MachineChanged: false, AllDone: allDone));
+        return Task.FromResult(new HealthFixOutcome(cleanedAnything, summary, NeedsRestart: false, Skipped: allDone));
     }
 
     private OpenProgramsChoice? OpenPrograms(CleanupScanResult scan)

@@ -86,7 +86,7 @@ public sealed class DrivesArea : IHealthArea
     public Task<HealthFixOutcome> ApplyAsync(HealthFix fix, IProgress<MaintenanceMachine.Core.Progress.OperationProgress>? progress, CancellationToken cancellationToken)
         => Task.FromResult(new HealthFixOutcome(
             Succeeded: false,
-            Detail: "Drive problems can't be fixed by software. Back up your files.",
+            Summary: "Drive problems can't be fixed by software. Back up your files.",
             NeedsRestart: false,
-            AnotherRunActive: false));
+            Skipped: false));
 }

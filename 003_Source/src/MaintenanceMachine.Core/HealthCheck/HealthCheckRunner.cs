@@ -112,7 +112,7 @@ public sealed class HealthCheckRunner(IEnumerable<IHealthArea> areas, TimeProvid
                 var health = For(fix.Area);
                 var outcome = await Task.Run(() => health.ApplyAsync(fix, inner, cancellationToken), CancellationToken.None);
                 needsRestart |= outcome.NeedsRestart;
-                results.Add(new ApplyResult(fix, outcome.Succeeded ? ApplyStatus.Fixed : outcome.Skipped ? ApplyStatus.Skipped : ApplyStatus.Failed, outcome.Summary));
+                results.Add(new ApplyResult(fix, outcome.Succeeded ? ApplyStatus.Done : outcome.Skipped ? ApplyStatus.Skipped : ApplyStatus.Failed, outcome.Summary));
             }
             catch (OperationCanceledException)
             {

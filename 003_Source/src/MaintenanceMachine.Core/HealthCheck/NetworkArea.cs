@@ -45,8 +45,8 @@ public sealed class NetworkArea : IHealthArea
 
         var status = report.Verdict switch
         {
-            NetworkVerdict.Online => AreaStatus.Good,
-            NetworkVerdict.NoNetwork or NetworkVerdict.NoInternet => AreaStatus.NeedsAttention,
+            NetworkVerdict.Healthy => AreaStatus.Good,
+            NetworkVerdict.NoAdapter or NetworkVerdict.CableUnplugged or NetworkVerdict.WiFiNotConnected or NetworkVerdict.NoInternet => AreaStatus.NeedsAttention,
             _ => AreaStatus.ActNow,
         };
 

@@ -35,7 +35,7 @@ public sealed class PrintersArea(IPrinterSystem system, PrinterFixRunner fixes, 
             _reports[name] = report;
             history.Note(report);
             var unreachable = report.Verdict == PrinterVerdict.Unreachable;
-            items.Add(new AreaItem(name, report.Verdict == PrinterVerdict.Ok ? AreaStatus.Good : AreaStatus.NeedsAttention,
+            items.Add(new AreaItem(name, report.Verdict == PrinterVerdict.Ready ? AreaStatus.Good : AreaStatus.NeedsAttention,
                 unreachable && history.SilentText(name) is { } note ? note : report.Headline,
                 report.Printer?.LowSupplies == true ? "Toner or ink is running low." : null,
                 name, unreachable, unreachable && history.IsOld(name), true));

@@ -63,7 +63,7 @@ public sealed class WindowsArea : IHealthArea
             _lastRun.Save(LastRepairRun.From(results, overall, now));
 
             var items = results
-                .Where(r => r.Step.Kind != RepairStepKind.PauseForRestart)
+                .Where(r => r.Outcome.Status != StepStatus.WaitingForRestart)
                 .Select(r => new AreaItem(
                     r.Step.Title,
                     Map(r.Outcome.Status),

@@ -58,7 +58,7 @@ public sealed class NetworkDiagnosis
         {
             var index = Steps.ToList().IndexOf(check);
             checks?.Report(new CheckUpdate(check, CheckStatus.Running));
-            progress?.Report(new OperationProgress(stage, index * 100.0 / Steps.Count, StepOf: $"Step {index + 1} of {Steps.Count}"));
+            progress?.Report(new OperationProgress(stage, index * 100.0 / Steps.Count, StepLabel: $"Step {index + 1} of {Steps.Count}"));
         }
 
         CheckResult Record(NetworkCheck check, CheckStatus status, string summary, params string[] details)

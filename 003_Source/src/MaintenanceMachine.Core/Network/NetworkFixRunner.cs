@@ -79,14 +79,14 @@ public sealed class NetworkFixRunner
             progress?.Report(new OperationProgress(
                 NetworkFixPlanner.Title(fix),
                 i * 100.0 / plan.Count,
-                Status: $"Fix {i + 1} of {plan.Count}"));
+                StepLabel: $"Fix {i + 1} of {plan.Count}"));
 
             var outcome = await ApplyAsync(fix, current, cancellationToken);
 
             progress?.Report(new OperationProgress(
                 "Checking whether that fixed it",
                 (i + 0.5) * 100.0 / plan.Count,
-                Status: $"Fix {i + 1} of {plan.Count}"));
+                StepLabel: $"Fix {i + 1} of {plan.Count}"));
 
             // Re-measure everything with a full diagnosis rather than
             // trusting the step's own outcome.
@@ -98,7 +98,7 @@ public sealed class NetworkFixRunner
 
             if (latest.IsHealthy)
             {
-                return new FixRun(attempts, latest, fix, ResetStackStillOffered: false);
+                return new FixRun(attempts, latest, fix, OfferReset: false);
             }
         }
 

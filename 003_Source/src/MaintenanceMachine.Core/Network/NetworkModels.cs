@@ -34,7 +34,7 @@ public sealed record NetworkAdapter(
 }
 
 /// Details of the wireless link, never the credentials.
-public sealed record WiFiInfo(string Ssid, int SignalPercent, double? FrequencyGHz)
+public sealed record WiFiInfo(string? Ssid, int SignalPercent, double? FrequencyGHz)
 {
     /// Groups the reported centre frequency into the bands people talk about,
     /// or null when no frequency is known.

@@ -109,7 +109,7 @@ public static class DriveHealthAnalyzer
         if (concerns.Count > 0)
         {
             return new DriveAssessment(
-                DriveVerdict.Failing,
+                DriveVerdict.ActNow,
                 "This drive needs attention now",
                 [.. concerns, .. cautions, .. notes],
                 "Back up the files on this drive now, then plan to replace it.");

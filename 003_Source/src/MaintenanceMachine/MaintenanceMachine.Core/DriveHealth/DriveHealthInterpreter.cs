@@ -56,8 +56,8 @@ public static class DriveHealthInterpreter
         TemperatureCelsius = Get(attrs, 190, x => x.RawLow16, RstSource),
         AvailableSparePercent = Get(attrs, 232, x => x.Current, RstSource),
         LifeRemainingPercent = Get(attrs, 5, x => x.Current, RstSource),
-        DataWrittenBytes = Get(attrs, 241, x => x.Raw * NvmeHealthLogParser.BytesPerDataUnit, RstSource),
-        DataReadBytes = Get(attrs, 242, x => x.Raw * NvmeHealthLogParser.BytesPerDataUnit, RstSource),
+        DataWrittenBytes = Get(attrs, 241, x => x.Raw * NvmeHealthLogParser.DataUnitBytes, RstSource),
+        DataReadBytes = Get(attrs, 242, x => x.Raw * NvmeHealthLogParser.DataUnitBytes, RstSource),
         PowerOnHours = Get(attrs, 9, x => x.RawLow32, RstSource),
         PowerCycles = Get(attrs, 12, x => x.RawLow32, RstSource),
         UnsafeShutdowns = Get(attrs, 174, x => x.RawLow32, RstSource),
@@ -67,7 +67,7 @@ public static class DriveHealthInterpreter
     {
         SataVendorRules rules = SataVendorRules.For(drive.Model);
 
-        (Reading current, Reading threshold)? spare = rules.Spare(attrs);
+        (Reading current, Reading? threshold)? spare = rules.Spare(attrs);
 
         return new DriveHealthData
         {

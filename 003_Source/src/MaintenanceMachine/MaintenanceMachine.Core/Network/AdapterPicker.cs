@@ -61,7 +61,7 @@ public static class AdapterPicker
     /// VPN that reports an adapter nothing is using, and says "unplugged" on a PC that has
     /// internet access. Check the route first so that cannot happen again.
     /// </summary>
-    public static NetworkAdapter Pick(IReadOnlyList<NetworkAdapter> adapters)
+    public static NetworkAdapter? Pick(IReadOnlyList<NetworkAdapter> adapters)
     {
         var physical = Physical(adapters);
 

@@ -26,7 +26,7 @@ public interface IHealthArea
     /// <returns>What it found.</returns>
     Task<AreaResult> CheckAsync(
         HealthContext context,
-        IProgress<string> detail,
+        IProgress<string>? detail,
         CancellationToken cancellationToken);
 
     /// <summary>
@@ -38,6 +38,6 @@ public interface IHealthArea
     /// <returns>How the fix ended.</returns>
     Task<HealthFixOutcome> ApplyAsync(
         HealthFix fix,
-        IProgress<OperationProgress> progress,
+        IProgress<OperationProgress>? progress,
         CancellationToken cancellationToken);
 }

@@ -6,9 +6,9 @@ namespace MaintenanceMachine.Core.Network;
 public interface IDnsUndoStore
 {
     /// <summary>
-    /// The record.
+    /// The record, or null when no DNS change is waiting to be undone.
     /// </summary>
-    DnsUndo Load();
+    DnsUndo? Load();
 
     /// <summary>
     /// Writes the record.

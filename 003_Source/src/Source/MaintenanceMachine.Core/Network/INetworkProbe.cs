@@ -39,9 +39,9 @@ public interface INetworkProbe
     /// Asks a particular DNS server the name.
     /// </summary>
     /// <param name="name">The name to look up.</param>
-    /// <param name="dnsServer">The server to ask.</param>
+    /// <param name="dnsServer">The server to ask, or null for the system's own resolver.</param>
     /// <param name="cancellationToken">Stops it.</param>
-    Task<bool> ResolveAsync(string name, string dnsServer, CancellationToken cancellationToken);
+    Task<bool> ResolveAsync(string name, string? dnsServer, CancellationToken cancellationToken);
 
     /// <summary>
     /// Whether the wider internet is reachable.

@@ -8,9 +8,9 @@ public interface IStateStore<T>
     where T : class
 {
     /// <summary>
-    /// The stored value.
+    /// The stored value, or null when nothing has been stored.
     /// </summary>
-    T Load();
+    T? Load();
 
     /// <summary>
     /// Writes the value.

@@ -41,7 +41,7 @@ public sealed class PrinterFixRunner
             progress?.Report(new OperationProgress(
                 PrinterFixPlanner.Title(fix),
                 i * 100.0 / plan.Count,
-                CurrentItem: $"Fix {i + 1} of {plan.Count}"));
+                StepLabel: $"Fix {i + 1} of {plan.Count}"));
 
             var outcome = await ApplyAsync(fix, current, cancellationToken);
             attempts.Add(new PrinterFixAttempt(fix, outcome));
@@ -49,12 +49,12 @@ public sealed class PrinterFixRunner
             progress?.Report(new OperationProgress(
                 "Checking whether that fixed it",
                 (i + 0.5) * 100.0 / plan.Count,
-                CurrentItem: $"Fix {i + 1} of {plan.Count}"));
+                StepLabel: $"Fix {i + 1} of {plan.Count}"));
 
             current = await new PrinterDiagnosis(system, _time).RunAsync(name, cancellationToken: cancellationToken);
             if (current.IsReady)
             {
-                return new PrinterFixRun(attempts, current, fix, StoppedBecauseItMightNeedARestart: false);
+                return new PrinterFixRun(attempts, current, fix, OfferDeepClean: false);
             }
         }
 

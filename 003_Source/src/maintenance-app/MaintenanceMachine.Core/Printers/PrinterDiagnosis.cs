@@ -30,7 +30,7 @@ public sealed class PrinterDiagnosis
         {
             var number = Steps.ToList().IndexOf(check);
             checks?.Report(new PrinterCheckUpdate(check, CheckStatus.Running));
-            progress?.Report(new OperationProgress(stage, 100.0 * number / Steps.Count, Step: $"Step {number + 1} of {Steps.Count}"));
+            progress?.Report(new OperationProgress(stage, 100.0 * number / Steps.Count, StepLabel: $"Step {number + 1} of {Steps.Count}"));
         }
 
         void Record(PrinterCheck check, CheckStatus status, string summary, params string[] details)
@@ -172,9 +172,9 @@ public sealed class PrinterDiagnosis
                 other.Select(j => PrinterText.JobLine(j, now)).ToArray());
         }
 
-        var verdict = !reachable ? PrinterVerdict.NetworkUnreachable
+        var verdict = !reachable ? PrinterVerdict.Unreachable
             : info.State == PrinterState.Paused ? PrinterVerdict.Paused
-            : PrinterClassifier.IsHardwareProblem(info.State) ? PrinterVerdict.Hardware
+            : PrinterClassifier.IsHardwareProblem(info.State) ? PrinterVerdict.HardwareProblem
             : stuck.Count > 0 ? PrinterVerdict.StuckJobs
             : info.State == PrinterState.Offline ? PrinterVerdict.Offline
             : info.State == PrinterState.Error ? PrinterVerdict.Error
