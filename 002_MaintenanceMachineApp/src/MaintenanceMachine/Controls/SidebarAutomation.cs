@@ -50,6 +50,8 @@ public sealed partial class SidebarAutomation : Decorator
         private readonly SidebarAutomation _owner;
         private readonly Dictionary<ItemsControl, ListPeer> _lists = new();
 
+        public HostPeer(SidebarAutomation owner) : base(owner) => _owner = owner;
+
         protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Pane;
         protected override string GetClassNameCore() => "Navigation";
 
@@ -105,6 +107,8 @@ public sealed partial class SidebarAutomation : Decorator
     {
         private readonly ItemsControl _list;
         private readonly string _name;
+
+        public ListPeer(ItemsControl list, string name) : base(list) { _list = list; _name = name; }
 
         protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.List;
         protected override string GetClassNameCore() => "NavigationList";
