@@ -66,7 +66,7 @@ public sealed partial class HomeViewModel : ObservableObject
         {
             RaldaVio.LicenseState.Trial =>
                 (status.DaysLeft <= 1 ? "Trial: ends today" : $"Trial: {status.DaysLeft} days left", "Buy"),
-            RaldaVio.LicenseState.Licensed or RaldaVio.LicenseState.LicensedOffline =>
+            RaldaVio.LicenseState.Licensed or RaldaVio.LicenseState.Grace =>
                 ((string?)null, (string?)null),
             _ => ("Checks are free. Fixes need a license.", "Get a license"),
         };

@@ -1,6 +1,3 @@
-using MaintenanceMachine.App.Support;
-using MaintenanceMachine.Diagnostics;
-
 namespace MaintenanceMachine.App.Services;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using MaintenanceMachine.App.Support;
-
 namespace MaintenanceMachine.App.Services;
 
 public interface IUrlOpener

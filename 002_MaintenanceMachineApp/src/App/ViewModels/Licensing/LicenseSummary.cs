@@ -13,7 +13,7 @@ public static class LicenseSummary
     public static string Short(LicenseStatus s) => s.State switch
     {
         LicenseState.Licensed => "Licensed",
-        LicenseState.GraceLicensed => "Licensed (license server not reached; " + Days(s.DaysLeft) + " left to connect)",
+        LicenseState.Grace => "Licensed (license server not reached; " + Days(s.DaysLeft) + " left to connect)",
         LicenseState.Trial => s.DaysLeft <= 1 ? "Trial, ends today" : "Trial, " + Days(s.DaysLeft) + " left",
         LicenseState.TrialExpired => "Trial ended",
         LicenseState.Unlicensed => "Not licensed (" + Reason(s.Reason) + ")",
@@ -26,7 +26,7 @@ public static class LicenseSummary
     /// </summary>
     public static string WithUpdates(LicenseStatus s)
     {
-        bool entitled = s.State is LicenseState.Licensed or LicenseState.GraceLicensed;
+        bool entitled = s.State is LicenseState.Licensed or LicenseState.Grace;
 
         return entitled && s.UpdatesUntil is { } until
             ? Short(s) + " · free updates until " + LicenseTexts.Date(until)

@@ -22,7 +22,7 @@ public sealed class CleanupResultItem
                 ? report.Items.Count == 0 ? "Nothing to clean" : "Nothing removed"
                 : "Removed " + ByteSize.Format(report.SucceededBytes);
         Reasons = report.Items
-            .Where(i => i.Outcome != ItemOutcome.Removed)
+            .Where(i => i.Outcome != ItemOutcome.Succeeded)
             .GroupBy(i => i.Reason)
             .OrderByDescending(g => g.Count())
             .Select(g => (g.Count() == 1 ? "1 file" : $"{g.Count():N0} files") + " not removed: " + g.Key)

@@ -398,7 +398,7 @@ public sealed partial class CleanupViewModel : ObservableObject
         {
             try
             {
-                _activity?.Record(ActivityKind.CleanupRun, $"Freed {ByteSize.Format(result.FreedBytes)} ({Count(result.RemovedCount, "file", "files")}).");
+                _activity?.Record(ActivityKind.JunkCleanup, $"Freed {ByteSize.Format(result.FreedBytes)} ({Count(result.RemovedCount, "file", "files")}).");
             }
             catch (Exception ex)
             {

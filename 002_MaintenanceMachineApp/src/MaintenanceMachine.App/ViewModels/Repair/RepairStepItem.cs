@@ -43,14 +43,14 @@ public sealed partial class RepairStepItem : ObservableObject
 
     public string StatusText => Status switch
     {
-        StepStatus.Pending => "Waiting",
+        StepStatus.Waiting => "Waiting",
         StepStatus.Running => "Running",
-        StepStatus.Done => "Done",
-        StepStatus.NeedsAttention => "Needs attention",
-        StepStatus.Incomplete => "Didn't complete",
+        StepStatus.Succeeded => "Done",
+        StepStatus.Attention => "Needs attention",
+        StepStatus.Failed => "Didn't complete",
         StepStatus.Skipped => "Not run",
         StepStatus.Cancelled => "Cancelled",
-        StepStatus.PendingRestart => "Waiting for restart",
+        StepStatus.WaitingForRestart => "Waiting for restart",
         _ => string.Empty,
     };
 }

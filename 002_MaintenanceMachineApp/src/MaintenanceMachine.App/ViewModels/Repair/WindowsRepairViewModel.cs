@@ -183,7 +183,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
 
     public string LastRunVerdict => LastRun?.Verdict ?? string.Empty;
 
-    public StepStatus LastRunTone => LastRun?.Overall ?? StepStatus.Ok;
+    public StepStatus LastRunTone => LastRun?.Overall ?? StepStatus.Waiting;
 
     public bool HasPending => Pending is not null;
 
@@ -291,13 +291,13 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
     }
 
     private static RepairMode Mode(string mode) => mode.Equals("repair", StringComparison.OrdinalIgnoreCase)
-        ? RepairMode.CheckAndRepair
+        ? RepairMode.Repair
         : RepairMode.CheckOnly;
 
     /// <summary><see cref="RepairMode.CheckOnly"/> runs are always allowed; a plan with any
-    /// <see cref="RepairMode.CheckAndRepair"/> step asks the licence gate once.</summary>
+    /// <see cref="RepairMode.Repair"/> step asks the licence gate once.</summary>
     private Task<bool> RepairAllowedAsync(IReadOnlyList<RepairStep> plan) =>
-        plan.Any(s => s.Mode == RepairMode.CheckAndRepair)
+        plan.Any(s => s.Mode == RepairMode.Repair)
             ? _licenseGate.AllowsAsync("Windows repair: Check and repair")
             : Task.FromResult(true);
 
@@ -407,7 +407,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
     {
         switch (next.Action)
         {
-            case NextAction.ScheduleSpotFix when next.Volume is not null:
+            case NextAction.ScheduleFileSystemFix when next.Volume is not null:
                 if (!await _licenseGate.AllowsAsync("Windows repair: schedule the file system fix"))
                 {
                     return;
@@ -420,7 +420,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
                 {
                     SpotFixResult.Scheduled =>
                         $"The file system fix for {next.Volume} will run the next time you restart.",
-                    SpotFixResult.Failed =>
+                    SpotFixResult.NotScheduled =>
                         $"The fix for {next.Volume} couldn't be scheduled. You can run " +
                         $"\"chkdsk {next.Volume} /spotfix\" from an administrator command prompt.",
                     // Saying so is better than claiming a schedule Windows didn't confirm.
@@ -431,7 +431,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
                 };
                 if (result == SpotFixResult.Scheduled)
                 {
-                    _activity?.Record(ActivityKind.RepairStarted,
+                    _activity?.Record(ActivityKind.ChkdskScheduled,
                         "CHKDSK fix for " + next.Volume + " scheduled for the next restart.");
                 }
                 break;
@@ -440,20 +440,20 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
                 await RestartNowAsync();
                 break;
 
-            case NextAction.RepairSystemFiles:
+            case NextAction.RunDismThenSfc:
                 await PrepareAsync([
-                    new RepairStep(RepairStepKind.RestorePoint, RepairMode.CheckAndRepair),
-                    new RepairStep(RepairStepKind.Dism, RepairMode.CheckAndRepair),
-                    new RepairStep(RepairStepKind.Sfc, RepairMode.CheckAndRepair)]);
+                    new RepairStep(RepairStepKind.RestorePoint, RepairMode.Repair),
+                    new RepairStep(RepairStepKind.Dism, RepairMode.Repair),
+                    new RepairStep(RepairStepKind.Sfc, RepairMode.Repair)]);
                 break;
 
             case NextAction.RunFullRepair:
                 await StartFullAsync("repair");
                 break;
 
-            case NextAction.RunTool when next.Tool is RepairTool tool:
+            case NextAction.RepairOnly when next.Tool is RepairTool tool:
                 await PrepareAsync(
-                    RepairPlanner.Single(tool, RepairMode.CheckAndRepair));
+                    RepairPlanner.Single(tool, RepairMode.Repair));
                 break;
         }
     }

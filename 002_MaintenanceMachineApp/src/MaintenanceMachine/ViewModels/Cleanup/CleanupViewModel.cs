@@ -1,8 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using MaintenanceMachine.Cleanup;
-using MaintenanceMachine.Core.Logging;
 using MaintenanceMachine.Core.Progress;
-using MaintenanceMachine.Processes;
 
 namespace MaintenanceMachine.App.ViewModels.Cleanup;
 

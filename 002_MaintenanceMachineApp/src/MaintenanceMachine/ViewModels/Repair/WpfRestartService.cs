@@ -1,6 +1,5 @@
 using System.Windows;
 using MaintenanceMachine.Platform.Restart;
-using MaintenanceMachine.Processes;
 
 namespace MaintenanceMachine.App.ViewModels.Repair;
 
