@@ -195,7 +195,7 @@ public sealed class CleanupExecutor
         long itemsAfter, bytesAfter;
         try
         {
-            (itemsAfter, bytesAfter) = _recycleBin.Query();
+            (bytesAfter, itemsAfter) = _recycleBin.Query();
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

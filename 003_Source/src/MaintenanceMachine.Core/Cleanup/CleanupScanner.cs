@@ -87,7 +87,7 @@ public sealed class CleanupScanner
     {
         try
         {
-            var (items, bytes) = _recycleBin.Query();
+            var (bytes, items) = _recycleBin.Query();
             result.RecycleBinItems = items;
             result.RecycleBinBytes = bytes;
         }

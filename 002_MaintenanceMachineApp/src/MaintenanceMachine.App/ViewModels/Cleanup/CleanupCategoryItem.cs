@@ -23,7 +23,7 @@ public sealed partial class CleanupCategoryItem : ObservableObject
         {
             SizeText = "Not available";
             CountText = string.Empty;
-            Notes = [scan.Category.UnavailableReason];
+            Notes = [scan.Category.UnavailableReason!];
             LargestFiles = Array.Empty<string>();
             return;
         }
@@ -48,7 +48,7 @@ public sealed partial class CleanupCategoryItem : ObservableObject
         // A Windows junction is not a cache — it is a pointer to somewhere else on the disk — so
         // counting it as "could not be read" is wrong. Say what it is and that it was deliberately
         // left alone.
-        var links = scan.Unreadable.Count(u => u.Reason == "This folder is a link to another place on the PC, so it was left alone");
+        var links = scan.Unreadable.Count(u => u.Reason == CleanupReasons.LinkedFolder);
         var genuinelyUnreadable = scan.Unreadable.Count - links;
 
         if (genuinelyUnreadable > 0)

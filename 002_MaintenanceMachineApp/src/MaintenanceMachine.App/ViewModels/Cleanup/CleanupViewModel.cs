@@ -429,7 +429,7 @@ public sealed partial class CleanupViewModel : ObservableObject
         // The folder it could not reach was a program's, so name the program instead.
         var heldByClosedPrograms = result.Categories
             .Where(c => c.Category.RequiresClosed.Count > 0 &&
-                        c.Report.Items.Any(i => i.Reason == CleanupReasons.CloseProgram(c.Category.RequiresClosedName ?? c.Category.Name)))
+                        c.Report.Items.Any(i => i.Reason == CleanupReasons.CloseProgram(c.Category.RequiresClosedName ?? string.Join(", ", c.Category.RequiresClosed))))
             .ToList();
 
         var heldBytes = heldByClosedPrograms.Sum(c => c.Report.Items.Where(i => i.Outcome == Core.Results.ItemOutcome.Skipped).Sum(i => i.Bytes));
