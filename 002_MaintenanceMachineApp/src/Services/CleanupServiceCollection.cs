@@ -3,7 +3,6 @@ using MaintenanceMachine.App.Views.Pages;
 using MaintenanceMachine.Core.Cleanup;
 using MaintenanceMachine.Core.Problems;
 using MaintenanceMachine.Platform.Cleanup;
-using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -22,7 +21,7 @@ public static class CleanupServiceCollection
     /// </summary>
     public static IServiceCollection AddCleanup(this IServiceCollection services)
     {
-        services
+        return services
             .AddSingleton<ICleanupFileSystem, CleanupFileSystem>()
             .AddSingleton<IRecycleBin, RecycleBin>()
             .AddSingleton<ICleanupHistory, CleanupHistory>()
@@ -41,13 +40,7 @@ public static class CleanupServiceCollection
                 sp.GetRequiredService<Func<IReadOnlyList<CleanupCategory>>>(),
                 sp.GetRequiredService<ILogger<CleanupViewModel>>(),
                 sp.GetService<IActivityLog>(),
-                sp.GetRequiredService<ILicenseGate>()));
-
-        // WPF exists only on Windows: elsewhere (the tests) the page's type cannot even be loaded, so it is
-        // registered from a method of its own that is only compiled where it runs.
-        return OperatingSystem.IsWindows() ? AddPage(services) : services;
+                sp.GetRequiredService<ILicenseGate>()))
+            .AddPages(pages => pages.AddSingleton<CleanupPage>());
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private static IServiceCollection AddPage(IServiceCollection services) => services.AddSingleton<CleanupPage>();
 }
