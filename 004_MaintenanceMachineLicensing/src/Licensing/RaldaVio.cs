@@ -335,6 +335,9 @@ public sealed class License : IDisposable
     /// <summary>True while a trial was requested but no token has arrived and nothing was refused.</summary>
     public bool TrialKeyPending { get { lock (_lock) return _s.TrialEmail is not null && _s.Token is null && _s.Denied is null; } }
 
+    /// <summary>True once this machine has taken its one trial: the file's trial start or the registry mark is set. No network.</summary>
+    public bool TrialUsed { get { lock (_lock) return _store.TrialStart(_s) is not null; } }
+
     /// <summary>
     /// Request the trial again with the stored email; fails with "no_trial" when none is stored.
     /// </summary>

@@ -16,7 +16,7 @@ public static class LicenseSummary
         LicenseState.Grace => "Licensed (license server not reached; " + Days(s.DaysLeft) + " left to connect)",
         LicenseState.Trial => s.DaysLeft <= 1 ? "Trial, ends today" : "Trial, " + Days(s.DaysLeft) + " left",
         LicenseState.TrialExpired => "Trial ended",
-        LicenseState.Unlicensed => "Not licensed (" + Reason(s.Reason) + ")",
+        LicenseState.Lapsed => "Not licensed (" + Reason(s.Reason) + ")",
         _ => "Not licensed",
     };
 
