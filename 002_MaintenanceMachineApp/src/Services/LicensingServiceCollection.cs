@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using MaintenanceMachine.App.ViewModels.Licensing;
 using MaintenanceMachine.App.Views.Pages;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,21 +15,14 @@ public static class LicensingServiceCollection
     /// </summary>
     public static IServiceCollection AddLicensing(this IServiceCollection services)
     {
-        services
+        return services
             .AddSingleton<ILicenseService>(_ => new LicenseService(LicenseService.ProductConfig()))
             .AddSingleton<ILicenseScreen, LicenseScreen>()
             .AddSingleton<ILicenseGate>(sp => new LicenseGate(
                 sp.GetRequiredService<ILicenseService>(),
                 () => sp.GetRequiredService<ILicenseScreen>().ShowAsync(),
                 sp.GetRequiredService<ILogger<LicenseGate>>()))
-            .AddSingleton<LicenseViewModel>();
-
-        // The page is a WPF type, and naming it loads WPF, which only Windows has: kept in a method of its
-        // own, the tests on Linux register the rest of the licence without it.
-        if (OperatingSystem.IsWindows()) AddPage(services);
-        return services;
+            .AddSingleton<LicenseViewModel>()
+            .AddPages(pages => pages.AddSingleton<LicensePage>());
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void AddPage(IServiceCollection services) => services.AddSingleton<LicensePage>();
 }
