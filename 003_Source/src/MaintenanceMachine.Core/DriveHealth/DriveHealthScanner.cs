@@ -33,12 +33,21 @@ public sealed class DriveHealthScanner
             RawHealthData raw;
             try
             {
-                raw = _source.Read(drive);
+                // A drive with no health data of its own is not read at all; it is explained.
+                raw = NoHealthDataExplanation.BeforeReading(drive) is { } skipped
+                    ? RawHealthData.Unavailable(skipped)
+                    : _source.Read(drive);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
             {
                 raw = new RawHealthData(HealthChannel.None,
                     UnavailableReason: $"The drive could not be read: {ex.Message}");
+            }
+
+            // The source came back empty-handed without saying why: say why for this kind of drive.
+            if (raw.Channel == HealthChannel.None && raw.UnavailableReason is null)
+            {
+                raw = RawHealthData.Unavailable(NoHealthDataExplanation.AfterReadingFailed(drive));
             }
 
             var data = DriveHealthInterpreter.Interpret(drive, raw);

@@ -35,14 +35,14 @@ namespace MaintenanceMachine.App.ViewModels.DriveHealth
             Verdict = report.Assessment.Verdict;
             VerdictText = Verdict switch
             {
-                DriveVerdict.Healthy => "Healthy",
-                DriveVerdict.WatchClosely => "Keep an eye on it",
-                DriveVerdict.BackUpNow => "Back up now",
+                DriveVerdict.Good => "Healthy",
+                DriveVerdict.Watch => "Keep an eye on it",
+                DriveVerdict.ActNow => "Back up now",
                 _ => NotAvailable,
             };
-            if (drive.Media != DriveMedia.HardDiskDrive && data.LifeRemainingPercent is { } lifeForVerdict
-                && (Verdict is DriveVerdict.Healthy or DriveVerdict.WatchClosely
-                    || (Verdict == DriveVerdict.BackUpNow && lifeForVerdict.Value <= 30)))
+            if (drive.Media != DriveMedia.Hdd && data.LifeRemainingPercent is { } lifeForVerdict
+                && (Verdict is DriveVerdict.Good or DriveVerdict.Watch
+                    || (Verdict == DriveVerdict.ActNow && lifeForVerdict.Value <= 30)))
             {
                 VerdictText += $" · {lifeForVerdict.Value}% life left";
             }
@@ -55,7 +55,7 @@ namespace MaintenanceMachine.App.ViewModels.DriveHealth
             {
                 Tile("Temperature", data.TemperatureCelsius, v => $"{v} °C", detail: null),
             };
-            if (drive.Media != DriveMedia.HardDiskDrive)
+            if (drive.Media != DriveMedia.Hdd)
             {
                 tiles.Add(Tile("Life remaining", data.LifeRemainingPercent, v => $"{v}%", _ => "of rated endurance"));
             }
@@ -88,8 +88,8 @@ namespace MaintenanceMachine.App.ViewModels.DriveHealth
             ChannelText = report.Raw.Channel switch
             {
                 HealthChannel.NvmeLog => "Read from the drive's NVMe health log.",
-                HealthChannel.StorageManagement => "Read through the Intel Rapid Storage driver. It doesn't pass on NVMe critical warnings or media errors, so those aren't shown.",
-                HealthChannel.Smart => drive.RaidMember is not null
+                HealthChannel.RstTranslatedNvme => "Read through the Intel Rapid Storage driver. It doesn't pass on NVMe critical warnings or media errors, so those aren't shown.",
+                HealthChannel.AtaSmart => drive.RaidMember is not null
                     ? "Read from the disk's SMART data through the RAID controller."
                     : "Read from the drive's SMART data.",
                 _ => null,
@@ -137,22 +137,22 @@ namespace MaintenanceMachine.App.ViewModels.DriveHealth
                 return drive.Bus switch
                 {
                     DriveBus.Virtual => "Virtual disk",
-                    DriveBus.Spaces => "Storage Spaces drive",
-                    DriveBus.SecureDigital => "Memory card",
+                    DriveBus.StorageSpaces => "Storage Spaces drive",
+                    DriveBus.SdCard => "Memory card",
                     DriveBus.Network => "Network disk",
                     DriveBus.Usb when drive.IsRemovable => "USB flash drive",
                     _ when drive.IsRaidVolume => "RAID volume",
                     _ when drive.IsNvme => "NVMe SSD",
                     DriveBus.Usb => drive.Media switch
                     {
-                        DriveMedia.SolidStateDrive => "USB SSD",
-                        DriveMedia.HardDiskDrive => "USB hard drive",
+                        DriveMedia.Ssd => "USB SSD",
+                        DriveMedia.Hdd => "USB hard drive",
                         _ => "Drive",
                     },
                     _ => drive.Media switch
                     {
-                        DriveMedia.SolidStateDrive => "SATA SSD",
-                        DriveMedia.HardDiskDrive => "Hard drive",
+                        DriveMedia.Ssd => "SATA SSD",
+                        DriveMedia.Hdd => "Hard drive",
                         _ => "Drive",
                     },
                 };

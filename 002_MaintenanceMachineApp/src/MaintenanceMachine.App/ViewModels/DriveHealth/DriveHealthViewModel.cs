@@ -63,7 +63,8 @@ public sealed partial class DriveHealthViewModel : ObservableObject
     /// not looked — so it waits for the person to ask rather than reporting that the PC has no
     /// drives.
     /// </summary>
-    public bool HasLoaded { get; private set; }
+    [ObservableProperty]
+    public partial bool HasLoaded { get; private set; }
 
     public bool ShowDrives => !IsBusy && Drives.Count > 0;
 
@@ -103,6 +104,7 @@ public sealed partial class DriveHealthViewModel : ObservableObject
         finally
         {
             HasLoaded = true;
+            Tracker = null;
             IsBusy = false;
         }
     }
@@ -113,8 +115,6 @@ public sealed partial class DriveHealthViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanAct))]
     private void Export()
     {
-        Directory.CreateDirectory(_exportFolder);
-
         var path = Path.Combine(_exportFolder, $"Drive health {DateTime.Now:yyyy-MM-dd HHmm}.json");
 
         var export = new
@@ -152,7 +152,19 @@ public sealed partial class DriveHealthViewModel : ObservableObject
             })
         };
 
-        File.WriteAllText(path, JsonSerializer.Serialize(export, JsonOptions));
+        try
+        {
+            Directory.CreateDirectory(_exportFolder);
+            File.WriteAllText(path, JsonSerializer.Serialize(export, JsonOptions));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // A redirected, read-only or offline Documents folder: say so on the page rather than crash.
+            _logger.LogError(ex, "Drive health export to {Path} failed", path);
+            ExportMessage = "Couldn't save the report: " + ex.Message;
+            return;
+        }
+
         ExportMessage = "Saved to " + path;
         _logger.LogInformation("Drive health exported to {Path}", path);
 
@@ -175,7 +187,7 @@ public sealed partial class DriveHealthViewModel : ObservableObject
             return "No drives were found.";
         }
 
-        var replace = reports.Count(r => r.Assessment.Verdict == DriveVerdict.ReplaceSoon);
+        var replace = reports.Count(r => r.Assessment.Verdict == DriveVerdict.ActNow);
         var watch = reports.Count(r => r.Assessment.Verdict == DriveVerdict.Watch);
         var unreadable = reports.Count(r => r.Assessment.Verdict == DriveVerdict.Unknown);
 

@@ -7,6 +7,6 @@ namespace MaintenanceMachine.Core.DriveHealth;
 /// </summary>
 public sealed record DriveReport(
     PhysicalDrive Drive,
-    RawHealthData? Raw,
+    RawHealthData Raw,
     DriveHealthData Data,
     DriveAssessment Assessment);
