@@ -120,7 +120,7 @@ public sealed partial class DriveHealthViewModel : ObservableObject
         var export = new
         {
             Program = "Maintenance Machine",
-            Version = typeof(App).Assembly.GetName().Version?.ToString(3),
+            Version = typeof(DriveHealthViewModel).Assembly.GetName().Version?.ToString(3), // the App's assembly, without loading WPF
             GeneratedAt = DateTimeOffset.Now,
             Drives = Drives.Select(card => new
             {
