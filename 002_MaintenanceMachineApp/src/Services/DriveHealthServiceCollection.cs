@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using MaintenanceMachine.App.ViewModels.DriveHealth;
 using MaintenanceMachine.App.Views.Pages;
 using MaintenanceMachine.Core.DriveHealth;
@@ -19,16 +18,10 @@ public static class DriveHealthServiceCollection
     /// </summary>
     public static IServiceCollection AddDriveHealth(this IServiceCollection services)
     {
-        services
+        return services
             .AddSingleton<IDriveHealthSource, SmartReader>()
             .AddSingleton<DriveHealthScanner>()
-            .AddSingleton<DriveHealthViewModel>();
-
-        // WPF exists only on Windows: elsewhere (the tests) the page's type cannot even be loaded, so it is
-        // registered from a method of its own that is only compiled where it runs.
-        return OperatingSystem.IsWindows() ? AddPage(services) : services;
+            .AddSingleton<DriveHealthViewModel>()
+            .AddPages(pages => pages.AddSingleton<DriveHealthPage>());
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private static IServiceCollection AddPage(IServiceCollection services) => services.AddSingleton<DriveHealthPage>();
 }
