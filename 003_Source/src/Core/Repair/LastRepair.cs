@@ -19,7 +19,7 @@ public sealed record LastRepairRun(
     {
         // Repair steps only.
         List<RepairStep> any = results.Select(r => r.Step)
-            .Where(s => s.Kind != RepairStepKind.Chkdsk).ToList();
+            .Where(s => s.Kind != RepairStepKind.RestorePoint).ToList();
 
         List<RepairStepKind> kinds = any.Select(s => s.Kind).Distinct().ToList();
         RepairTool? tool = kinds.Count == 1 ? kinds[0] switch

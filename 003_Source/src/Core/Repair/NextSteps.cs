@@ -121,14 +121,14 @@ public static class NextSteps
         if (results.Any(r => r.Outcome.Status == StepStatus.Cancelled))
             return ("Stopped before it finished", StepStatus.Cancelled);
 
-        if (results.Any(r => r.Outcome.Status == StepStatus.Failed && r.Step.Kind != RepairStepKind.Chkdsk))
+        if (results.Any(r => r.Outcome.Status == StepStatus.Failed && r.Step.Kind != RepairStepKind.RestorePoint))
             return ("Something went wrong", StepStatus.Failed);
 
         if (results.Any(r => r.Outcome.Status == StepStatus.WaitingForRestart))
             return ("Restart to finish the repair", StepStatus.WaitingForRestart);
 
-        // Repair steps only; CHKDSK is left out.
-        List<StepResult> repairs = results.Where(r => r.Step.Kind != RepairStepKind.Chkdsk).ToList();
+        // Repair steps only; the restore point is left out.
+        List<StepResult> repairs = results.Where(r => r.Step.Kind != RepairStepKind.RestorePoint).ToList();
 
         if (repairs.Any(r => r.Outcome.Status == StepStatus.Attention))
         {
