@@ -266,7 +266,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
     private async Task StartFullAsync(string mode)
     {
         var otherVolumes = OtherDrives.Where(d => d.IsSelected).Select(d => d.Letter).ToList();
-        var plan = RepairPlanner.FullSequence(Mode(mode), otherVolumes: otherVolumes);
+        var plan = RepairPlanner.FullSequence(Mode(mode), extraVolumes: otherVolumes);
         if (!await RepairAllowedAsync(plan))
         {
             return;
@@ -287,7 +287,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
         var parts = toolAndMode.Split(':');
         var tool = Enum.Parse<RepairTool>(parts[0], ignoreCase: true);
         var mode = Mode(parts.ElementAtOrDefault(1) ?? "check");
-        return PrepareAsync(RepairPlanner.Single(tool, mode));
+        return PrepareIfAllowedAsync(RepairPlanner.Single(tool, mode));
     }
 
     private static RepairMode Mode(string mode) => mode.Equals("repair", StringComparison.OrdinalIgnoreCase)
@@ -390,6 +390,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
         item.Summary = result.Outcome.Summary;
         item.Details = result.Outcome.Details;
         item.Technical = result.Outcome.Technical;
+        item.Duration = result.Duration > TimeSpan.Zero ? HeartbeatText.FormatDuration(result.Duration) : null;
     }
 
     private RepairStepItem Replace(RepairStepUpdate update)
@@ -413,7 +414,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
                     return;
                 }
 
-                var result = await Task.Run(() => _runner.ScheduleSpotFixAsync(next.Volume));
+                var result = await Task.Run(() => _runner.ScheduleSpotFixAsync(next.Volume, CancellationToken.None));
                 _logger.LogInformation(
                     "CHKDSK fix for {Volume} at the next restart: {Result}", next.Volume, result);
                 Message = result switch
@@ -441,7 +442,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
                 break;
 
             case NextAction.RunDismThenSfc:
-                await PrepareAsync([
+                await PrepareIfAllowedAsync([
                     new RepairStep(RepairStepKind.RestorePoint, RepairMode.Repair),
                     new RepairStep(RepairStepKind.Dism, RepairMode.Repair),
                     new RepairStep(RepairStepKind.Sfc, RepairMode.Repair)]);
@@ -452,7 +453,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
                 break;
 
             case NextAction.RepairOnly when next.Tool is RepairTool tool:
-                await PrepareAsync(
+                await PrepareIfAllowedAsync(
                     RepairPlanner.Single(tool, RepairMode.Repair));
                 break;
         }
@@ -464,6 +465,105 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
         if (!await _restart.ConfirmAndRestartAsync("to finish the repairs"))
         {
             Message = "Restart whenever you're ready. The repairs finish then.";
+        }
+    }
+
+    /// <summary>Every path that runs a plan from a button goes through here, so a plan with a repair
+    /// step never starts without the licence gate's yes; checks stay free.</summary>
+    private async Task PrepareIfAllowedAsync(IReadOnlyList<RepairStep> plan)
+    {
+        if (await RepairAllowedAsync(plan))
+        {
+            await PrepareAsync(plan);
+        }
+    }
+
+    /// <summary>Looks at the PC before a run. Warnings stop at the Issues stage so the person decides;
+    /// notes alone don't, because every repair carries the restore-point note.</summary>
+    private async Task PrepareAsync(IReadOnlyList<RepairStep> plan)
+    {
+        Stage = RepairStage.Preparing;
+        Message = null;
+        HasPendingRestart = false;
+        Issues.Clear();
+        var environment = await Task.Run(_environment.Check);
+        foreach (var issue in Preflight.Evaluate(environment, plan))
+        {
+            Issues.Add(issue);
+        }
+
+        if (Issues.Any(i => i.Severity == IssueSeverity.Warning))
+        {
+            _pendingPlan = plan;
+            Stage = RepairStage.Issues;
+            return;
+        }
+
+        await RunAsync(plan);
+    }
+
+    /// <summary>Puts a finished run on screen and keeps it: the last run, a repair paused for a restart
+    /// (with the sign-in task when the box is ticked) and the activity timeline. A run that never
+    /// started, because another was going, keeps nothing.</summary>
+    private async Task ShowResultsAsync(IReadOnlyList<StepResult> results)
+    {
+        _acceptUpdates = false;
+        foreach (var result in results)
+        {
+            ShowFinal(result);
+        }
+
+        var now = _time.GetUtcNow();
+        (Headline, Overall) = NextSteps.Summarize(results);
+        Next.Clear();
+        foreach (var next in NextSteps.For(results, RepairTrend.ForRun(results, _runner.DismCounts(), now)))
+        {
+            Next.Add(next);
+        }
+
+        if (results.Any(r => r.Outcome.AnotherRunActive))
+        {
+            Message = "Another Windows repair is already running, so nothing was started. Try again when it has finished.";
+            return;
+        }
+
+        var run = LastRepairRun.From(results, Overall, now);
+        _lastRun.Save(run);
+        LastRun = run;
+        if (PendingRepair.From(results, now) is { } pending)
+        {
+            _pendingStore.Save(pending);
+            Pending = pending;
+            HasPendingRestart = true;
+            if (ReopenAfterRestart)
+            {
+                await ChangeSignInTaskAsync(_resumeAtSignIn.Schedule);
+            }
+        }
+
+        _activity?.Record(
+            run.Mode == RepairMode.Repair ? ActivityKind.WindowsRepair : ActivityKind.WindowsCheck,
+            $"{run.Scope}: {Headline}");
+        RefreshLastRun();
+    }
+
+    /// <summary>Drops the paused repair and the sign-in task that would have reopened it.</summary>
+    private Task ForgetPendingCoreAsync()
+    {
+        _pendingStore.Clear();
+        Pending = null;
+        PendingMessage = null;
+        HasPendingRestart = false;
+        RefreshLastRun();
+        return ChangeSignInTaskAsync(_resumeAtSignIn.Cancel);
+    }
+
+    /// <summary>The box takes effect at once while a repair waits for its restart.</summary>
+    partial void OnReopenAfterRestartChanged(bool value)
+    {
+        if (HasPending)
+        {
+            _ = ChangeSignInTaskAsync(value ? _resumeAtSignIn.Schedule : _resumeAtSignIn.Cancel);
         }
     }
 }
