@@ -1,4 +1,12 @@
+using MaintenanceMachine.App.Services;
+using MaintenanceMachine.App.ViewModels.Repair;
+using MaintenanceMachine.Core.HealthCheck;
+using MaintenanceMachine.Core.Problems;
 using MaintenanceMachine.Core.Repair;
+using MaintenanceMachine.Platform.Problems;
+using MaintenanceMachine.Platform.Repair;
+using MaintenanceMachine.Platform.Storage;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace MaintenanceMachine.Tests;
 
@@ -12,5 +20,356 @@ public class RepairTests
         parser.Feed("Beginning verification phase of system scan.\r\nVerification 8% complete.\rVerification 16% complete.\r");
 
         Assert.Equal(16, parser.Latest!.Percent);
+    }
+}
+
+// ---- Windows repair: the page's jobs through AddWindowsRepair, and the adapters run for real ----
+
+/// <summary>
+/// The repair page as the program builds it, with only the Windows host replaced: the tools'
+/// recorded output, the restore point, and what the registry would say.
+/// </summary>
+public sealed class WindowsRepairTests
+{
+    public WindowsRepairTests()
+    {
+        // Stores outlive a test; each test starts with none.
+        Directory.CreateDirectory(JsonStore<LastRepairRun>.Folder);
+        foreach (var file in new[] { "last-repair.json", "pending-repair.json", "dism-history.json", "repair-durations.json", "sfc-recurring-files.json", "activity.jsonl" })
+            File.Delete(Path.Combine(JsonStore<LastRepairRun>.Folder, file));
+    }
+
+    private const string ChkdskClean = "The type of the file system is NTFS.\r\n\r\nStage 1: Examining basic file system structure ...\r\n"
+        + "Progress: 10 of 20 done; Stage: 50%; Total: 10%; ETA: 0:00:10 \rProgress: 20 of 20 done; Stage: 100%; Total: 20%; ETA: 0:00:05 \r\n"
+        + "Stage 2: Examining file name linkage ...\r\nStage 3: Examining security descriptors ...\r\n\r\n"
+        + "Windows has scanned the file system and found no problems.\r\nNo further action is required.\r\n";
+    private const string ChkdskProblems = "Stage 1: Examining basic file system structure ...\r\nStage 2: Examining file name linkage ...\r\n"
+        + "Windows has scanned the file system and found problems.\r\nPlease run \"chkdsk /spotfix\" to fix the issues.\r\n";
+    private const string DismHealthy = "Deployment Image Servicing and Management tool\r\n\r\n[==========                 18.0%                          ] \r"
+        + "[==========================100.0%==========================] \r\nThe restore operation completed successfully.\r\nThe operation completed successfully.\r\n";
+    private const string DismRepairedNeedsRestart = "[==========================100.0%==========================] \r\n"
+        + "The restore operation completed successfully.\r\nThe component store corruption was repaired.\r\n";
+    private const string SfcRepaired = "\x1b[?25l\x1b[2J\x1b[H\r\nBeginning system scan.  This process will take some time.\r\n\r\nBeginning verification phase of system scan.\r\n"
+        + "Verification 5% complete.\rVerification 100% complete.\r\n\r\nWindows Resource Protection found corrupt files and successfully repaired them.\r\n";
+    private const string SfcClean = "Beginning system scan.\r\nVerification 100% complete.\r\n\r\nWindows Resource Protection did not find any integrity violations.\r\n";
+
+    [Fact]
+    public async Task Check_and_repair_everything_runs_the_tools_in_order_and_keeps_the_run()
+    {
+        var host = new Host()
+            .Replay("chkdsk.exe C: /scan", 0, ChkdskClean)
+            .Replay("chkdsk.exe D: /scan", 3, ChkdskProblems)
+            .Replay("dism.exe /Online /Cleanup-Image /RestoreHealth /English", 0, DismHealthy)
+            .Replay("sfc.exe /scannow", 0, SfcRepaired)
+            .Replay("sfc.exe /scannow", 0, SfcClean);
+        var vm = host.Build();
+        vm.OtherDrives.Add(new VolumeOption("D:", "Data (D:)") { IsSelected = true });
+
+        await vm.StartFullCommand.ExecuteAsync("repair");
+
+        Assert.Equal(["Windows repair: Check and repair"], host.Gate.Asked);
+        Assert.Equal(1, host.RestorePoints);
+        Assert.Equal(["chkdsk.exe C: /scan", "chkdsk.exe D: /scan", "dism.exe /Online /Cleanup-Image /RestoreHealth /English", "sfc.exe /scannow", "sfc.exe /scannow"], host.Commands);
+        Assert.Equal(
+            ["Create a restore point: Succeeded", "Check drive C:: Succeeded", "Check drive D:: Attention", "Repair the component store: Succeeded", "Repair system files: Succeeded", "Confirm SFC's repairs held: Succeeded"],
+            vm.Steps.Select(s => $"{s.Title}: {s.Status}"));
+        Assert.All(vm.Steps, s => Assert.NotNull(s.Duration));
+        Assert.True(vm.IsDone);
+        Assert.Equal("Problems need your attention", vm.Headline);   // CHKDSK's finding counts
+        Assert.Equal([NextAction.ScheduleFileSystemFix, NextAction.Restart], vm.Next.Select(n => n.Action));
+        Assert.Equal("D:", vm.Next[0].Volume);
+
+        var saved = new LastRepairStore().Load()!;
+        Assert.Equal(("Full check and repair", StepStatus.Attention, true), (saved.Scope, saved.Overall, saved.RepairedSomething));
+        var logged = Assert.Single(new ActivityLog().Read(DateTimeOffset.MinValue));
+        Assert.Equal(ActivityKind.WindowsRepair, logged.Kind);
+        Assert.Null(new PendingRepairStore().Load());
+    }
+
+    [Fact]
+    public async Task An_unlicensed_gate_runs_no_repair_from_any_button_but_checks_run()
+    {
+        var host = new Host(licensed: false).Replay("chkdsk.exe C: /scan", 0, ChkdskClean);
+        var vm = host.Build();
+
+        await vm.StartFullCommand.ExecuteAsync("repair");
+        await vm.StartToolCommand.ExecuteAsync("Sfc:repair");
+        await vm.DoNextCommand.ExecuteAsync(new NextStep("", NextAction.RepairOnly, Tool: RepairTool.Dism));
+        await vm.DoNextCommand.ExecuteAsync(new NextStep("", NextAction.RunDismThenSfc));
+        await vm.DoNextCommand.ExecuteAsync(new NextStep("", NextAction.ScheduleFileSystemFix, "C:"));
+        Assert.Equal(5, host.Gate.Asked.Count);
+        Assert.Empty(host.Commands);
+        Assert.Equal(0, host.RestorePoints);
+
+        await vm.StartToolCommand.ExecuteAsync("Chkdsk:check");
+        Assert.Equal(["chkdsk.exe C: /scan"], host.Commands);
+        Assert.Equal(5, host.Gate.Asked.Count);
+        Assert.Equal("No problems found", vm.Headline);
+    }
+
+    [Fact]
+    public async Task A_single_tool_repair_asks_the_gate_and_is_kept_as_that_tool()
+    {
+        var host = new Host().Replay("dism.exe /Online /Cleanup-Image /RestoreHealth /English", 0, DismHealthy);
+        var vm = host.Build();
+
+        await vm.StartToolCommand.ExecuteAsync("Dism:repair");
+
+        Assert.Single(host.Gate.Asked);
+        Assert.Equal("DISM repair", vm.LastRun!.Scope);
+        Assert.Equal(ActivityKind.WindowsRepair, new ActivityLog().Read(DateTimeOffset.MinValue).Single().Kind);
+    }
+
+    [Fact]
+    public async Task A_preflight_warning_waits_for_the_person()
+    {
+        var host = new Host { Environment = new RepairEnvironment(["Windows Update"], null, null, null, null) }
+            .Replay("dism.exe /Online /Cleanup-Image /ScanHealth /English", 0, "No component store corruption detected.\r\nThe operation completed successfully.\r\n");
+        var vm = host.Build();
+
+        await vm.StartToolCommand.ExecuteAsync("Dism:check");
+        Assert.True(vm.IsIssues);
+        Assert.Equal("pending-restart", Assert.Single(vm.Issues).Id);
+        Assert.Empty(host.Commands);
+
+        await vm.ContinueAnywayCommand.ExecuteAsync(null);
+        Assert.Single(host.Commands);
+        Assert.Equal("No problems found", vm.Headline);
+    }
+
+    [Fact]
+    public async Task A_repair_paused_for_a_restart_is_kept_and_the_reopen_box_and_forget_take_effect()
+    {
+        var host = new Host().Replay("dism.exe /Online /Cleanup-Image /RestoreHealth /English", 3010, DismRepairedNeedsRestart);
+        var vm = host.Build();
+
+        await vm.DoNextCommand.ExecuteAsync(new NextStep("", NextAction.RunDismThenSfc));
+
+        Assert.Equal("Restart to finish the repair", vm.Headline);
+        Assert.Equal(StepStatus.WaitingForRestart, vm.Steps[^1].Status);
+        Assert.Equal([new RepairStep(RepairStepKind.Sfc, RepairMode.Repair)], new PendingRepairStore().Load()!.Remaining);
+        Assert.True(vm.HasPending && vm.HasPendingRestart);
+
+        vm.ReopenAfterRestart = false;
+        vm.ReopenAfterRestart = true;
+        await vm.ForgetPendingCommand.ExecuteAsync(null);
+
+        Assert.Equal(["Schedule", "Cancel", "Schedule", "Cancel"], host.SignIn);
+        Assert.Null(new PendingRepairStore().Load());
+        Assert.False(vm.HasPending);
+    }
+
+    [Fact]
+    public async Task Resume_runs_the_paused_steps_only_after_a_restart()
+    {
+        var pausedAt = DateTimeOffset.UtcNow.AddHours(-2);
+        new PendingRepairStore().Save(new PendingRepair(pausedAt, [new RepairStep(RepairStepKind.Sfc, RepairMode.Repair)]));
+        var host = new Host { LastBoot = pausedAt.AddHours(-1) }.Replay("sfc.exe /scannow", 0, SfcClean);
+        var vm = host.Build();
+
+        await vm.ResumeCommand.ExecuteAsync(null);
+        Assert.Contains("hasn't restarted", vm.PendingMessage);
+        Assert.Empty(host.Commands);
+
+        host.LastBoot = pausedAt.AddHours(1);
+        vm = host.Build();
+        await vm.ResumeCommand.ExecuteAsync(null);
+
+        Assert.Equal(["sfc.exe /scannow"], host.Commands);
+        Assert.Null(new PendingRepairStore().Load());
+        Assert.Equal(["Cancel"], host.SignIn);
+        Assert.Equal("No problems found", vm.Headline);
+    }
+
+    [Fact]
+    public async Task The_file_system_fix_is_booked_with_chkdsk_and_confirmed_from_the_boot_list()
+    {
+        var host = new Host { BootList = ["autocheck autochk /k:C *", @"autocheck autochk /p \??\D:"] };
+        var vm = host.Build();
+
+        await vm.DoNextCommand.ExecuteAsync(new NextStep("", NextAction.ScheduleFileSystemFix, "D:"));
+
+        Assert.Equal(["chkdsk.exe D: /spotfix"], host.Commands);
+        Assert.Equal("Y\r\n", host.Input);
+        Assert.Contains("will run the next time you restart", vm.Message);
+        Assert.Equal(ActivityKind.ChkdskScheduled, new ActivityLog().Read(DateTimeOffset.MinValue).Single().Kind);
+    }
+
+    [Fact]
+    public async Task Check_my_pc_runs_the_deep_check_on_the_shared_runner_and_lists_each_tool()
+    {
+        var host = new Host().Replay("chkdsk.exe C: /scan", 0, ChkdskClean).Replay("sfc.exe /verifyonly", 0, SfcClean)
+            .Replay("dism.exe /Online /Cleanup-Image /ScanHealth /English", 0, "No component store corruption detected.\r\n");
+        var services = host.Services();
+        var area = new WindowsArea(services.GetRequiredService<RepairRunner>(), services.GetRequiredService<ILastRepairStore>(),
+            services.GetRequiredService<IPendingRepairStore>(), services.GetRequiredService<IRestartSignal>());
+
+        var result = await area.CheckAsync(new HealthContext(Deep: true), null, CancellationToken.None);
+
+        Assert.Equal(["Check drive C:", "Check the component store", "Check system files"], result.Items.Select(i => i.Name));
+        Assert.Equal("Full check", new LastRepairStore().Load()!.Scope);
+    }
+
+    [Fact]
+    public void The_restore_point_is_left_out_of_the_verdict_and_chkdsk_is_not()
+    {
+        StepResult Result(RepairStepKind kind, StepStatus status, bool fsFix = false) =>
+            new(new RepairStep(kind, RepairMode.Repair, kind == RepairStepKind.Chkdsk ? "C:" : null), new StepOutcome(status, "", [], FileSystemNeedsFix: fsFix), TimeSpan.Zero);
+
+        Assert.Equal("No problems found", NextSteps.Summarize([Result(RepairStepKind.RestorePoint, StepStatus.Attention), Result(RepairStepKind.Dism, StepStatus.Succeeded)]).Headline);
+        Assert.Equal("No problems found", NextSteps.Summarize([Result(RepairStepKind.RestorePoint, StepStatus.Failed), Result(RepairStepKind.Sfc, StepStatus.Succeeded)]).Headline);
+        Assert.Equal("Something went wrong", NextSteps.Summarize([Result(RepairStepKind.Chkdsk, StepStatus.Failed), Result(RepairStepKind.Dism, StepStatus.Skipped)]).Headline);
+        Assert.Equal("CHKDSK check", LastRepairRun.From([new(new RepairStep(RepairStepKind.Chkdsk, RepairMode.CheckOnly, "C:"), new StepOutcome(StepStatus.Succeeded, "", []), TimeSpan.Zero)], StepStatus.Succeeded, DateTimeOffset.UtcNow).Scope);
+    }
+
+    // ---- The adapters built on plain .NET, for real ----
+
+    [Fact]
+    public async Task The_process_runner_hands_on_raw_chunks_with_their_carriage_returns_and_feeds_standard_input()
+    {
+        var chunks = new List<string>();
+        var exit = await new ProcessRunner().RunAsync(
+            new ToolCommand("/bin/sh", "-c \"printf 'Verification 8%% complete.\\rVerification 16%% complete.\\r\\n'; read answer; echo \\\"got $answer\\\"; exit 3\"", OutputCapture.PipeOem, "Y\r\n"),
+            chunks.Add, CancellationToken.None);
+
+        Assert.Equal(3, exit);
+        Assert.Equal("Verification 8% complete.\rVerification 16% complete.\r\ngot Y\r\n", string.Concat(chunks));
+    }
+
+    [Fact]
+    public async Task Cancelling_the_process_runner_kills_the_whole_tree()
+    {
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        var started = System.Diagnostics.Stopwatch.StartNew();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new ProcessRunner().RunAsync(
+            new ToolCommand("/bin/sh", "-c \"sleep 30; echo done\"", OutputCapture.PipeOem), _ => { }, cancel.Token));
+
+        // The child sleep holds the output pipe: only killing it too ends the read before 30 s.
+        Assert.True(started.Elapsed < TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public void The_log_watcher_reads_what_was_added_and_a_rotated_log_from_its_start()
+    {
+        var watcher = new LogWatcher();
+        var log = Path.Combine(Directory.CreateTempSubdirectory().FullName, "CBS.log");
+        Assert.Equal(0, watcher.Mark(log));
+        Assert.Equal("", watcher.ReadSince(log, 0));
+
+        File.WriteAllText(log, "old line that is long enough\r\n");
+        var mark = watcher.Mark(log);
+        File.AppendAllText(log, "Info CSI Payload Corrupt\r\n");
+        Assert.Equal("Info CSI Payload Corrupt\r\n", watcher.ReadSince(log, mark));
+
+        mark = watcher.Mark(log);
+        File.WriteAllText(log, "new log\r\n");
+        Assert.Equal("new log\r\n", watcher.ReadSince(log, mark));
+    }
+
+    [Fact]
+    public void The_stores_keep_their_values_between_instances()
+    {
+        var pending = new PendingRepair(DateTimeOffset.UtcNow, [new RepairStep(RepairStepKind.Chkdsk, RepairMode.Repair, "D:"), new RepairStep(RepairStepKind.Sfc, RepairMode.Repair) { IsSecondPass = true }]);
+        new PendingRepairStore().Save(pending);
+        Assert.Equal(pending.Remaining, new PendingRepairStore().Load()!.Remaining);
+
+        new LastRepairStore().Save(new LastRepairRun(DateTimeOffset.UtcNow, false, RepairTool.Sfc, RepairMode.Repair, StepStatus.Succeeded, false) { OnlyRecurringFiles = true });
+        Assert.Equal("No new problems found", new LastRepairStore().Load()!.Verdict);
+
+        for (var i = 0; i < RepairTrend.MaxEntries + 2; i++)
+            new DismHistoryStore().Record(new DismCount(DateTimeOffset.UtcNow, RepairMode.Repair, i));
+        Assert.Equal(2, new DismHistoryStore().Load()[0].Detected);
+
+        new RepairHistoryStore().Record(RepairStepKind.Sfc, RepairMode.Repair, TimeSpan.FromMinutes(7));
+        Assert.Equal(TimeSpan.FromMinutes(7), new RepairHistoryStore().LastDuration(RepairStepKind.Sfc, RepairMode.Repair));
+        Assert.Null(new RepairHistoryStore().LastDuration(RepairStepKind.Sfc, RepairMode.CheckOnly));
+
+        new RecurringSfcFileStore().Save(["opencl.dll"]);
+        Assert.Equal(["opencl.dll"], new RecurringSfcFileStore().Load());
+    }
+
+    [Fact]
+    public void The_activity_log_keeps_every_entry_written_at_once_and_reads_from_a_time()
+    {
+        var log = new ActivityLog();
+        Parallel.For(0, 20, i => new ActivityLog().Record(ActivityKind.JunkCleanup, "run " + i));
+        File.AppendAllText(ActivityLog.FilePath, "{torn\n");
+
+        Assert.Equal(20, log.Read(DateTimeOffset.MinValue).Count);
+        Assert.Empty(log.Read(DateTimeOffset.Now.AddMinutes(1)));
+    }
+
+    /// <summary>The Windows host around the repair: everything else is the program's own.</summary>
+    private sealed class Host : IProcessRunner, IRestorePoint, IRestartSignal, IBootCheckState, IRepairEnvironment,
+        IWindowsBuildSource, IResumeAtSignIn, IRestartService, IBootClock
+    {
+        private readonly Dictionary<string, Queue<(int Exit, string Output)>> _replays = [];
+
+        public Host(bool licensed = true) => Gate = new LicenseGateDouble(licensed);
+
+        public LicenseGateDouble Gate { get; }
+        public List<string> Commands { get; } = [];
+        public string? Input { get; private set; }
+        public int RestorePoints { get; private set; }
+        public List<string> SignIn { get; } = [];
+        public RepairEnvironment Environment { get; init; } = new([], 50_000_000_000, false, true, null, SystemRestoreOn: true);
+        public IReadOnlyList<string>? BootList { get; init; } = [];
+        public DateTimeOffset LastBoot { get; set; } = DateTimeOffset.UtcNow.AddDays(-1);
+
+        public Host Replay(string command, int exit, string output)
+        {
+            if (!_replays.TryGetValue(command, out var queue)) _replays[command] = queue = new();
+            queue.Enqueue((exit, output));
+            return this;
+        }
+
+        public WindowsRepairViewModel Build() => Services().GetRequiredService<WindowsRepairViewModel>();
+
+        public ServiceProvider Services() =>
+            new ServiceCollection().AddLogging().AddWindowsRepair()
+                .AddSingleton<IProcessRunner>(this).AddSingleton<IRestorePoint>(this).AddSingleton<IRestartSignal>(this)
+                .AddSingleton<IBootCheckState>(this).AddSingleton<IRepairEnvironment>(this).AddSingleton<IWindowsBuildSource>(this)
+                .AddSingleton<IResumeAtSignIn>(this).AddSingleton<IRestartService>(this).AddSingleton<IBootClock>(this)
+                .AddSingleton<ILicenseGate>(Gate)
+                .BuildServiceProvider();
+
+        /// <summary>Plays the recorded output back in pipe-sized pieces, cut mid-line as a pipe cuts it.</summary>
+        public Task<int> RunAsync(ToolCommand command, Action<string> onOutput, CancellationToken cancellationToken)
+        {
+            var key = command.FileName + " " + command.Arguments;
+            Commands.Add(key);
+            Input = command.StandardInput;
+            var (exit, output) = _replays.TryGetValue(key, out var queue) ? queue.Dequeue() : (0, "");
+            for (var i = 0; i < output.Length; i += 37)
+                onOutput(output.Substring(i, Math.Min(37, output.Length - i)));
+            return Task.FromResult(exit);
+        }
+
+        public Task<(RestorePointResult Result, string? Message)> CreateAsync(string description, CancellationToken cancellationToken)
+        {
+            RestorePoints++;
+            return Task.FromResult<(RestorePointResult, string?)>((RestorePointResult.Created, null));
+        }
+
+        public bool IsRestartPending() => false;
+        public IReadOnlyList<string>? BootExecute() => BootList;
+        public bool? IsDirty(string volume) => false;
+        public RepairEnvironment Check() => Environment;
+        public WindowsBuild Current() => new(26100, 4000);
+        public void Schedule() { lock (SignIn) SignIn.Add("Schedule"); }
+        public void Cancel() { lock (SignIn) SignIn.Add("Cancel"); }
+        public Task<bool> ConfirmAndRestartAsync(string reason) => Task.FromResult(false);
+    }
+
+    private sealed class LicenseGateDouble(bool allows) : ILicenseGate
+    {
+        public List<string> Asked { get; } = [];
+
+        public Task<bool> EnsureUnlockedAsync(string fix)
+        {
+            Asked.Add(fix);
+            return Task.FromResult(allows);
+        }
     }
 }
