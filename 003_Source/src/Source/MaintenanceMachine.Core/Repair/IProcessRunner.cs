@@ -10,7 +10,7 @@ public interface IProcessRunner
     /// it goes, and returns its exit code when it exits.
     /// </summary>
     /// <param name="command">The command.</param>
-    /// <param name="onOutput">Called with each line, as it happens.</param>
+    /// <param name="onOutput">Called with each chunk as it is written, carriage returns and line feeds kept.</param>
     /// <param name="cancellationToken">Stops it.</param>
     Task<int> RunAsync(ToolCommand command, Action<string> onOutput, CancellationToken cancellationToken);
 }
