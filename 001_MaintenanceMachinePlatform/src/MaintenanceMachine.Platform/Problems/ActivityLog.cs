@@ -13,6 +13,9 @@ namespace MaintenanceMachine.Platform.Problems;
 /// tools finishing at the same moment can't lose each other's entries.</para>
 /// <para>Recording is a side note to a repair that has already happened: a log that can't be written
 /// must not turn that repair into an error, so <see cref="Record"/> never throws.</para>
+/// <para>Each entry is also written to Windows' Application log under <see cref="ProblemAnalysis.OwnSource"/>, the kind as
+/// its event id, so it shows in Event Viewer as Problem history's explanation promises. Creating that source takes an
+/// elevated run once; until then only the file keeps the entry.</para>
 /// <para>A line that doesn't read (a torn write) is skipped rather than hiding the rest.</para>
 /// </remarks>
 public sealed class ActivityLog : IActivityLog
@@ -31,6 +34,11 @@ public sealed class ActivityLog : IActivityLog
             {
                 Directory.CreateDirectory(JsonStore<ActivityEntry>.Folder);
                 File.AppendAllText(FilePath, line + Environment.NewLine);
+            }
+
+            if (OperatingSystem.IsWindows())
+            {
+                System.Diagnostics.EventLog.WriteEntry(ProblemAnalysis.OwnSource, summary, System.Diagnostics.EventLogEntryType.Information, (int)kind);
             }
         }
         catch (Exception)

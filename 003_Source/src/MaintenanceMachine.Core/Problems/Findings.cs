@@ -7,7 +7,7 @@ public sealed record ActivityEntry(DateTimeOffset Time, ActivityKind Kind, strin
 
 public sealed record ProblemFinding(
     ProblemKind Kind,
-    string Subject,
+    string? Subject,
     string Title,
     string Explanation,
     string? Advice,

@@ -205,9 +205,11 @@ public static partial class ProblemAnalysis
         {
             foreach (IGrouping<DateTime, LogEvent> day in f.Events.GroupBy(e => e.Time.ToLocalTime().Date))
             {
-                var count = day.Count();
+                // The day's own count in a title worded for it (f.Title holds the month's), restarts counted per episode as the finding counts them.
+                List<LogEvent> onDay = day.ToList();
+                int count = f.Kind == ProblemKind.UnexpectedRestart ? Incidents(onDay) : onDay.Count;
                 timeline.Add(new TimelineEntry(day.Max(e => e.Time), TimelineKind.Problem,
-                    count == 1 ? f.Title : $"{f.Title} ({count} times)", f.Severity));
+                    ProblemText.Describe(f.Kind, f.Subject, count, onDay).Title, f.Severity));
             }
         }
 

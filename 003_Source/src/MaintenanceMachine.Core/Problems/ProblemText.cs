@@ -74,7 +74,8 @@ public static partial class ProblemText
                  "Update the app (or reinstall it if it keeps happening). If many different apps crash, run Check and repair Windows."),
 
             ProblemKind.AppHangs =>
-                ($"{app} keeps freezing ({count} times)",
+                // count 1 only for a day in the timeline: as findings, hangs and restarts are reported only when they repeat.
+                (count == 1 ? app + " froze" : $"{app} keeps freezing ({count} times)",
                  "The app stopped responding and Windows had to close it or wait for it.",
                  "Update the app. If it keeps happening, reinstall it."),
 
@@ -91,7 +92,7 @@ public static partial class ProblemText
                  "The memory needs replacing. Back up your files and contact the PC maker or a repair shop."),
 
             _ =>
-                ($"{subject} keeps restarting ({count} times)",
+                (count == 1 ? subject + " stopped and was restarted" : $"{subject} keeps restarting ({count} times)",
                  "A background program stopped unexpectedly and Windows restarted it.",
                  "If you don't use this program, uninstall it. Otherwise update it.")
         };

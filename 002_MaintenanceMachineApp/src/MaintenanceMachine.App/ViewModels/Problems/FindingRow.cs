@@ -16,16 +16,16 @@ public sealed class FindingRow
     public string Title => Finding.Title;
     public ProblemSeverity Severity => Finding.Severity;
     public string SeverityText => ProblemText.Severity(Finding.Severity);
-    public string When => Finding.WhenText;
-    public string FixText => Finding.FixText;
+    public string? When => Finding.WhenText;
+    public string? FixText => Finding.FixText;
 
     /// <summary>The machine came back to this exact problem - "this didn't work".</summary>
-    public bool CameBack => Finding.Relation == FixRelation.Recurred;
+    public bool CameBack => Finding.Relation == FixRelation.AgainAfterFix && Finding.First < Finding.RelatedFix!.Time;
 
     public bool IsNew => Finding.NewSinceLastCheck;
 
     public string Explanation => Finding.Explanation;
-    public string Advice => Finding.Advice;
+    public string? Advice => Finding.Advice;
 
     /// <summary>The evidence behind the finding: the last few events, newest first, in plain
     /// words. Hidden behind "what we found" - it's verification, not front-and-centre.</summary>
@@ -60,7 +60,7 @@ public sealed class FindingRow
         // ModernDeployment data[1] is a provisioned-Store-package full name (e.g.
         // MSTeams_26257.1301.4073.3734_x64__8wekyb3d8bbwe). Translate to the friendly app
         // name so the user sees "Microsoft Teams" instead of the Store-internal id.
-        string extra = Finding.Kind == ProblemKind.NewOutlookRegression && e.Data.Count > 1
+        string extra = Finding.Kind == ProblemKind.StoreUpdatesWaiting && e.Data.Count > 1
             ? ProblemText.StoreName(e.Data[1])
             : string.Empty;
         return extra.Length > 0 ? " · " + extra + " · " + code : " · " + code;
