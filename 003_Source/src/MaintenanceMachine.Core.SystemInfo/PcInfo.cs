@@ -22,7 +22,7 @@ public sealed record PcInfo(
     /// The manufacturer's serial number for this particular unit — what you quote when buying a
     /// replacement part, calling warranty, or registering the machine anywhere.
     /// </summary>
-    string SerialNumber)
+    string? SerialNumber)
 {
     /// <summary>
     /// The name to put in a sentence — works for a branded PC and for a box someone built from
@@ -57,7 +57,7 @@ public sealed record PcInfo(
     }
 
     // Firmware fills unknown fields with placeholders rather than leaving them empty.
-    private static bool IsPlaceholder(string value) => string.IsNullOrWhiteSpace(value) || Placeholders.Contains(value.Trim().ToLowerInvariant());
+    public static bool IsPlaceholder(string value) => string.IsNullOrWhiteSpace(value) || Placeholders.Contains(value.Trim().ToLowerInvariant());
 
     private static readonly string[] Placeholders =
     [

@@ -153,7 +153,10 @@ public static class SystemInsights
 
         // Installed memory where it can be read; otherwise the memory Windows can use.
         var memory = pc.InstalledMemoryBytes ?? pc.UsableMemoryBytes;
-        if (memory is { } measured && measured is > 0 and < 8L * 1024 * 1024 * 1024)
+        // What Windows can use is less than what is installed (the hardware keeps some back): an 8 GB PC
+        // reports about 7.8 GB, which must not be called "8 GB" and told that 8 GB or more is better.
+        var enough = (pc.InstalledMemoryBytes is null ? 7.5 : 8) * 1024 * 1024 * 1024;
+        if (memory is { } measured && measured > 0 && measured < enough)
         {
             insights.Add(new Insight(
                 InsightKind.LowMemory,
