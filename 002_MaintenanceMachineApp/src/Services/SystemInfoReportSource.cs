@@ -17,7 +17,7 @@ public sealed class SystemInfoReportSource : ISupportReportSource
     /// </summary>
     private static readonly TimeSpan MaxWait = TimeSpan.FromMinutes(2);
 
-    public async Task<string> BuildAsync(bool includePersonal)
+    public async Task<string?> BuildAsync(bool includePersonal)
     {
         // If a refresh is already running, wait for it to finish before reading the report.
         await _systemInfo.LoadAsync();

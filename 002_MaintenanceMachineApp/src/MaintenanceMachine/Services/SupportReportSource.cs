@@ -6,5 +6,6 @@ namespace MaintenanceMachine.App.Services;
 public interface ISupportReportSource
 {
     /// <param name="includePersonal">Whether personal details are included in the report.</param>
-    Task<string> BuildAsync(bool includePersonal);
+    /// <returns>The report, or null when the PC could not be read.</returns>
+    Task<string?> BuildAsync(bool includePersonal);
 }

@@ -25,9 +25,9 @@ public sealed partial class SystemInfoViewModel : ObservableObject
     private readonly IClipboardService _clipboard;
     private readonly IFileSaveService _files;
     private readonly AppNavigator _navigator;
-    private readonly ILastRepairStore _lastRepair;
-    private readonly IStateStore<LastNetworkCheck> _lastNetwork;
-    private readonly DriveHealthViewModel _driveHealth;
+    private readonly ILastRepairStore? _lastRepair;
+    private readonly IStateStore<LastNetworkCheck>? _lastNetwork;
+    private readonly DriveHealthViewModel? _driveHealth;
     private readonly TimeProvider _time;
     private readonly ILogger<SystemInfoViewModel> _logger;
     private SystemSnapshot? _snapshot;
@@ -98,7 +98,8 @@ public sealed partial class SystemInfoViewModel : ObservableObject
         ReportMessage = null;
         try
         {
-            var pc = await _source.ReadAsync();
+            // WMI is slow (activation alone takes seconds): read off the screen thread.
+            var pc = await Task.Run(_source.Read);
             Show(pc);
             _snapshot = pc;
             OnPropertyChanged(nameof(IsLoaded));
@@ -142,8 +143,8 @@ public sealed partial class SystemInfoViewModel : ObservableObject
     [RelayCommand]
     private void InsightAction(Insight insight)
     {
-        // The only action here: clearing queued reports, which Cleanup handles.
-        if (insight.Action == global::MaintenanceMachine.Core.SystemInfo.InsightAction.ClearReports)
+        // The only action here: freeing space on a nearly full Windows drive, which Cleanup does.
+        if (insight.Action == global::MaintenanceMachine.Core.SystemInfo.InsightAction.OpenCleanup)
             _navigator.Navigate(typeof(CleanupPage));
     }
 
@@ -226,14 +227,14 @@ public sealed partial class SystemInfoViewModel : ObservableObject
                 .. layout.Sticks.Select((m, i) => new InfoRow($"Stick {i + 1}", SystemText.Stick(m))),
                 .. (layout.IsEmpty ? new[] { new InfoRow("Sticks", NotAvailable) } : Array.Empty<InfoRow>()),
             ], Note: SystemText.MemoryNote(layout),
-            Report: pc.Memory.Count == 0 ? null
+            Technical: pc.Memory.Count == 0 ? null
                 : pc.Memory.Select(SystemText.MemoryEntry).ToList()));
 
         Sections.Add(new InfoSection("Graphics", pc.Graphics.Count == 0
             ? new List<InfoRow> { new("Graphics", NotAvailable) }
             : pc.Graphics.SelectMany(g => new[]
             {
-                new InfoRow(g.Name, g.MemoryBytes is { } memory ? SystemInsights.Gb(memory) + " graphics memory" : NotAvailable),
+                new InfoRow(g.Name ?? NotAvailable, g.MemoryBytes is { } memory ? SystemInsights.Gb(memory) + " graphics memory" : NotAvailable),
                 new InfoRow("Driver", g.DriverVersion is null ? NotAvailable
                     : g.DriverVersion + " (" + SystemText.Date(g.DriverDate) + ")"),
             }).ToList()));
