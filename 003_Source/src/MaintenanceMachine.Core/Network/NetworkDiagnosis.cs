@@ -228,6 +228,7 @@ public sealed class NetworkDiagnosis
                 "Neither your DNS servers nor a public DNS server answered.");
 
         // The internet itself, last.
+        // Reached while every name lookup failed, it is DNS that fails, not a healthy connection: websites won't load by name.
         Starting(NetworkCheck.Internet, "Checking internet access");
         switch (await probe.InternetAsync(cancellationToken))
         {
@@ -235,13 +236,13 @@ public sealed class NetworkDiagnosis
                 Record(NetworkCheck.Internet, CheckStatus.Passed,
                     "The internet is reachable",
                     "Microsoft's connection test page loaded.");
-                return Conclude(NetworkVerdict.Healthy, adapter, wifi, vpn);
+                return Conclude(dnsWorked ? NetworkVerdict.Healthy : NetworkVerdict.DnsFailing, adapter, wifi, vpn);
 
             case InternetProbeResult.TestBlocked:
                 Record(NetworkCheck.Internet, CheckStatus.Passed,
                     "The internet is reachable",
                     "Microsoft's connection test page didn't load (something on this network may block it), but other internet addresses answered.");
-                return Conclude(NetworkVerdict.Healthy, adapter, wifi, vpn);
+                return Conclude(dnsWorked ? NetworkVerdict.Healthy : NetworkVerdict.DnsFailing, adapter, wifi, vpn);
 
             case InternetProbeResult.SignInPage:
                 Record(NetworkCheck.Internet, CheckStatus.Failed,
