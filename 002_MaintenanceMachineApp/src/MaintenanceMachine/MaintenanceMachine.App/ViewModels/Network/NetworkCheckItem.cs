@@ -26,7 +26,7 @@ public sealed partial class NetworkCheckItem : ObservableObject
     {
         NetworkCheck.Adapter => "Network adapter",
         NetworkCheck.Address => "Network address",
-        NetworkCheck.Gateway => "Router",
+        NetworkCheck.Router => "Router",
         NetworkCheck.Dns => "Name lookups (DNS)",
         _ => "Internet",
     };
@@ -45,11 +45,11 @@ public sealed partial class NetworkCheckItem : ObservableObject
 
     public string StatusText => Status switch
     {
-        CheckStatus.Pending => "Waiting",
+        CheckStatus.Waiting => "Waiting",
         CheckStatus.Running => "Checking",
-        CheckStatus.Ok => "OK",
-        CheckStatus.Unreachable => "No answer",
-        CheckStatus.Broken => "Problem",
+        CheckStatus.Passed => "OK",
+        CheckStatus.Warning => "No answer",
+        CheckStatus.Failed => "Problem",
         _ => "Not checked",
     };
 }
