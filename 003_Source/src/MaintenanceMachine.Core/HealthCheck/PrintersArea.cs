@@ -81,7 +81,7 @@ public sealed class PrintersArea(IPrinterSystem system, PrinterFixRunner fixes, 
     public Task<FixOutcome> RemoveAsync(string printerName, CancellationToken cancellationToken = default)
         => RemoveAndForgetAsync(printerName, cancellationToken);
 
-    public (string Headline, string Why, string Replace, string Consumables) RemoveConfirmation(string printerName)
+    public (string Title, string Body, string YesLabel, string NoLabel) RemoveConfirmation(string printerName)
         => history.RemoveConfirmation(printerName);
 
     private async Task<FixOutcome> RemoveAndForgetAsync(string printerName, CancellationToken cancellationToken)

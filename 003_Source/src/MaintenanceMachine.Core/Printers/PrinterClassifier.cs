@@ -21,7 +21,7 @@ public static class PrinterClassifier
 
         if (VirtualPorts.Any(p => portName.StartsWith(p, StringComparison.OrdinalIgnoreCase)) ||
             (portName.Contains('\\') && !portName.StartsWith("\\\\", StringComparison.Ordinal)) ||
-            VirtualDrivers.Any(driver.Contains) ||
+            (VirtualDrivers.Any(driver.Contains) && !DevicePort(portName, hostAddress)) ||
             sounds.Contains("fax", StringComparison.Ordinal))
             return PrinterKind.Virtual;
 
@@ -35,6 +35,15 @@ public static class PrinterClassifier
 
         return PrinterKind.Local;
     }
+
+    /// <summary>
+    /// A port that leads to a device. A printer there is real whatever its driver is called: vendors ship drivers
+    /// named "… XPS" or "… PDF" for real printers.
+    /// </summary>
+    static bool DevicePort(string portName, string? hostAddress) =>
+        hostAddress is not null || IsWsdPort(portName) || IsSharedPort(portName) || HostFromPort(portName) is not null ||
+        portName.StartsWith("IP_", StringComparison.OrdinalIgnoreCase) ||
+        portName.StartsWith("USB", StringComparison.OrdinalIgnoreCase) || portName.StartsWith("DOT4", StringComparison.OrdinalIgnoreCase);
 
     public static bool IsWsdPort(string portName) =>
         portName.StartsWith("WSD", StringComparison.OrdinalIgnoreCase);
@@ -59,6 +68,11 @@ public static class PrinterClassifier
         if (portName.StartsWith("IP_", StringComparison.OrdinalIgnoreCase) &&
             IPAddress.TryParse(portName[3..], out var address))
             return address.ToString();
+
+        // A Standard TCP/IP port named after the bare address, or a second port to it ("IP_192.168.1.50_1").
+        var bare = portName.StartsWith("IP_", StringComparison.OrdinalIgnoreCase) ? portName[3..].Split('_')[0] : portName;
+        if (IPAddress.TryParse(bare, out var named) && (bare.Count(c => c == '.') == 3 || bare.Contains(':')))
+            return named.ToString();
 
         return null;
     }

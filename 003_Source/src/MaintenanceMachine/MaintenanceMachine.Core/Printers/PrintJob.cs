@@ -32,6 +32,10 @@ public sealed record PrintJob(
     /// </summary>
     public bool IsStuck(DateTimeOffset now)
     {
+        // A document that has printed, or is gone, is finished however long it has sat in the queue.
+        if ((Flags & FinishedFlags) != 0)
+            return false;
+
         if ((Flags & TroubleFlags) != 0)
             return true;
 
@@ -40,6 +44,12 @@ public sealed record PrintJob(
 
         return Submitted is { } submitted && now - submitted > StuckAfter;
     }
+
+    /// <summary>
+    /// What a document that is done carries: printed, deleted, sent in full, or kept after printing.
+    /// </summary>
+    private const JobFlags FinishedFlags =
+        JobFlags.Printed | JobFlags.Deleted | JobFlags.Complete | JobFlags.Retained;
 
     /// <summary>
     /// Everything that counts as trouble, and therefore as "stuck".

@@ -30,4 +30,11 @@ public sealed record PrinterReport(
     /// are the last word on the printers layer.
     /// </summary>
     public bool IsReady => Verdict == PrinterVerdict.Ready;
+
+    /// <summary>
+    /// The name the check was asked about. Windows can't list printers while the spooler is stopped, so
+    /// <see cref="Printer"/> can be null just when starting the spooler would help; a fix still knows which
+    /// printer to look at again.
+    /// </summary>
+    public string? AskedName { get; init; }
 }

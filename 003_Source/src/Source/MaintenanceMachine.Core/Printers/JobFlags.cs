@@ -43,5 +43,11 @@ public enum JobFlags
     UserInterventionRequired = 1024,
 
     /// <summary>Restarting.</summary>
-    Restart = 2048
+    Restart = 2048,
+
+    /// <summary>Sent to the printer in full.</summary>
+    Complete = 4096,
+
+    /// <summary>Printed and kept in the queue, as "Keep printed documents" asks.</summary>
+    Retained = 8192
 }

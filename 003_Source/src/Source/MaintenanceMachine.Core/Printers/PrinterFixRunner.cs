@@ -32,7 +32,7 @@ public sealed class PrinterFixRunner
         var plan = PrinterFixPlanner.Plan(report);
         var attempts = new List<PrinterFixAttempt>();
         var current = report;
-        var name = report.Printer?.Name;
+        var name = report.Printer?.Name ?? report.AskedName;
 
         for (var i = 0; i < plan.Count && name is not null; i++)
         {
@@ -56,6 +56,10 @@ public sealed class PrinterFixRunner
             {
                 return new PrinterFixRun(attempts, current, fix, OfferDeepClean: false);
             }
+
+            // A fix can bring the next problem into view (a started spooler shows the queue for the first time):
+            // its fixes join the plan, so one "Fix my printer" sees it through.
+            plan = [.. plan, .. PrinterFixPlanner.Plan(current).Except(plan)];
         }
 
         // Two situations where the tool has done what it can and the user now needs advice from IT:

@@ -75,7 +75,7 @@ public sealed class PrinterHistory
     /// <summary>The short reminder of how long it's been silent.</summary>
     public string? SilentText(string printerName)
         => Get(printerName) is { SilentSince: { } since }
-            ? since.Date >= _time.GetUtcNow().Date
+            ? LocalDay(since) >= _time.GetLocalNow().Date
                 ? "Not answering (first noticed today)"
                 : $"Hasn't answered since {since.ToLocalTime().ToString("d MMMM yyyy", System.Globalization.CultureInfo.CurrentCulture)}"
             : null;
@@ -83,7 +83,7 @@ public sealed class PrinterHistory
     /// <summary>The four parts of the question asked before removing one. Kept out of the UI so the wording of a consequential question can be tested.</summary>
     public (string Title, string Body, string YesLabel, string NoLabel) RemoveConfirmation(string printerName)
     {
-        var status = Get(printerName) is { SilentSince: { } since } && since.Date < _time.GetUtcNow().Date
+        var status = Get(printerName) is { SilentSince: { } since } && LocalDay(since) < _time.GetLocalNow().Date
             ? $"It hasn't answered since {since.ToLocalTime().ToString("d MMMM yyyy", System.Globalization.CultureInfo.CurrentCulture)}."
             : "It isn't answering.";
 
@@ -91,6 +91,9 @@ public sealed class PrinterHistory
             $"{status} Remove it if it's an old printer you no longer use. To use it again you'd add it back in Settings → Bluetooth & devices → Printers & scanners, which may need its driver.",
             "Remove it", "Keep it");
     }
+
+    /// <summary>The day a time fell on where the person is, since "today" and the date shown are theirs.</summary>
+    private DateTime LocalDay(DateTimeOffset time) => TimeZoneInfo.ConvertTime(time, _time.LocalTimeZone).Date;
 
     /// <summary>Removes a printer from the store, for when it has been taken out by hand.</summary>
     public void Forget(string printerName)

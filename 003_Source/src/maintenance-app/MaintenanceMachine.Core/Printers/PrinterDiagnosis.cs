@@ -48,7 +48,7 @@ public sealed class PrinterDiagnosis
             }
             progress?.Report(new OperationProgress("Finished", 100));
             var (headline, plain) = PrinterText.Verdict(verdict, printer);
-            return new PrinterReport(printer, verdict, headline, plain, results.OrderBy(r => r.Check).ToList(), stuck, other, advice);
+            return new PrinterReport(printer, verdict, headline, plain, results.OrderBy(r => r.Check).ToList(), stuck, other, advice) { AskedName = printerName };
         }
 
         // 1. The spooler. Nothing prints without it, whatever else is true.
