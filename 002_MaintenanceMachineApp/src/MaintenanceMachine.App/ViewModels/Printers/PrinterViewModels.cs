@@ -18,8 +18,8 @@ public sealed partial class PrinterCheckItem : ObservableObject
     public string Title => Check switch
     {
         PrinterCheck.Spooler => "Print Spooler",
-        PrinterCheck.Status => "Printer status",
-        PrinterCheck.Answers => "Printer answers",
+        PrinterCheck.Printer => "Printer status",
+        PrinterCheck.Reachable => "Printer answers",
         _ => "Print queue",
     };
     public IReadOnlyList<ExplanationSection> Explanation => PrinterExplainer.For( Check );
@@ -31,11 +31,11 @@ public sealed partial class PrinterCheckItem : ObservableObject
 
     public string StatusText => Status switch
     {
-        CheckStatus.Pending => "Waiting",
-        CheckStatus.Checking => "Checking",
-        CheckStatus.Ok => "OK",
-        CheckStatus.Unsure => "Unsure",
-        CheckStatus.Problem => "Problem",
+        CheckStatus.Waiting => "Waiting",
+        CheckStatus.Running => "Checking",
+        CheckStatus.Passed => "OK",
+        CheckStatus.Warning => "Unsure",
+        CheckStatus.Failed => "Problem",
         _ => "Not checked",
     };
 }
