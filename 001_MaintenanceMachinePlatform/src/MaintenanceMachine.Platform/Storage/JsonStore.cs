@@ -58,7 +58,10 @@ public class JsonStore<T> : IStateStore<T>
     {
         lock (_gate)
         {
-            File.Delete(Path);
+            if (File.Exists(Path))
+            {
+                File.Delete(Path);
+            }
         }
     }
 }
