@@ -19,7 +19,7 @@ public static class FeedbackServiceCollection
     public static IServiceCollection AddHelpAndFeedback(this IServiceCollection services)
     {
         // The build travels in the report header (#49) and the User-Agent (#109).
-        var appVersion = typeof(App).Assembly.GetName().Version?.ToString(3) ?? "unknown";
+        var appVersion = typeof(FeedbackViewModel).Assembly.GetName().Version?.ToString(3) ?? "unknown";
         return services
             .AddSingleton<IFeedbackSender>(_ => new HttpFeedbackSender(
                 FeedbackEndpoint.Active,
@@ -33,6 +33,6 @@ public static class FeedbackServiceCollection
                 sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<FeedbackViewModel>>(),
                 appVersion: appVersion,
                 windowsVersion: () => Platform.SystemInfo.WindowsVersion.Read().ToString()))
-            .AddSingleton<FeedbackPage>();
+            .AddPages(pages => pages.AddSingleton<FeedbackPage>());
     }
 }
