@@ -1,4 +1,5 @@
 using MaintenanceMachine.App.ViewModels.Updates;
+using MaintenanceMachine.App.Views.Pages;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -28,6 +29,8 @@ public static class UpdateServiceCollection
         services.AddSingleton(sp => new UpdateRestartGate(() => sp.GetRequiredService<WorkingTools>().Names()));
         services.AddSingleton<UpdatesViewModel>();
         services.AddSingleton<UpdateBarViewModel>();
+        services.AddSingleton<WorkingTools>();
+        services.AddPages(pages => pages.AddSingleton<UpdatesPage>());
 
         return services;
     }
