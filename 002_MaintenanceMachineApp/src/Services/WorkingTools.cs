@@ -1,6 +1,7 @@
 using MaintenanceMachine.App.ViewModels.Cleanup;
 using MaintenanceMachine.App.ViewModels.DriveHealth;
 using MaintenanceMachine.App.ViewModels.Network;
+using MaintenanceMachine.App.ViewModels.Printers;
 using MaintenanceMachine.App.ViewModels.Repair;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -20,6 +21,7 @@ public sealed class WorkingTools(IServiceProvider services)
         Tool<DriveHealthViewModel>("Drive health", vm => vm.IsBusy),
         Tool<WindowsRepairViewModel>("Windows repair", vm => vm.IsBusy),
         Tool<NetworkViewModel>("Network", vm => vm.IsBusy),
+        Tool<PrintersViewModel>("Printers", vm => vm.IsBusy),
     ];
 
     /// <summary>The names of the tools at work; empty when none is.</summary>
