@@ -138,7 +138,7 @@ public sealed class HealthCheckRunner(IEnumerable<IHealthArea> areas, TimeProvid
     }
 
     public Task<AreaResult> RecheckAsync(HealthArea area, CancellationToken cancellationToken = default)
-        => CheckOneAsync(For(area), new HealthContext(false), null, cancellationToken);
+        => CheckOneAsync(For(area), new HealthContext(false, Recheck: true), null, cancellationToken);
 
     private async Task<AreaResult> CheckOneAsync(IHealthArea area, HealthContext context, IProgress<string>? detail, CancellationToken cancellationToken)
     {

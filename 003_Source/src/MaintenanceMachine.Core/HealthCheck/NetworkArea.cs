@@ -117,7 +117,7 @@ public sealed class NetworkArea : IHealthArea
         return run.FixedBy is { } by
             ? new HealthFixOutcome(true, "Fixed: \"" + NetworkFixPlanner.Title(by) + "\" did it.", false, false)
             : new HealthFixOutcome(
-                false,
+                run.Final.IsHealthy,
                 run.Final.IsHealthy
                     ? "The connection works now."
                     : "Still not working: " + run.Final.Headline.ToLowerInvariant() + ". See the Network page for more.",

@@ -15,7 +15,7 @@ public sealed class PrintersArea(IPrinterSystem system, PrinterFixRunner fixes, 
     public async Task<AreaResult> CheckAsync(HealthContext context, IProgress<string>? detail, CancellationToken cancellationToken)
     {
         var skip = ignored.Load()?.Names ?? [];
-        var printers = system.Printers().Where(p => p.Kind != PrinterKind.Virtual && !skip.Contains(p.Name)).ToList();
+        var printers = system.Printers().Where(p => p.Kind != PrinterKind.Virtual && !skip.Contains(p.Name, StringComparer.OrdinalIgnoreCase)).ToList();
         if (printers.Count == 0)
         {
             var text = skip.Count > 0 ? "No printers to check (some are ignored)." : "No printers installed.";
@@ -33,7 +33,7 @@ public sealed class PrintersArea(IPrinterSystem system, PrinterFixRunner fixes, 
         {
             var name = report.Printer?.Name ?? "Printer";
             _reports[name] = report;
-            history.Note(report);
+            if (!context.Recheck) history.Note(report);
             var unreachable = report.Verdict == PrinterVerdict.Unreachable;
             items.Add(new AreaItem(name, report.Verdict == PrinterVerdict.Ready ? AreaStatus.Good : AreaStatus.NeedsAttention,
                 unreachable && history.SilentText(name) is { } note ? note : report.Headline,
@@ -74,7 +74,7 @@ public sealed class PrintersArea(IPrinterSystem system, PrinterFixRunner fixes, 
     public void Ignore(string printerName)
     {
         var current = ignored.Load() ?? new IgnoredPrinters([]);
-        current.Names.Add(printerName);
+        if (!current.Names.Contains(printerName, StringComparer.OrdinalIgnoreCase)) current.Names.Add(printerName);
         ignored.Save(current);
     }
 

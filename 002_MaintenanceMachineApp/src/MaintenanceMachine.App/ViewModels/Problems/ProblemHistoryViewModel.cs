@@ -18,9 +18,6 @@ namespace MaintenanceMachine.App.ViewModels.Problems;
 /// </remarks>
 public sealed partial class ProblemHistoryViewModel : ObservableObject
 {
-    /// <summary>The month the analysis is written for.</summary>
-    private static readonly TimeSpan Window = TimeSpan.FromDays(30);
-
     private readonly IEventSource _events;
     private readonly IActivityLog _activity;
     private readonly ILogger<ProblemHistoryViewModel> _logger;
@@ -68,19 +65,9 @@ public sealed partial class ProblemHistoryViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            var now = DateTimeOffset.Now;
-            var since = now - Window;
-
             // Off the screen thread: the event log API takes seconds over a month of System and Application logs.
-            // Of the two logs, the one that starts later limits what the month shows. The whole activity log is read,
-            // as the last Check my PC may be older than the month.
-            var (read, oldest, activity) = await Task.Run(() => (
-                _events.Read(ProblemAnalysis.Queries, since),
-                new[] { _events.OldestEntry(LogName.System), _events.OldestEntry(LogName.Application) }.Max(),
-                _activity.Read(DateTimeOffset.MinValue)));
-
-            var lastCheck = activity.Where(a => a.Kind == ActivityKind.CheckMyPc && a.Time <= now).Select(a => (DateTimeOffset?)a.Time).Max();
-            var report = ProblemAnalysis.Analyze(read.Events, activity, since, now, lastCheck, oldest);
+            var month = await Task.Run(() => ProblemMonth.Read(_events, _activity, DateTimeOffset.Now));
+            var (report, read) = (month.Report, month.Logs);
 
             Findings.Clear();
             foreach (var finding in report.Findings)
@@ -94,12 +81,9 @@ public sealed partial class ProblemHistoryViewModel : ObservableObject
                 Timeline.Add(entry);
             }
 
-            var serious = report.Findings.Count(f => f.Severity > ProblemSeverity.Note);
-            Summary = read.NothingRead ? "Windows' logs couldn't be read, so problems can't be shown."
-                : serious == 0 ? "Nothing Windows recorded in the last 30 days needs attention."
-                : serious == 1 ? "1 problem needs attention." : $"{serious} problems need attention.";
+            Summary = month.Summary;
             Coverage = CoverageText(read, report.OldestEntry);
-            NewSince = lastCheck is { } check ? $"\"New\" means since your last Check my PC on {ProblemAnalysis.Day(check)}." : null;
+            NewSince = report.LastCheck is { } check ? $"\"New\" means since your last Check my PC on {ProblemAnalysis.Day(check)}." : null;
 
             _logger.LogInformation("Problem history: {Findings} findings from {Events} events, {Failed} of {Queries} queries failed",
                 report.Findings.Count, read.Events.Count, read.FailedQueries, read.Queries);

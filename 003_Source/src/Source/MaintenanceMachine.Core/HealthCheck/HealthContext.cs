@@ -7,4 +7,8 @@ namespace MaintenanceMachine.Core.HealthCheck;
 /// True when the person ticked "Also check Windows files": the Windows area then runs the system's own checks,
 /// which take minutes rather than seconds.
 /// </param>
-public sealed record HealthContext(bool Deep);
+/// <param name="Recheck">
+/// True when an area is looked at again within the same run (after its fixes, or after a printer was ignored or
+/// removed): what it sees then is shown, but not counted again in the history kept between runs.
+/// </param>
+public sealed record HealthContext(bool Deep, bool Recheck = false);

@@ -17,4 +17,15 @@ public static class HealthText
         HealthArea.System => "This PC",
         _ => area.ToString(),
     };
+
+    /// <summary>Where an area stands, in the words its row shows.</summary>
+    public static string Status(AreaStatus status) => status switch
+    {
+        AreaStatus.Waiting => "Waiting",
+        AreaStatus.Checking => "Checking…",
+        AreaStatus.Good => "Good",
+        AreaStatus.NeedsAttention => "Needs attention",
+        AreaStatus.ActNow => "Act now",
+        _ => "Couldn't check",
+    };
 }
