@@ -1,5 +1,6 @@
 using MaintenanceMachine.App.ViewModels.Cleanup;
 using MaintenanceMachine.App.ViewModels.DriveHealth;
+using MaintenanceMachine.App.ViewModels.HealthCheck;
 using MaintenanceMachine.App.ViewModels.Network;
 using MaintenanceMachine.App.ViewModels.Printers;
 using MaintenanceMachine.App.ViewModels.Repair;
@@ -22,6 +23,7 @@ public sealed class WorkingTools(IServiceProvider services)
         Tool<WindowsRepairViewModel>("Windows repair", vm => vm.IsBusy),
         Tool<NetworkViewModel>("Network", vm => vm.IsBusy),
         Tool<PrintersViewModel>("Printers", vm => vm.IsBusy),
+        Tool<HealthCheckViewModel>("Check my PC", vm => vm.IsBusy),
     ];
 
     /// <summary>The names of the tools at work; empty when none is.</summary>
