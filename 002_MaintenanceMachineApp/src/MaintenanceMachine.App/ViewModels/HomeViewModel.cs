@@ -28,7 +28,9 @@ public sealed partial class HomeViewModel : ObservableObject
         _license = license;
         if (license is not null)
         {
-            license.Changed += (_, _) => RefreshLicense();
+            // Raised on the licence's background thread; the line belongs on the screen's.
+            var ui = SynchronizationContext.Current;
+            license.Changed += (_, _) => { if (ui is null) RefreshLicense(); else ui.Post(_ => RefreshLicense(), null); };
             RefreshLicense();
         }
         Repair = repair;
