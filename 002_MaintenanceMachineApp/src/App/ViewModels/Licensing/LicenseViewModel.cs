@@ -1,9 +1,9 @@
 using System.Collections.ObjectModel;
-using System.Net.Mail;
 using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MaintenanceMachine.App.Services;
+using MaintenanceMachine.Core.Feedback;
 using Microsoft.Extensions.Logging;
 using RaldaVio;
 
@@ -118,7 +118,7 @@ public sealed partial class LicenseViewModel : ObservableObject
     private Task StartTrialAsync()
     {
         var email = Email.Trim();
-        if (email.Length == 0 || !IsEmail(email))
+        if (email.Length == 0 || !FeedbackRules.IsEmail(email))
         {
             ResultText = email.Length == 0 ? LicenseTexts.EmailNeeded : LicenseTexts.EmailInvalid;
             return Task.CompletedTask;
@@ -196,9 +196,6 @@ public sealed partial class LicenseViewModel : ObservableObject
         "rate_limited" => LicenseTexts.RateLimited,
         _ => null,
     };
-
-    private static bool IsEmail(string text) =>
-        MailAddress.TryCreate(text, out var address) && address.Address == text && address.Host.Contains('.');
 
     [GeneratedRegex("^BE(-[A-Z0-9]{5}){4}$")]
     private static partial Regex WholeKey();

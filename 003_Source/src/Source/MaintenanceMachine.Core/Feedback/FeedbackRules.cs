@@ -24,13 +24,16 @@ public static class FeedbackRules
             : null;
 
         var address = email.Trim();
-        string? emailProblem = address.Length > 0
-                               && !(MailAddress.TryCreate(address, out var parsed) && parsed.Address == address && parsed.Host.Contains('.'))
+        string? emailProblem = address.Length > 0 && !IsEmail(address)
             ? "That e-mail address doesn't look right. Check it, or leave it empty."
             : null;
 
         return new FeedbackProblems(messageProblem, emailProblem);
     }
+
+    /// <summary>An address mail can be sent to, as written: one address, with a domain that has a dot.</summary>
+    public static bool IsEmail(string address) =>
+        MailAddress.TryCreate(address, out var parsed) && parsed.Address == address && parsed.Host.Contains('.');
 
     /// <summary>The report as sent: whole when it fits, otherwise cut with a line saying so.</summary>
     public static string FitReport(string report) =>
