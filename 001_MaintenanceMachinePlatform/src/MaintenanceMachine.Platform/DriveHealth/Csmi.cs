@@ -25,8 +25,9 @@ internal static class Csmi
     // CSMI_SAS_RAID_INFO; CSMI_SAS_RAID_CONFIG up to its drives; one CSMI_SAS_RAID_DRIVES.
     private const int RaidInfoSize = 100, RaidConfigSize = 36, RaidDriveSize = 136;
 
-    // CSMI_SAS_PHY_INFO: a count, then 32 CSMI_SAS_PHY_ENTITY of 56 bytes.
-    private const int MaxPhys = 32, PhyEntitySize = 56;
+    // CSMI_SAS_PHY_INFO: a count, then 32 CSMI_SAS_PHY_ENTITY of 64 bytes (its identify record of 28 bytes,
+    // the port and link bytes, then the attached device's identify record at 36).
+    private const int MaxPhys = 32, PhyEntitySize = 64;
 
     // CSMI_SAS_STP_PASSTHRU_BUFFER: parameters (44 bytes), status (92), then the data.
     private const int StpParameters = Header, StpStatus = Header + 44, StpData = Header + 44 + 92;
@@ -44,8 +45,8 @@ internal static class Csmi
         for (var i = 0; i < Math.Min((int)buffer[Header], MaxPhys); i++)
         {
             var entity = buffer.AsSpan(Header + 4 + i * PhyEntitySize, PhyEntitySize);
-            if (entity[32] != 0) // Attached.bDeviceType: 0 is nothing attached
-                phys.Add(new CsmiPhy(PhyIdentifier: entity[20], PortIdentifier: entity[24], SasAddress: entity.Slice(44, 8).ToArray()));
+            if (entity[36] != 0) // Attached.bDeviceType: 0 is nothing attached
+                phys.Add(new CsmiPhy(PhyIdentifier: entity[20], PortIdentifier: entity[28], SasAddress: entity.Slice(48, 8).ToArray()));
         }
 
         return phys;
