@@ -79,9 +79,13 @@ public sealed partial class WindowsRepairEnvironment(RestartState restart, Drive
         var letter = RepairPlanner.SystemVolume[0];
         try
         {
-            return drives.Scan()
-                .FirstOrDefault(r => r.Drive.DriveLetters.Any(l => l.Length > 0 && char.ToUpperInvariant(l[0]) == letter))
-                ?.Assessment.Verdict;
+            // Behind a RAID controller the Windows drive is its member disks, and the worst of them decides.
+            var verdicts = drives.Scan()
+                .Where(r => r.Drive.DriveLetters.Concat(r.Drive.RaidMember?.VolumeDriveLetters ?? [])
+                    .Any(l => l.Length > 0 && char.ToUpperInvariant(l[0]) == letter))
+                .Select(r => r.Assessment.Verdict)
+                .ToList();
+            return verdicts.Count > 0 ? verdicts.Max() : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
