@@ -22,12 +22,13 @@ public sealed partial class ProcessInspector : IProcessInspector
     public bool RequestClose(IEnumerable<string> processNames, TimeSpan timeout)
     {
         var names = processNames.ToList();
+        var windows = VisibleWindows();
         foreach (var name in names)
         {
             Processes(name, list =>
             {
                 var ids = list.Select(p => p.Id).ToHashSet();
-                foreach (var window in VisibleWindows().Where(w => ids.Contains(w.ProcessId)))
+                foreach (var window in windows.Where(w => ids.Contains(w.ProcessId)))
                 {
                     PostMessageW(window.Handle, CloseMessage, 0, 0);
                 }

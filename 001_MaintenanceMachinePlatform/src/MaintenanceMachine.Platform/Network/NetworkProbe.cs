@@ -1,10 +1,10 @@
-using System.Management;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using DnsClient;
 using MaintenanceMachine.Core.Network;
+using MaintenanceMachine.Platform.SystemInfo;
 using Microsoft.Win32;
 
 namespace MaintenanceMachine.Platform.Network;
@@ -57,14 +57,14 @@ public sealed partial class NetworkProbe : INetworkProbe
         return Query("SELECT InterfaceGuid, Name, InterfaceDescription, InterfaceIndex, HardwareInterface, Virtual, State, " +
                      "MediaConnectState, NdisPhysicalMedium, ReceiveLinkSpeed FROM MSFT_NetAdapter", a =>
         {
-            var id = (string)a["InterfaceGuid"];
+            var id = (string)a["InterfaceGuid"]!;
             var index = Convert.ToUInt32(a["InterfaceIndex"]);
             var ip = interfaces.GetValueOrDefault(id)?.GetIPProperties();
             var state = Convert.ToUInt32(a["State"]);
             return new NetworkAdapter(
                 id,
-                (string)a["Name"],
-                (string)a["InterfaceDescription"],
+                (string)a["Name"]!,
+                (string)a["InterfaceDescription"]!,
                 Convert.ToUInt32(a["NdisPhysicalMedium"]) switch
                 {
                     Native80211 or WirelessLan => AdapterKind.WiFi,
@@ -194,12 +194,8 @@ public sealed partial class NetworkProbe : INetworkProbe
         return key?.GetValue("NameServer") is string servers && !string.IsNullOrWhiteSpace(servers);
     }
 
-    private static List<T> Query<T>(string query, Func<ManagementBaseObject, T> read)
-    {
-        using var searcher = new ManagementObjectSearcher(Cim, query);
-        using var results = searcher.Get();
-        return results.Cast<ManagementBaseObject>().Select(read).ToList();
-    }
+    private static List<T> Query<T>(string query, Func<IReadOnlyDictionary<string, object?>, T> read) =>
+        new WindowsQueries().Query(Cim, query).Select(read).ToList();
 
     private static bool AskWindows(string name)
     {

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Management;
 using System.Runtime.InteropServices;
 using MaintenanceMachine.Core.Repair;
+using MaintenanceMachine.Platform.SystemInfo;
 
 namespace MaintenanceMachine.Platform.Repair;
 
@@ -63,10 +64,6 @@ public sealed class RestorePoint : IRestorePoint
     }
 
     /// <summary>The sequence number of the newest restore point, or null when there is none.</summary>
-    private static uint? Newest()
-    {
-        using var searcher = new ManagementObjectSearcher(Scope, "SELECT SequenceNumber FROM SystemRestore");
-        using var points = searcher.Get();
-        return points.Cast<ManagementBaseObject>().Select(p => (uint?)Convert.ToUInt32(p["SequenceNumber"])).Max();
-    }
+    private static uint? Newest() =>
+        new WindowsQueries().Query(Scope, "SELECT SequenceNumber FROM SystemRestore").Select(p => (uint?)Convert.ToUInt32(p["SequenceNumber"])).Max();
 }

@@ -1,5 +1,5 @@
 using MaintenanceMachine.Core.Repair;
-using Microsoft.Win32;
+using MaintenanceMachine.Platform.SystemInfo;
 
 namespace MaintenanceMachine.Platform.Repair;
 
@@ -11,12 +11,9 @@ public sealed class WindowsBuildSource : IWindowsBuildSource
 {
     public WindowsBuild Current()
     {
-        using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
-        var build = int.TryParse(key?.GetValue("CurrentBuildNumber") as string, out var number)
-            ? number
-            : Environment.OSVersion.Version.Build;
+        var windows = WindowsVersion.Read();
 
         // Without the revision nothing counts as old, so no damage is waved off as old copies.
-        return new WindowsBuild(build, key?.GetValue("UBR") is int ubr ? ubr : 0);
+        return new WindowsBuild(windows.Build, windows.Revision ?? 0);
     }
 }

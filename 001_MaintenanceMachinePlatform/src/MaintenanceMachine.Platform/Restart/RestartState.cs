@@ -1,8 +1,7 @@
-using System.Runtime.InteropServices;
 using System.Security;
 using MaintenanceMachine.Core.Repair;
+using MaintenanceMachine.Platform.DriveHealth;
 using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 
 namespace MaintenanceMachine.Platform.Restart;
 
@@ -11,11 +10,12 @@ namespace MaintenanceMachine.Platform.Restart;
 /// for, and the disk checks booked to run before Windows starts. One class answers both, because
 /// both are read from the same places, and the repair runner takes either as the other.
 /// </summary>
-public sealed partial class RestartState : IRestartSignal, IBootCheckState
+public sealed class RestartState : IRestartSignal, IBootCheckState
 {
     private const string SessionManager = @"SYSTEM\CurrentControlSet\Control\Session Manager";
     private const uint FsctlIsVolumeDirty = 0x00090078;
     private const uint VolumeIsDirty = 0x1;
+    private const uint GenericRead = 0x8000_0000;
 
     public bool IsRestartPending() => PendingReasons().Count > 0;
 
@@ -41,15 +41,16 @@ public sealed partial class RestartState : IRestartSignal, IBootCheckState
     /// administrator rights, and without them the answer is null.</summary>
     public bool? IsDirty(string volume)
     {
-        using var handle = CreateFile(@"\\.\" + volume.TrimEnd('\\'), 0x80000000 /* GENERIC_READ */, 3 /* read | write */, 0, 3 /* OPEN_EXISTING */, 0, 0);
-        if (handle.IsInvalid)
+        try
+        {
+            using var handle = DeviceIo.Open(@"\\.\" + volume.TrimEnd('\\'), GenericRead);
+            var flags = new byte[sizeof(uint)];
+            return DeviceIo.Control(handle, FsctlIsVolumeDirty, flags, 0) ? (flags[0] & VolumeIsDirty) != 0 : null;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             return null;
         }
-
-        return DeviceIoControl(handle, FsctlIsVolumeDirty, 0, 0, out var flags, sizeof(uint), out _, 0)
-            ? (flags & VolumeIsDirty) != 0
-            : null;
     }
 
     private static bool KeyExists(string path)
@@ -77,11 +78,4 @@ public sealed partial class RestartState : IRestartSignal, IBootCheckState
             return null;
         }
     }
-
-    [LibraryImport("kernel32.dll", EntryPoint = "CreateFileW", SetLastError = true, StringMarshalling = StringMarshalling.Utf16)]
-    private static partial SafeFileHandle CreateFile(string name, uint access, uint share, nint security, uint disposition, uint flags, nint template);
-
-    [LibraryImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool DeviceIoControl(SafeFileHandle device, uint code, nint input, int inputSize, out uint output, int outputSize, out int returned, nint overlapped);
 }
