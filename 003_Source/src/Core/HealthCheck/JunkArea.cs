@@ -153,7 +153,7 @@ public sealed class JunkArea : IHealthArea
             .Select(c => (App: c.Category.RequiresClosedName ?? c.Category.Name,
                           Rows: c.Report.Items.Where(i => i.Outcome == Results.ItemOutcome.Skipped
                                                           && i.Reason == CleanupReasons.CloseProgram(
-                                                                 c.Category.RequiresClosedName ?? string.Join(", ", c.Category.RequiresClosed))).ToList()))
+                                                                 c.Category.BlockingProgram)).ToList()))
             .Where(c => c.Rows.Count > 0)
             .GroupBy(c => c.App)
             .Select(g => (App: g.Key, Files: g.Sum(c => c.Rows.Count), Bytes: g.Sum(c => c.Rows.Sum(i => i.Bytes))))

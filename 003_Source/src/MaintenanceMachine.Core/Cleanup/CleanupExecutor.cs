@@ -101,7 +101,7 @@ public sealed class CleanupExecutor
     private string? BlockingReason(CleanupCategory category)
     {
         if (category.RequiresClosed.Count == 0) return null;
-        var program = category.RequiresClosedName ?? string.Join(", ", category.RequiresClosed);
+        var program = category.BlockingProgram;
         try
         {
             return _processes.IsAnyRunning(category.RequiresClosed) ? CleanupReasons.CloseProgram(program) : null;

@@ -78,7 +78,7 @@ public sealed partial class CleanupCategoryItem : ObservableObject
 
     public CategoryScanResult Scan { get; }
 
-    private static string Plural(long count, string noun) => count == 1 ? "1 " + noun : $"{count:N0} {noun}s";
+    private static string Plural(long count, string noun) => Core.Formatting.Plural.Count(count, noun);
 
     // ---- What the row shows ------------------------------------------------------------------
 

@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using MaintenanceMachine.App.Services;
 using MaintenanceMachine.Core.Cleanup;
 using MaintenanceMachine.Core.Formatting;
+using MaintenanceMachine.Core.HealthCheck;
 using MaintenanceMachine.Core.Problems;
 using MaintenanceMachine.Core.Progress;
 using Microsoft.Extensions.Logging;
@@ -429,7 +430,7 @@ public sealed partial class CleanupViewModel : ObservableObject
         // The folder it could not reach was a program's, so name the program instead.
         var heldByClosedPrograms = result.Categories
             .Where(c => c.Category.RequiresClosed.Count > 0 &&
-                        c.Report.Items.Any(i => i.Reason == CleanupReasons.CloseProgram(c.Category.RequiresClosedName ?? string.Join(", ", c.Category.RequiresClosed))))
+                        c.Report.Items.Any(i => i.Reason == CleanupReasons.CloseProgram(c.Category.BlockingProgram)))
             .ToList();
 
         var heldBytes = heldByClosedPrograms.Sum(c => c.Report.Items.Where(i => i.Outcome == Core.Results.ItemOutcome.Skipped).Sum(i => i.Bytes));
@@ -452,12 +453,7 @@ public sealed partial class CleanupViewModel : ObservableObject
 
     private static string Count(int count, string singular, string plural) => Plural.Count(count, singular, plural);
 
-    private static string JoinNames(IReadOnlyList<string> names) => names.Count switch
-    {
-        0 => string.Empty,
-        1 => names[0],
-        _ => string.Join(", ", names.Take(names.Count - 1)) + " and " + names[^1],
-    };
+    private static string JoinNames(IReadOnlyList<string> names) => OpenProgramsChoice.JoinNames(names);
 
     private void UpdateReviewSummary()
     {

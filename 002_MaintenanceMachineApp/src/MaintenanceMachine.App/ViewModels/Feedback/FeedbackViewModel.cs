@@ -87,7 +87,7 @@ public sealed partial class FeedbackViewModel : ObservableObject
 
     public string SupportAddress => "support@mail.example";
 
-    public int MaxMessageLength => 5000;
+    public int MaxMessageLength => FeedbackRules.MaxMessageLength;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(KindLabel))]
@@ -115,7 +115,7 @@ public sealed partial class FeedbackViewModel : ObservableObject
     /// <summary>"123 / 5,000", so the limit is visible before it's hit.</summary>
     public string MessageCount =>
         Message.Length.ToString("N0", CultureInfo.InvariantCulture)
-        + " / " + 5000.ToString("N0", CultureInfo.InvariantCulture);
+        + " / " + FeedbackRules.MaxMessageLength.ToString("N0", CultureInfo.InvariantCulture);
 
     [ObservableProperty]
     public partial string Email { get; set; } = string.Empty;

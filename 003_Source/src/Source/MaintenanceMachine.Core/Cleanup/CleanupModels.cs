@@ -18,6 +18,8 @@ public sealed record CleanupCategory
     /// <summary>Executables that must be closed first.</summary>
     public IReadOnlyList<string> RequiresClosed { get; init; } = Array.Empty<string>();
     public string? RequiresClosedName { get; init; }
+    /// <summary>The program named in "close it to clean these files": the display name, else the executables.</summary>
+    public string BlockingProgram => RequiresClosedName ?? string.Join(", ", RequiresClosed);
     /// <summary>Why this category can't run right now. Null = runnable.</summary>
     public string? UnavailableReason { get; init; }
     public bool IsAvailable => UnavailableReason is null;
