@@ -45,7 +45,6 @@ public sealed partial class NetworkViewModel : ObservableObject
     private readonly IActivityLog? _activity;
     private readonly ILicenseGate? _licenseGate;
     private CancellationTokenSource? _cts;
-    private bool _acceptUpdates;
 
     public NetworkViewModel(
         INetworkProbe probe,
@@ -93,7 +92,7 @@ public sealed partial class NetworkViewModel : ObservableObject
     [ObservableProperty] public partial ProgressTracker? Tracker { get; private set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Headline), nameof(Explanation), nameof(IsHealthy), nameof(Advice), nameof(WiFiText),
+    [NotifyPropertyChangedFor(nameof(Headline), nameof(Explanation), nameof(IsHealthy), nameof(Advice),
         nameof(VpnText), nameof(IsRemoteSession), nameof(CanFixItForMe))]
     public partial NetworkReport? Report { get; private set; }
 
@@ -101,10 +100,6 @@ public sealed partial class NetworkViewModel : ObservableObject
     public string Explanation => Report?.Explanation ?? string.Empty;
     public bool IsHealthy => Report?.IsHealthy == true;
     public IReadOnlyList<string> Advice => Report?.Advice.Select(a => a.Text).ToList() ?? [];
-
-    public string? WiFiText => Report?.WiFi is { } wifi
-        ? $"Wi-Fi: {wifi.Ssid ?? "connected"} · signal {wifi.SignalPercent}%{(wifi.Band is null ? "" : " · " + wifi.Band)}"
-        : null;
 
     public string? VpnText => Report?.Vpn is { } vpn ? $"Connected through a VPN: {vpn.Name}" : null;
 
@@ -150,8 +145,7 @@ public sealed partial class NetworkViewModel : ObservableObject
             return;
         }
 
-        RefreshSaved();
-        if (_pendingCheck.Load() is not { } pending)
+        if (RefreshSaved() is not { } pending)
         {
             return;
         }
@@ -159,7 +153,7 @@ public sealed partial class NetworkViewModel : ObservableObject
         if (pending.IsExpired(_time.GetUtcNow()))
         {
             _pendingCheck.Clear();
-            RefreshSaved();
+            PendingText = null;
             return;
         }
 
@@ -318,7 +312,6 @@ public sealed partial class NetworkViewModel : ObservableObject
         }
         finally
         {
-            _acceptUpdates = false;
             RefreshSaved();
             Stage = Report is null ? NetworkStage.Ready : NetworkStage.Results;
         }
@@ -334,19 +327,9 @@ public sealed partial class NetworkViewModel : ObservableObject
             item.Details = [];
         }
 
-        _acceptUpdates = true;
-        var report = await new NetworkDiagnosis(_probe).RunAsync(tracker, new InlineProgress<CheckUpdate>(OnCheckUpdate), token);
-        _acceptUpdates = false;
+        var report = await new NetworkDiagnosis(_probe).RunAsync(tracker, new InlineProgress<CheckUpdate>(u => Show(u.Check, u.Status, u.Result)), token);
         Show(report);
         Remember(report);
-    }
-
-    private void OnCheckUpdate(CheckUpdate update)
-    {
-        if (_acceptUpdates)
-        {
-            Show(update.Check, update.Status, update.Result);
-        }
     }
 
     /// <summary>The report on the rows and the cards: a fix run checks again without ticking the rows.</summary>
@@ -393,7 +376,8 @@ public sealed partial class NetworkViewModel : ObservableObject
     private void Remember(NetworkReport report) =>
         _lastCheck.Save(new LastNetworkCheck(_time.GetUtcNow(), report.Verdict, report.Headline));
 
-    private void RefreshSaved()
+    /// <summary>Shows the last check, the DNS change to undo and the reset waiting for a restart; returns that reset.</summary>
+    private PendingNetworkCheck? RefreshSaved()
     {
         var now = _time.GetUtcNow();
         LastCheckText = _lastCheck.Load()?.Describe(now);
@@ -401,9 +385,11 @@ public sealed partial class NetworkViewModel : ObservableObject
             ? $"DNS on {undo.AdapterName} was changed {LastRepairRun.Ago(now - undo.ChangedAt, undo.ChangedAt)}. " +
               $"Undo puts back {(undo.Servers.Count == 0 ? "automatic DNS" : string.Join(", ", undo.Servers))}."
             : null;
-        PendingText = _pendingCheck.Load() is { } pending
+        var pending = _pendingCheck.Load();
+        PendingText = pending is not null
             ? $"The network settings were reset {LastRepairRun.Ago(now - pending.ResetAt, pending.ResetAt)}. " +
               "Restart your PC to finish; the connection is checked again after the restart."
             : null;
+        return pending;
     }
 }
