@@ -43,24 +43,20 @@ public sealed partial class FixRow : ObservableObject
     public FixRow(HealthFix fix)
     {
         _offered = fix;
-        Fix = fix;
         IsSelected = fix.SelectedByDefault;
     }
 
     /// <summary>The fix as it will run: the offered one, worded for the choice about open programs.</summary>
-    [ObservableProperty]
-    public partial HealthFix Fix { get; private set; }
+    public HealthFix Fix => _offered.Choose(CloseOpenPrograms);
 
     [ObservableProperty]
     public partial bool IsSelected { get; set; }
 
-    [ObservableProperty]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Fix))]
     public partial bool CloseOpenPrograms { get; set; }
 
     /// <summary>The tick that closes the programs holding junk back; null when no program is.</summary>
     public string? CloseOpenProgramsText => _offered.OpenPrograms is { } choice
         ? $"Also close {choice.Names} to clean up {ByteSize.Format(choice.BytesWaiting)} more"
         : null;
-
-    partial void OnCloseOpenProgramsChanged(bool value) => Fix = _offered.Choose(value);
 }

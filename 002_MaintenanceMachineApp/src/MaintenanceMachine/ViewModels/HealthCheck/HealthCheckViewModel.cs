@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using MaintenanceMachine.App.Services;
 using MaintenanceMachine.App.ViewModels.Repair;
 using MaintenanceMachine.Core;
+using MaintenanceMachine.Core.Formatting;
 using MaintenanceMachine.Core.HealthCheck;
 using MaintenanceMachine.Core.Problems;
 using MaintenanceMachine.Core.Progress;
@@ -100,10 +101,6 @@ public sealed partial class HealthCheckViewModel : ObservableObject
     [ObservableProperty]
     public partial bool NeedsRestart { get; private set; }
 
-    /// <summary>The last check, whole, as the fix list was built from it.</summary>
-    [ObservableProperty]
-    public partial HealthReport? Report { get; private set; }
-
     [RelayCommand]
     private async Task CheckAsync()
     {
@@ -134,7 +131,6 @@ public sealed partial class HealthCheckViewModel : ObservableObject
         {
             var report = await _runner.CheckAsync(deep, tracker, updates, _cts.Token);
             _acceptUpdates = false;
-            Report = report;
             foreach (var result in report.Areas)
             {
                 Row(result.Area)?.Show(result);
@@ -330,17 +326,9 @@ public sealed partial class HealthCheckViewModel : ObservableObject
     {
         var trouble = areas.Count(a => a.Status is AreaStatus.NeedsAttention or AreaStatus.ActNow);
         var unknown = areas.Count(a => a.Status == AreaStatus.CouldNotCheck);
-        var text = trouble switch
-        {
-            0 => "Nothing needs attention.",
-            1 => "1 area needs attention.",
-            _ => $"{trouble} areas need attention.",
-        };
-        return unknown switch
-        {
-            0 => text,
-            1 => text + " 1 area couldn't be checked.",
-            _ => text + $" {unknown} areas couldn't be checked.",
-        };
+        var text = trouble == 0
+            ? "Nothing needs attention."
+            : Plural.Count(trouble, "area") + (trouble == 1 ? " needs" : " need") + " attention.";
+        return unknown == 0 ? text : text + $" {Plural.Count(unknown, "area")} couldn't be checked.";
     }
 }
