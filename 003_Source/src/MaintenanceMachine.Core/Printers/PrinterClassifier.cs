@@ -21,7 +21,6 @@ public static class PrinterClassifier
 
         if (VirtualPorts.Any(p => portName.StartsWith(p, StringComparison.OrdinalIgnoreCase)) ||
             (portName.Contains('\\') && !portName.StartsWith("\\\\", StringComparison.Ordinal)) ||
-            (VirtualDrivers.Any(driver.Contains) && !DevicePort(portName, hostAddress)) ||
             sounds.Contains("fax", StringComparison.Ordinal))
             return PrinterKind.Virtual;
 
@@ -33,17 +32,13 @@ public static class PrinterClassifier
             portName.StartsWith("DOT4", StringComparison.OrdinalIgnoreCase))
             return PrinterKind.Usb;
 
+        // Only now the driver's name: vendors ship drivers named "… XPS" or "… PDF" for real printers on a
+        // network or USB port, so the port decides first.
+        if (VirtualDrivers.Any(driver.Contains))
+            return PrinterKind.Virtual;
+
         return PrinterKind.Local;
     }
-
-    /// <summary>
-    /// A port that leads to a device. A printer there is real whatever its driver is called: vendors ship drivers
-    /// named "… XPS" or "… PDF" for real printers.
-    /// </summary>
-    static bool DevicePort(string portName, string? hostAddress) =>
-        hostAddress is not null || IsWsdPort(portName) || IsSharedPort(portName) || HostFromPort(portName) is not null ||
-        portName.StartsWith("IP_", StringComparison.OrdinalIgnoreCase) ||
-        portName.StartsWith("USB", StringComparison.OrdinalIgnoreCase) || portName.StartsWith("DOT4", StringComparison.OrdinalIgnoreCase);
 
     public static bool IsWsdPort(string portName) =>
         portName.StartsWith("WSD", StringComparison.OrdinalIgnoreCase);
