@@ -27,7 +27,7 @@ public sealed record ProblemMonth(ProblemReport Report, EventRead Logs)
     }
 
     /// <summary>The findings worth showing on their own: a note is only kept.</summary>
-    public IReadOnlyList<ProblemFinding> Serious => Report.Findings.Where(f => f.Severity > ProblemSeverity.Note).ToList();
+    public IReadOnlyList<ProblemFinding> Serious { get; } = Report.Findings.Where(f => f.Severity > ProblemSeverity.Note).ToList();
 
     /// <summary>The month in one sentence.</summary>
     public string Summary => Logs.NothingRead ? "Windows' logs couldn't be read, so problems can't be shown."
