@@ -193,7 +193,7 @@ public sealed class CleanupTests : IDisposable
     private CleanupViewModel Page(bool licensed = true, Func<IReadOnlyList<CleanupCategory>>? catalog = null)
     {
         var services = new ServiceCollection().AddLogging().AddCleanup()
-            .AddSingleton<ILicenseGate>(new GateReplay(licensed))
+            .AddSingleton<ILicenseGate>(new LicenseGateDouble(licensed))
             .AddSingleton<IRecycleBin>(_bin)
             .AddSingleton<IProcessInspector>(_programs);
         if (catalog is not null) services.AddSingleton(catalog);
@@ -224,11 +224,6 @@ public sealed class CleanupTests : IDisposable
         File.WriteAllBytes(path, new byte[bytes]);
         if (old) File.SetLastWriteTimeUtc(path, LastMonth);
         return path;
-    }
-
-    private sealed class GateReplay(bool unlocked) : ILicenseGate
-    {
-        public Task<bool> EnsureUnlockedAsync(string fix) => Task.FromResult(unlocked);
     }
 
     /// <summary>The Recycle Bin: what it holds, and what it holds once emptied.</summary>

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
-using LicenseServer;
 using MaintenanceMachine.App.Services;
 using MaintenanceMachine.App.ViewModels.Feedback;
 using MaintenanceMachine.Core.Feedback;
@@ -125,8 +124,6 @@ public class FeedbackTests
 
     private static (ServiceProvider Services, CopiedText Clipboard, SavedFiles Files) Services(IFeedbackSender? sender = null)
     {
-        using var server = RefusingLicenseServer.Start();   // the report's licence line is read; nothing is asked of it
-        Environment.SetEnvironmentVariable(LicenseService.ServiceUrlVariable, server.Url);
         var (clipboard, files) = (new CopiedText(), new SavedFiles());
         var services = new ServiceCollection().AddLogging().AddLicensing().AddSystemInfo().AddHelpAndFeedback()
             .AddSingleton<IWindowsQueries>(new RecordedPc())
@@ -135,10 +132,8 @@ public class FeedbackTests
             .AddSingleton<IFileSaveService>(files);
         if (sender is not null)
             services.AddSingleton(sender);
-        var provider = services.BuildServiceProvider();
-        _ = provider.GetRequiredService<ILicenseService>();   // reads the setting now
-        Environment.SetEnvironmentVariable(LicenseService.ServiceUrlVariable, null);
-        return (provider, clipboard, files);
+        // The report's licence line is read; nothing is asked of the licence server.
+        return (TestSetup.BuildAgainstRefusingServer(services), clipboard, files);
     }
 
     /// <summary>A feedback site: answers each message with the next status given, and once they run out, never.</summary>
@@ -196,31 +191,5 @@ public class FeedbackTests
         public object? Value(string key, string name) => _registry.GetValueOrDefault(name);
 
         public IReadOnlyList<string> SubKeys(string key) => [];
-    }
-
-    private sealed class CopiedText : IClipboardService
-    {
-        public string? Text { get; private set; }
-
-        public bool SetText(string text)
-        {
-            Text = text;
-            return true;
-        }
-    }
-
-    private sealed class SavedFiles : IFileSaveService
-    {
-        public const string Path = @"C:\Users\Ann\Documents\report.txt";
-
-        public string? Name { get; private set; }
-
-        public string? Text { get; private set; }
-
-        public string? SaveText(string suggestedName, string text)
-        {
-            (Name, Text) = (suggestedName, text);
-            return Path;
-        }
     }
 }

@@ -281,15 +281,4 @@ public sealed class NetworkTests
             return Task.FromResult(false);
         }
     }
-
-    private sealed class LicenseGateDouble(bool allows) : ILicenseGate
-    {
-        public List<string> Asked { get; } = [];
-
-        public Task<bool> EnsureUnlockedAsync(string fix)
-        {
-            Asked.Add(fix);
-            return Task.FromResult(allows);
-        }
-    }
 }

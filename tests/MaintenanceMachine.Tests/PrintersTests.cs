@@ -185,7 +185,7 @@ public sealed class PrintersTests
     {
         var services = new ServiceCollection().AddLogging().AddWindowsRepair().AddPrinters()
             .AddSingleton<IPrinterSystem>(_windows)
-            .AddSingleton<ILicenseGate>(new GateReplay(licensed))
+            .AddSingleton<ILicenseGate>(new LicenseGateDouble(licensed))
             .AddSingleton<IConfirmService>(_confirm)
             .BuildServiceProvider();
         return (services.GetRequiredService<PrintersViewModel>(), services);
@@ -200,11 +200,6 @@ public sealed class PrintersTests
         new(name, "HP Universal Printing PCL 6", "IP_10.0.0.9", "10.0.0.9", PrinterKind.Network, false, PrinterState.Ready);
 
     private static PrintJob Waiting(uint id, string document) => new(id, "Office", document, "ana", DateTimeOffset.UtcNow, JobFlags.None);
-
-    private sealed class GateReplay(bool unlocked) : ILicenseGate
-    {
-        public Task<bool> EnsureUnlockedAsync(string fix) => Task.FromResult(unlocked);
-    }
 
     private sealed class ConfirmReplay : IConfirmService
     {

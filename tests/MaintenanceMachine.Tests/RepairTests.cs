@@ -536,15 +536,4 @@ public sealed class WindowsRepairTests
         public void Cancel() { lock (SignIn) SignIn.Add("Cancel"); }
         public Task<bool> ConfirmAndRestartAsync(string reason) => Task.FromResult(false);
     }
-
-    private sealed class LicenseGateDouble(bool allows) : ILicenseGate
-    {
-        public List<string> Asked { get; } = [];
-
-        public Task<bool> EnsureUnlockedAsync(string fix)
-        {
-            Asked.Add(fix);
-            return Task.FromResult(allows);
-        }
-    }
 }

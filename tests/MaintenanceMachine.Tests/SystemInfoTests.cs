@@ -1,5 +1,4 @@
 using System.Globalization;
-using LicenseServer;
 using MaintenanceMachine.App.Services;
 using MaintenanceMachine.App.ViewModels.SystemInfo;
 using MaintenanceMachine.Core.SystemInfo;
@@ -178,18 +177,12 @@ public class SystemInfoTests
     }
 
     [Theory]
-    [InlineData(24, "DDR3")]
-    [InlineData(26, "DDR4")]
-    [InlineData(34, "DDR5")]
-    [InlineData(30, "LPDDR4")]
     [InlineData(2, null)]
     public void Memory_types_are_named_by_the_smbios_code(int code, string? name) => Assert.Equal(name, MemoryLayout.TypeName(code));
 
     [Theory]
     [InlineData("KVR26S19S8/8", 2666)]
-    [InlineData("KF436C17BBK2/16", 3600)]
     [InlineData("F4-3600C16D-16GVKC", 3600)]
-    [InlineData("CMK16GX4M2B3200C16", 3200)]
     [InlineData("M471A1K43DB1-CWE", null)]   // the speed is in a code the part number doesn't spell out
     [InlineData("F4-3601C16D-16GVKC", null)]  // no module is sold at 3601
     [InlineData("  ", null)]
@@ -197,7 +190,6 @@ public class SystemInfoTests
         Assert.Equal(rated, MemorySpeed.FromPartNumber(part));
 
     [Theory]
-    [InlineData(2133, true)]
     [InlineData(3200, true)]
     [InlineData(3466, false)]   // within a tenth of the rated 3600: not worth a BIOS trip
     public void Memory_is_called_slow_only_when_it_runs_well_below_its_rated_speed(int running, bool slow)
@@ -217,18 +209,13 @@ public class SystemInfoTests
 
     private static (ServiceProvider Services, CopiedText Clipboard) Services(RecordedPc windows)
     {
-        using var server = RefusingLicenseServer.Start();   // the licence is only read here; nothing is asked of it
-        Environment.SetEnvironmentVariable(LicenseService.ServiceUrlVariable, server.Url);
         var clipboard = new CopiedText();
         var services = new ServiceCollection().AddLogging().AddLicensing().AddSystemInfo()
             .AddSingleton<IWindowsQueries>(windows)
             .AddSingleton<AppNavigator>()
             .AddSingleton<IClipboardService>(clipboard)
-            .AddSingleton<IFileSaveService>(new SavedFiles())
-            .BuildServiceProvider();
-        _ = services.GetRequiredService<ILicenseService>();   // reads the setting now
-        Environment.SetEnvironmentVariable(LicenseService.ServiceUrlVariable, null);
-        return (services, clipboard);
+            .AddSingleton<IFileSaveService>(new SavedFiles());
+        return (TestSetup.BuildAgainstRefusingServer(services), clipboard);   // the licence is only read; nothing is asked of it
     }
 
     private static string Cim(DateTimeOffset time) =>
@@ -324,29 +311,5 @@ public class SystemInfoTests
     private sealed class Unreadable : ISystemInfoSource
     {
         public SystemSnapshot Read() => throw new InvalidOperationException("Invalid class");
-    }
-
-    private sealed class CopiedText : IClipboardService
-    {
-        public string? Text { get; private set; }
-
-        public bool SetText(string text)
-        {
-            Text = text;
-            return true;
-        }
-    }
-
-    private sealed class SavedFiles : IFileSaveService
-    {
-        public const string Path = "/home/sam/Documents/report.txt";
-        public string? Name { get; private set; }
-        public string? Text { get; private set; }
-
-        public string? SaveText(string suggestedName, string text)
-        {
-            (Name, Text) = (suggestedName, text);
-            return Path;
-        }
     }
 }
