@@ -134,6 +134,7 @@ public sealed class HealthCheckTests : IDisposable
         Assert.Equal(services.GetRequiredService<PrinterHistory>().RemoveConfirmation("Office"), Assert.Single(pc.Confirmed));
         Assert.Empty(pc.Printers());
         Assert.Equal("No printers installed.", Row(vm, HealthArea.Printers).Detail);
+        Assert.Equal("4 areas need attention. 1 area couldn't be checked.", vm.Headline);
         Assert.DoesNotContain(vm.Fixes, f => f.Fix.Area == HealthArea.Printers);
         Assert.Contains(services.GetRequiredService<IActivityLog>().Read(_start), e => e.Kind == ActivityKind.PrinterRemoved);
     }

@@ -283,11 +283,12 @@ public sealed partial class HealthCheckViewModel : ObservableObject
 
     private PrintersArea? Printers => _runner.Areas.Contains(HealthArea.Printers) ? _runner.For(HealthArea.Printers) as PrintersArea : null;
 
-    /// <summary>The printers' row and fixes again, once one was ignored or removed.</summary>
+    /// <summary>The printers' row, the headline and the fixes again, once one was ignored or removed.</summary>
     private async Task RecheckPrintersAsync()
     {
         var result = await _runner.RecheckAsync(HealthArea.Printers);
         Row(HealthArea.Printers)?.Show(result);
+        Headline = Sum(Areas.Select(a => a.Result).OfType<AreaResult>().ToList());
         foreach (var stale in Fixes.Where(f => f.Fix.Area == HealthArea.Printers).ToList())
         {
             Fixes.Remove(stale);
