@@ -22,7 +22,17 @@ public static class AppServiceCollection
     public static IServiceCollection AddMaintenanceMachine(this IServiceCollection services)
     {
         return services
-            .AddLogging(logging => logging.AddDebug())
+            .AddLogging(logging =>
+            {
+                logging.AddDebug();
+
+                // The Debug provider writes only under a debugger: warnings and errors (a freeze, a failure) also go to
+                // Windows' Application log, under the provider's default source, which needs no rights to write.
+                if (OperatingSystem.IsWindows())
+                {
+                    logging.AddEventLog(settings => settings.Filter = (_, level) => level >= LogLevel.Warning);
+                }
+            })
             .AddSingleton<AppNavigator>()
             .AddSingleton<IConfirmService, ConfirmService>()
             .AddSingleton<IUrlOpener, UrlLauncher>()
