@@ -1,3 +1,4 @@
+// Part of the stand-in for the WPF-UI package (see AssemblyInfo.cs): the icon base and the sidebar's SymbolIcon.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

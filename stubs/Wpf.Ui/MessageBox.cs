@@ -1,3 +1,4 @@
+// Part of the stand-in for the WPF-UI package (see AssemblyInfo.cs): the MessageBox behind ConfirmService.
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;

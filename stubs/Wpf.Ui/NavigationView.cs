@@ -1,3 +1,4 @@
+// Part of the stand-in for the WPF-UI package (see AssemblyInfo.cs): the sidebar's NavigationView.
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Windows;

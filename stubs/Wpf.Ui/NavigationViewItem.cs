@@ -1,3 +1,4 @@
+// Part of the stand-in for the WPF-UI package (see AssemblyInfo.cs): the sidebar's NavigationViewItem.
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
