@@ -51,6 +51,7 @@ public sealed class FreezeDetector : IDisposable
     private volatile bool _stopped;
     private volatile string? _lastAction;
     private long _lastActionAt;
+    private Action? _untrack;
 
     private readonly Stack<(DispatcherOperation Operation, long Started)> _running = new();
     private readonly System.Collections.Concurrent.ConcurrentQueue<(long At, TimeSpan Took, string Name)> _slow = new();
@@ -86,7 +87,8 @@ public sealed class FreezeDetector : IDisposable
     /// </summary>
     public void Track(Window window)
     {
-        _dispatcher.Hooks.OperationStarted += (_, e) => _running.Push((e.Operation, Stopwatch.GetTimestamp()));
+        DispatcherHookEventHandler started = (_, e) => _running.Push((e.Operation, Stopwatch.GetTimestamp()));
+        _dispatcher.Hooks.OperationStarted += started;
 
         // Pops up to the finished operation and records it if it took long enough (#74).
         void Finished(DispatcherOperation operation)
@@ -106,19 +108,30 @@ public sealed class FreezeDetector : IDisposable
             }
         }
 
-        _dispatcher.Hooks.OperationCompleted += (_, e) => Finished(e.Operation);
+        DispatcherHookEventHandler finished = (_, e) => Finished(e.Operation);
+        _dispatcher.Hooks.OperationCompleted += finished;
 
         // An aborted task would otherwise stay on _running and a later stall would name the wrong cause (#74).
-        _dispatcher.Hooks.OperationAborted += (_, e) => Finished(e.Operation);
+        _dispatcher.Hooks.OperationAborted += finished;
 
-        window.AddHandler(UIElement.PreviewMouseLeftButtonUpEvent,
-            (MouseButtonEventHandler)((_, e) => Note(e.OriginalSource as DependencyObject)), true);
-        window.AddHandler(UIElement.PreviewKeyDownEvent,
-            (KeyEventHandler)((_, e) =>
-            {
-                if (e.Key is Key.Enter or Key.Space)
-                    Note(Keyboard.FocusedElement as DependencyObject);
-            }), true);
+        MouseButtonEventHandler clicked = (_, e) => Note(e.OriginalSource as DependencyObject);
+        KeyEventHandler pressed = (_, e) =>
+        {
+            if (e.Key is Key.Enter or Key.Space)
+                Note(Keyboard.FocusedElement as DependencyObject);
+        };
+        window.AddHandler(UIElement.PreviewMouseLeftButtonUpEvent, clicked, true);
+        window.AddHandler(UIElement.PreviewKeyDownEvent, pressed, true);
+
+        // Undone by Dispose, so a stopped detector is no longer called on every screen-thread task.
+        _untrack = () =>
+        {
+            _dispatcher.Hooks.OperationStarted -= started;
+            _dispatcher.Hooks.OperationCompleted -= finished;
+            _dispatcher.Hooks.OperationAborted -= finished;
+            window.RemoveHandler(UIElement.PreviewMouseLeftButtonUpEvent, clicked);
+            window.RemoveHandler(UIElement.PreviewKeyDownEvent, pressed);
+        };
     }
 
     /// <summary>
@@ -160,7 +173,11 @@ public sealed class FreezeDetector : IDisposable
             NoteAction(name);
     }
 
-    public void Dispose() => _stopped = true;
+    public void Dispose()
+    {
+        _stopped = true;
+        _untrack?.Invoke();
+    }
 
     private void Watch()
     {

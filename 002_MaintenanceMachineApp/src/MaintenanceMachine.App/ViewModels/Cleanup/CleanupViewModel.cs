@@ -433,7 +433,9 @@ public sealed partial class CleanupViewModel : ObservableObject
                         c.Report.Items.Any(i => i.Reason == CleanupReasons.CloseProgram(c.Category.BlockingProgram)))
             .ToList();
 
-        var heldBytes = heldByClosedPrograms.Sum(c => c.Report.Items.Where(i => i.Outcome == Core.Results.ItemOutcome.Skipped).Sum(i => i.Bytes));
+        var heldBytes = heldByClosedPrograms.Sum(c => c.Report.Items
+            .Where(i => i.Outcome == Core.Results.ItemOutcome.Skipped && i.Reason == CleanupReasons.CloseProgram(c.Category.BlockingProgram))
+            .Sum(i => i.Bytes));
         var heldPrograms = heldByClosedPrograms.Select(c => c.Category.RequiresClosedName ?? c.Category.Name).Distinct().ToList();
 
         Subline = result switch

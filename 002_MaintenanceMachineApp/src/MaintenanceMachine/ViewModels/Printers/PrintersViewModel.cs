@@ -364,6 +364,7 @@ public sealed partial class PrintersViewModel : ObservableObject
         }
         finally
         {
+            _cts = null;
             Tracker = null;
             Stage = Report is null ? PrintersStage.List : PrintersStage.Results;
         }
