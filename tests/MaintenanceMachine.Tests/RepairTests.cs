@@ -74,6 +74,12 @@ public class RepairTests
             "CHKDSK is verifying Usn Journal...\r\n"));
         Assert.Equal(99, After("Progress: 2000 of 4096 done; Stage: 48%; Total: 98%; ETA:   0:00:01 .   \r"));
         Assert.Equal(3, chkdsk.Stage);
+
+        // The change journal's line before stage 1 doesn't hold the bar at the end.
+        var journalFirst = new ChkdskOutputParser();
+        journalFirst.Feed("CHKDSK is verifying Usn Journal...\r\nStage 1: Examining basic file system structure ...\r\n" +
+            "Progress: 138240 of 512000 done; Stage: 27%; Total: 12%; ETA:   0:00:40    \r");
+        Assert.Equal(4.05, journalFirst.Latest!.Percent!.Value, 2);
     }
 
     [Fact]
@@ -183,6 +189,10 @@ public class RepairTests
         Assert.Equal((StepStatus.Succeeded, "No problems found"), (clean.Status, clean.Summary));
         Assert.Equal((StepStatus.Attention, "File system problems found"), (problems.Status, problems.Summary));
         Assert.True(problems.FileSystemNeedsFix);
+
+        // Exit code 3 is also CHKDSK's answer when it can't open the drive: no fix to offer.
+        var unopened = RepairOutcomes.Chkdsk("E:", 3, "Cannot open volume for direct access.\r\n");
+        Assert.Equal((StepStatus.Failed, "CHKDSK couldn't check this drive", false), (unopened.Status, unopened.Summary, unopened.FileSystemNeedsFix));
     }
 
     /// <summary>A CBS.log section of <c>[SR]</c> lines as SFC writes them.</summary>
@@ -259,6 +269,16 @@ public sealed class WindowsRepairTests
         var logged = Assert.Single(new ActivityLog().Read(DateTimeOffset.MinValue));
         Assert.Equal(ActivityKind.WindowsRepair, logged.Kind);
         Assert.Null(new PendingRepairStore().Load());
+    }
+
+    [Fact]
+    public void A_stalled_step_still_counts_in_the_whole_run_s_time_left()
+    {
+        var estimator = new RepairTimeEstimator(new RepairHistoryStore());
+        var stalled = estimator.Remaining(new RepairStep(RepairStepKind.Dism, RepairMode.Repair), TimeSpan.FromMinutes(1), 20, TimeSpan.Zero);
+
+        Assert.Equal("This stage can take several minutes", stalled.Describe());
+        Assert.Equal("About 5–29 minutes left", estimator.Overall(stalled, [new RepairStep(RepairStepKind.Chkdsk, RepairMode.CheckOnly, "D:")]).Describe());
     }
 
     [Fact]

@@ -214,6 +214,13 @@ public static partial class RepairOutcomes
                 new[] { $"The file system on {volume} is healthy." });
         }
 
+        // Exit code 3 also means the drive couldn't be checked at all, which its text says.
+        if (Has(output, "cannot open volume") || Has(output, "access denied") || Has(output, "not supported"))
+        {
+            return new StepOutcome(StepStatus.Failed, "CHKDSK couldn't check this drive",
+                new[] { $"Windows didn't allow {volume} to be checked." });
+        }
+
         if (Has(output, "spotfix") || Has(output, "fixed offline") ||
             Has(output, "found problems") || exitCode == 3)
         {
@@ -223,12 +230,6 @@ public static partial class RepairOutcomes
                     $"CHKDSK found problems on {volume} that can only be fixed while Windows isn't using the drive.",
                     "You can schedule the fix for the next restart. It usually takes a few minutes.",
                 }, false, false, true);
-        }
-
-        if (Has(output, "cannot open volume") || Has(output, "access denied") || Has(output, "not supported"))
-        {
-            return new StepOutcome(StepStatus.Failed, "CHKDSK couldn't check this drive",
-                new[] { $"Windows didn't allow {volume} to be checked." });
         }
 
         return Unclear("CHKDSK", exitCode);

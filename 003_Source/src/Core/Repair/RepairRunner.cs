@@ -259,7 +259,7 @@ public sealed class RepairRunner
                     }
                     detailMark = mark;
                 }
-                Report(current.Stage, current.Percent, detail);
+                lock (gate) { Report(current.Stage, current.Percent, detail); }
             }
         }, CancellationToken.None);
 
@@ -272,7 +272,7 @@ public sealed class RepairRunner
                     var chkdsk = new ChkdskOutputParser();
                     var exit = await RunToolAsync(new ToolCommand("chkdsk.exe", step.Volume + " /scan",
                             OutputCapture.PipeOem, null), chkdsk,
-                        p => { current = (p.Stage, p.Percent); Report(p.Stage, p.Percent); }, ct);
+                        p => { lock (gate) { current = (p.Stage, p.Percent); } Report(p.Stage, p.Percent); }, ct);
                     return RepairOutcomes.Chkdsk(step.Volume!, exit, chkdsk.Text);
                 }
 
@@ -283,7 +283,7 @@ public sealed class RepairRunner
                     var operation = step.Mode == RepairMode.Repair ? "/RestoreHealth" : "/ScanHealth";
                     var exit = await RunToolAsync(new ToolCommand("dism.exe", "/Online /Cleanup-Image " + operation + " /English",
                             OutputCapture.PipeOem, null), dism,
-                        p => { current = (p.Stage, p.Percent); Report(p.Stage, p.Percent, detail); }, ct);
+                        p => { lock (gate) { current = (p.Stage, p.Percent); } Report(p.Stage, p.Percent, detail); }, ct);
                     var fromLog = _logs.ReadSince(CbsLog, logMark);
                     var build = _windowsBuild?.Current();
                     return RepairOutcomes.Dism(step.Mode, exit, dism.Text, fromLog, build);
@@ -298,7 +298,7 @@ public sealed class RepairRunner
                     var logMark = _logs.Mark(CbsLog);
                     var operation = step.Mode == RepairMode.Repair ? "/scannow" : "/verifyonly";
                     var exit = await RunToolAsync(new ToolCommand("sfc.exe", operation, OutputCapture.PseudoConsole, null), sfc,
-                        p => { current = (p.Stage, p.Percent); Report(p.Stage, p.Percent); }, ct);
+                        p => { lock (gate) { current = (p.Stage, p.Percent); } Report(p.Stage, p.Percent); }, ct);
 
                     // The files earlier runs on this machine kept finding, so the outcome can name them.
                     var known = _recurringSfcFiles?.Load() ?? Array.Empty<string>();

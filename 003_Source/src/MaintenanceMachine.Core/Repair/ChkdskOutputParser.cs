@@ -38,11 +38,16 @@ public sealed partial class ChkdskOutputParser : ToolOutputParser
             return;
         }
 
-        // The Usn Journal check precedes stage 1 yet carries no percentage of its own; waiting
-        // silently on a slow machine reads as a hang, so it gets a visible, non-regressing step.
+        // The Usn Journal check carries no percentage of its own; waiting silently on a slow machine
+        // reads as a hang, so it gets a visible, non-regressing step: nearly done once a stage has run,
+        // and where the bar stands when it comes before stage 1.
         if (segment.Contains("Usn Journal", StringComparison.OrdinalIgnoreCase))
         {
-            _highest = Math.Max(_highest, 99);
+            if (_stage > 0)
+            {
+                _highest = Math.Max(_highest, 99);
+            }
+
             Latest = new ToolProgress("Checking the change journal", _highest);
             return;
         }

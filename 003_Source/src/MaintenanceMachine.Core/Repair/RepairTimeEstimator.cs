@@ -75,14 +75,14 @@ public sealed class RepairTimeEstimator
     /// The estimate while a step is running: an extrapolation from the % progress when at
     /// least 8% is reported, otherwise the expected duration minus what has already elapsed,
     /// and always flagged as a stall when the tool has held one value too long or sits at a
-    /// known pause.
+    /// known pause. A stall keeps the expected time still to come, so the whole run's total counts it.
     /// </summary>
     public TimeEstimate Remaining(RepairStep step, TimeSpan elapsed, double? percent, TimeSpan sinceProgressChanged)
     {
         // Holding one value is a stall: either at one of DISM's known pause points, or for
         // longer than the stall threshold.
         if (percent is { } frozen && (sinceProgressChanged >= StallAfter || IsKnownStall(step, frozen)))
-            return new TimeEstimate(TimeSpan.Zero, TimeSpan.Zero, IsStalled: true);
+            return Remaining(step, elapsed, null, TimeSpan.Zero) with { IsStalled = true };
 
         if (percent is >= 8 and < 100 && elapsed > TimeSpan.FromSeconds(20))
         {
