@@ -40,9 +40,9 @@ public sealed class RestorePoint : IRestorePoint
             input["RestorePointType"] = ModifySettings;
             input["EventType"] = BeginSystemChange;
             using var output = restore.InvokeMethod("CreateRestorePoint", input, null);
-            var code = Convert.ToInt32(output["ReturnValue"]);
+            var code = unchecked((int)Convert.ToUInt32(output["ReturnValue"]));
 
-            // The method answers with a Win32 code or the same code as an HRESULT.
+            // The method answers with a Win32 code or the same code as an HRESULT (a uint32 above int's range).
             if (code == ServiceDisabled || code == unchecked((int)0x80070000 | ServiceDisabled))
             {
                 return (RestorePointResult.Disabled, null);
