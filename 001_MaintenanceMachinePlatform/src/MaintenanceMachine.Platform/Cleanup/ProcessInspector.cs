@@ -84,14 +84,14 @@ public sealed partial class ProcessInspector : IProcessInspector
 
     private static void WaitForExit(IReadOnlyList<string> names, TimeSpan timeout)
     {
-        var deadline = Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         foreach (var name in names)
         {
             Processes(name, list =>
             {
                 foreach (var process in list)
                 {
-                    var left = timeout - deadline.Elapsed;
+                    var left = timeout - watch.Elapsed;
                     if (left <= TimeSpan.Zero || !process.WaitForExit(left))
                     {
                         return false;

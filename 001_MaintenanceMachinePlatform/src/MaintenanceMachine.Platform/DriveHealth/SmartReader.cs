@@ -286,8 +286,8 @@ public sealed class SmartReader : IDriveHealthSource
     {
         // SENDCMDINPARAMS (packed): buffer size, IDEREGS, drive number; the answer is a
         // SENDCMDOUTPARAMS whose sector follows a 16-byte head.
-        const int InputSize = 32, Out = 16;
-        var buffer = new byte[Out + SectorSize];
+        const int InputSize = 32, OutputHead = 16;
+        var buffer = new byte[OutputHead + SectorSize];
         BinaryPrimitives.WriteInt32LittleEndian(buffer, SectorSize);
         buffer[4] = feature;
         buffer[5] = 1;                                      // sector count
@@ -299,7 +299,7 @@ public sealed class SmartReader : IDriveHealthSource
         buffer[12] = (byte)number;
 
         return DeviceIo.Control(disk, SmartReceiveDriveData, buffer, InputSize) && buffer[4] == 0 // DRIVERSTATUS.bDriverError
-            ? buffer[Out..]
+            ? buffer[OutputHead..]
             : null;
     }
 
