@@ -191,7 +191,7 @@ public sealed class HealthCheckTests : IDisposable
 
     private static AreaRow Row(HealthCheckViewModel vm, HealthArea area) => vm.Areas.Single(a => a.Area == area);
 
-    private static AreaItem Printer(string name) => new(name, AreaStatus.NeedsAttention, "Not answering", External: name, Recent: true);
+    private static AreaItem Printer(string name) => new(name, AreaStatus.NeedsAttention, "Not answering", PrinterName: name, NotAnswering: true);
 
     /// <summary>An area that answers "Fine." at once, or holds on, deaf to its time limit, until released.</summary>
     private sealed class SlowArea : IHealthArea

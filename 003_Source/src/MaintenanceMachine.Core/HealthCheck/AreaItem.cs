@@ -10,13 +10,13 @@ namespace MaintenanceMachine.Core.HealthCheck;
 /// A second line under the detail: low toner, files that keep coming back after repairs, what an observation
 /// about the PC rests on. Null when there is nothing more to say.
 /// </param>
-/// <param name="External">
+/// <param name="PrinterName">
 /// The name of the thing outside the program the row stands for (the printer's name), which the row's own
 /// actions, Ignore and Remove, need. Null for rows that have no such actions.
 /// </param>
-/// <param name="Recent">On a printer row: the printer isn't answering now.</param>
-/// <param name="Past">On a printer row: it has been silent long enough, and for enough checks, to be an old one.</param>
-/// <param name="Detail2">
+/// <param name="NotAnswering">On a printer row: the printer isn't answering now.</param>
+/// <param name="IsOld">On a printer row: it has been silent long enough, and for enough checks, to be an old one.</param>
+/// <param name="ReportsPresentState">
 /// Set by the areas on the rows that report the present state of a part of the PC (a drive, a network check, a
 /// printer, the Windows restart and repair rows); left off on a deep check's repair steps, on observations about
 /// the PC and on junk rows.
@@ -26,13 +26,13 @@ public sealed record AreaItem(
     AreaStatus Status,
     string Detail,
     string? Remedy = null,
-    string? External = null,
-    bool Recent = false,
-    bool Past = false,
-    bool Detail2 = false)
+    string? PrinterName = null,
+    bool NotAnswering = false,
+    bool IsOld = false,
+    bool ReportsPresentState = false)
 {
     /// <summary>
     /// A printer that isn't answering: the person may ignore it or remove it, since it may be one they no longer have.
     /// </summary>
-    public bool CanRemovePrinter => External is not null && Recent;
+    public bool CanRemovePrinter => PrinterName is not null && NotAnswering;
 }

@@ -43,10 +43,10 @@ public sealed class DrivesArea : IHealthArea
                 },
                 Detail: r.Assessment.Headline,
                 Remedy: null,
-                External: null,
-                Recent: false,
-                Past: false,
-                Detail2: true))
+                PrinterName: null,
+                NotAnswering: false,
+                IsOld: false,
+                ReportsPresentState: true))
             .ToList();
 
         // A drive that couldn't be read says nothing either way, so it never counts against the others.

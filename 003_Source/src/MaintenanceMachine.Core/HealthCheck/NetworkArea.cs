@@ -69,10 +69,10 @@ public sealed class NetworkArea : IHealthArea
                 },
                 Detail: c.Summary,
                 Remedy: null,
-                External: null,
-                Recent: false,
-                Past: false,
-                Detail2: true))
+                PrinterName: null,
+                NotAnswering: false,
+                IsOld: false,
+                ReportsPresentState: true))
             .ToList();
 
         var fixes = NetworkFixPlanner.Plan(report)

@@ -245,7 +245,7 @@ public sealed partial class HealthCheckViewModel : ObservableObject
     [RelayCommand]
     private Task IgnorePrinterAsync(AreaItem item)
     {
-        if (IsBusy || Printers is not { } printers || item.External is not { } name)
+        if (IsBusy || Printers is not { } printers || item.PrinterName is not { } name)
         {
             return Task.CompletedTask;
         }
@@ -259,7 +259,7 @@ public sealed partial class HealthCheckViewModel : ObservableObject
     [RelayCommand]
     private async Task RemovePrinterAsync(AreaItem item)
     {
-        if (IsBusy || Printers is not { } printers || item.External is not { } name
+        if (IsBusy || Printers is not { } printers || item.PrinterName is not { } name
             || !await _licenseGate.AllowsAsync("Check my PC: remove a printer"))
         {
             return;
