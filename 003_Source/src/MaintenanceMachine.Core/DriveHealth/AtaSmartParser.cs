@@ -18,16 +18,16 @@ public static class AtaSmartParser
         ReadOnlySpan<byte> data, ReadOnlySpan<byte> thresholds)
     {
         var thr = new Dictionary<int, int>();
-        for (var i = 0; i < MaxEntries && 2 + i * EntrySize + 1 < thresholds.Length; i++)
+        for (var i = 0; i < MaxEntries && TableOffset + i * EntrySize + 1 < thresholds.Length; i++)
         {
-            var o = thresholds.Slice(2 + i * EntrySize);
+            var o = thresholds.Slice(TableOffset + i * EntrySize);
             if (o[0] != 0) thr[o[0]] = o[1];
         }
 
         var attrs = new Dictionary<int, SmartAttribute>();
-        for (var i = 0; i < MaxEntries && 2 + (i + 1) * EntrySize <= data.Length; i++)
+        for (var i = 0; i < MaxEntries && TableOffset + (i + 1) * EntrySize <= data.Length; i++)
         {
-            var o = data.Slice(2 + i * EntrySize, EntrySize);
+            var o = data.Slice(TableOffset + i * EntrySize, EntrySize);
             var id = o[0];
             if (id == 0) continue;
 

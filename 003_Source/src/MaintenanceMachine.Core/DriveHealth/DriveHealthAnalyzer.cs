@@ -30,7 +30,7 @@ public static class DriveHealthAnalyzer
         var notes = new List<string>();             // Heat — Watch on its own
 
         // --- Critical warning byte (NVMe): the controller's own hard "stop". ---
-        bool temperatureWarning = data.CriticalWarning is { Value: 2 };
+        bool temperatureWarning = data.CriticalWarning is { Value: (long)NvmeCriticalWarning.Temperature };
         if (temperatureWarning)
         {
             // A temperature warning alone is treated as heat, not as failure.
