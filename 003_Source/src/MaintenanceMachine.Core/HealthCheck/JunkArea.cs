@@ -128,10 +128,10 @@ public sealed class JunkArea : IHealthArea
         {
             progress?.Report(new OperationProgress($"Closing {choice.Names}"));
 
-            List<string> processes = choice.Programs.SelectMany(p => p.Processes).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            List<string> processNames = choice.Programs.SelectMany(p => p.Processes).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             try
             {
-                ProgramCloser.CloseNormally(this.processes, processes, ProgramCloser.Timeout);
+                ProgramCloser.CloseNormally(processes, processNames, ProgramCloser.Timeout);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

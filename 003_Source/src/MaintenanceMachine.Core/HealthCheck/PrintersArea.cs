@@ -65,8 +65,8 @@ public sealed class PrintersArea(IPrinterSystem system, PrinterFixRunner fixes, 
 
         var run = await fixes.FixMyPrinterAsync(report, progress, cancellationToken);
         _reports[fix.Target] = run.Final;
-        return run.FixedBy is { } fixed_
-            ? new HealthFixOutcome(true, $"{fix.Target}: \"{PrinterFixPlanner.Title(fixed_)}\" fixed it.", false, false)
+        return run.FixedBy is { } fixedBy
+            ? new HealthFixOutcome(true, $"{fix.Target}: \"{PrinterFixPlanner.Title(fixedBy)}\" fixed it.", false, false)
             : new HealthFixOutcome(run.Final.IsReady, run.Final.IsReady ? $"{fix.Target} is ready." : $"{fix.Target}: {run.Final.Headline.ToLowerInvariant()}. See the Printers page for more.", false, false);
     }
 

@@ -17,11 +17,11 @@ public static class PrinterClassifier
     public static PrinterKind Classify(string name, string driverName, string portName, string? hostAddress)
     {
         var driver = driverName.ToLowerInvariant();
-        var sounds = name.ToLowerInvariant();
+        var lowerName = name.ToLowerInvariant();
 
         if (VirtualPorts.Any(p => portName.StartsWith(p, StringComparison.OrdinalIgnoreCase)) ||
             (portName.Contains('\\') && !portName.StartsWith("\\\\", StringComparison.Ordinal)) ||
-            sounds.Contains("fax", StringComparison.Ordinal))
+            lowerName.Contains("fax", StringComparison.Ordinal))
             return PrinterKind.Virtual;
 
         if (hostAddress is not null || IsWsdPort(portName) || IsSharedPort(portName)

@@ -65,11 +65,11 @@ public sealed class PrinterFixRunner
         // Two situations where the tool has done what it can and the user now needs advice from IT:
 
         // A job still won't clear.
-        var stoppedBecauseItMightNeedARestart = current.StuckJobs.Count > 0
+        var offerDeepClean = current.StuckJobs.Count > 0
             // The printer won't answer and other jobs came back.
             || (current.Verdict is PrinterVerdict.Offline or PrinterVerdict.Error && current.OtherJobs.Count > 0);
 
-        return new PrinterFixRun(attempts, current, null, stoppedBecauseItMightNeedARestart);
+        return new PrinterFixRun(attempts, current, null, offerDeepClean);
     }
 
     /// <summary>Applies one fix. A fix that can't run for want of a printer comes back as not run.</summary>
