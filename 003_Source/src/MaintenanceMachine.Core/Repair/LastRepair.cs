@@ -18,10 +18,10 @@ public sealed record LastRepairRun(
         IReadOnlyList<StepResult> results, StepStatus overall, DateTimeOffset finishedAt)
     {
         // Repair steps only.
-        List<RepairStep> any = results.Select(r => r.Step)
+        List<RepairStep> repairSteps = results.Select(r => r.Step)
             .Where(s => s.Kind != RepairStepKind.RestorePoint).ToList();
 
-        List<RepairStepKind> kinds = any.Select(s => s.Kind).Distinct().ToList();
+        List<RepairStepKind> kinds = repairSteps.Select(s => s.Kind).Distinct().ToList();
         RepairTool? tool = kinds.Count == 1 ? kinds[0] switch
         {
             RepairStepKind.Chkdsk => RepairTool.Chkdsk,
@@ -33,7 +33,7 @@ public sealed record LastRepairRun(
             finishedAt,
             FullSequence: tool is null,
             Tool: tool,
-            Mode: any.Any(s => s.Mode == RepairMode.Repair) ? RepairMode.Repair : RepairMode.CheckOnly,
+            Mode: repairSteps.Any(s => s.Mode == RepairMode.Repair) ? RepairMode.Repair : RepairMode.CheckOnly,
             Overall: overall,
             RepairedSomething: results.Any(r => r.Outcome.RepairedSomething))
         {

@@ -37,7 +37,7 @@ public static class Preflight
         var issues = new List<PreflightIssue>();
         var rewritesWindows = plan.Any(s => s.Mode == RepairMode.Repair
             && s.Kind is RepairStepKind.Dism or RepairStepKind.Sfc);
-        var runsDism = plan.Any(s => s.Kind is RepairStepKind.Dism or RepairStepKind.Sfc);
+        var runsDismOrSfc = plan.Any(s => s.Kind is RepairStepKind.Dism or RepairStepKind.Sfc);
         var usesWindowsUpdate = plan.Any(s => s.Kind == RepairStepKind.Dism && s.Mode == RepairMode.Repair);
 
         if (env.SystemDriveVerdict == DriveVerdict.ActNow)
@@ -48,7 +48,7 @@ public static class Preflight
                 + "if you still want to repair Windows."));
 
         // A pending restart often makes DISM and SFC report failure.
-        if (runsDism && env.PendingRestartReasons.Count > 0)
+        if (runsDismOrSfc && env.PendingRestartReasons.Count > 0)
             issues.Add(new PreflightIssue("pending-restart", IssueSeverity.Warning,
                 "Windows is waiting for a restart",
                 $"Windows has finished installing something and needs a restart to complete it "

@@ -225,13 +225,13 @@ public sealed class RepairRunner
             var now = _time.GetTimestamp();
             if (percent != lastPercent) { lastPercent = percent; lastChangeAt = now; }
             var silence = _time.GetElapsedTime(lastChangeAt, now);
-            var step1 = _estimator.Remaining(step, _time.GetElapsedTime(startedAt, now), percent, silence);
-            var overall = _estimator.Overall(step1, waiting);
+            var stepLeft = _estimator.Remaining(step, _time.GetElapsedTime(startedAt, now), percent, silence);
+            var overall = _estimator.Overall(stepLeft, waiting);
             var timeLeft = waiting.Count == 0
-                ? step1.Describe()
-                : step1.Describe() + " for this step · " + overall.Describe().Replace(" left", " in total", StringComparison.Ordinal);
+                ? stepLeft.Describe()
+                : stepLeft.Describe() + " for this step · " + overall.Describe().Replace(" left", " in total", StringComparison.Ordinal);
             progress.Report(new OperationProgress(stage, percent, detail,
-                RepairTimeEstimator.Guidance(step, percent, step1.IsStalled), label, timeLeft));
+                RepairTimeEstimator.Guidance(step, percent, stepLeft.IsStalled), label, timeLeft));
         }
 
         // Percentages from chkdsk and DISM move and then stop. A bar that stops moving reads as a
@@ -241,7 +241,7 @@ public sealed class RepairRunner
         Report(current.Stage, current.Percent);
         var detailWatch = step.Kind == RepairStepKind.Dism && step.Mode == RepairMode.Repair;
         var detailMark = detailWatch ? _logs.Mark(CbsLog) : 0;
-        (long Version, long SizeBytes)? lastDownload = null;
+        (long Fetched, long Total)? lastDownload = null;
         var beating = Task.Run(async () =>
         {
             while (await heartbeat.WaitForNextTickAsync(CancellationToken.None))
