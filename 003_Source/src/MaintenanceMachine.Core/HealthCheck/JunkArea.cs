@@ -161,15 +161,13 @@ public sealed class JunkArea : IHealthArea
 
         bool cleanedAnything = run.FreedBytes > 0 || _scan.RemovableBytes == 0;
 
-        string prefix = cleanedAnything
+        string summary = cleanedAnything
             ? closed.Count > 0
                 ? $"Closed {OpenProgramsChoice.JoinNames(closed)} and freed {ByteSize.Format(run.FreedBytes)}."
                 : $"Freed {ByteSize.Format(run.FreedBytes)}."
             : closed.Count > 0
                 ? $"Closed {OpenProgramsChoice.JoinNames(closed)}, but nothing could be cleaned."
                 : "Nothing could be cleaned.";
-
-        string summary = prefix;
 
         // The app was open and wouldn't close. The cleanup managed what else it could; say
         // so concretely rather than leaving it to the generic line.
@@ -196,8 +194,8 @@ public sealed class JunkArea : IHealthArea
             summary += $" {run.FailedCount} {(run.FailedCount == 1 ? "file" : "files")} couldn't be removed.";
         }
 
-        bool allDone = !cleanedAnything && stillLocked.Count > 0 && run.FailedCount == 0;
-        return Task.FromResult(new HealthFixOutcome(cleanedAnything, summary, NeedsRestart: false, Skipped: allDone));
+        return Task.FromResult(new HealthFixOutcome(cleanedAnything, summary, NeedsRestart: false,
+            Skipped: !cleanedAnything && stillLocked.Count > 0 && run.FailedCount == 0));
     }
 
     private OpenProgramsChoice? OpenPrograms(CleanupScanResult scan)

@@ -76,8 +76,7 @@ public static partial class ProblemAnalysis
         {
             int count = kind == ProblemKind.UnexpectedRestart ? Incidents(occurrences) : occurrences.Count;
 
-            ProblemSeverity? assessed = Judge(kind, occurrences, count);
-            if (assessed is not { } severity)
+            if (Judge(kind, occurrences, count) is not { } severity)
             {
                 // Not worth showing: below the threshold for its kind.
                 continue;

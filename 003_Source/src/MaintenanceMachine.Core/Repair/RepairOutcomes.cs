@@ -542,8 +542,7 @@ public static partial class RepairOutcomes
                 return null;
             }
 
-            var last = file.Trim().Trim('"').Split('\\');
-            var name = last[^1].Trim();
+            var name = file.Trim().Trim('"').Split('\\')[^1].Trim();
             return name.Length == 0 ? null : (name, repaired);
         }
 

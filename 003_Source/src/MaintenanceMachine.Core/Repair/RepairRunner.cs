@@ -285,8 +285,7 @@ public sealed class RepairRunner
                             OutputCapture.PipeOem, null), dism,
                         p => { lock (gate) { current = (p.Stage, p.Percent); } Report(p.Stage, p.Percent, detail); }, ct);
                     var fromLog = _logs.ReadSince(CbsLog, logMark);
-                    var build = _windowsBuild?.Current();
-                    return RepairOutcomes.Dism(step.Mode, exit, dism.Text, fromLog, build);
+                    return RepairOutcomes.Dism(step.Mode, exit, dism.Text, fromLog, _windowsBuild?.Current());
                 }
 
                 case RepairStepKind.RestorePoint:
@@ -394,10 +393,9 @@ public sealed class RepairRunner
     /// </summary>
     private bool NeedsRestart(RepairStep step, StepOutcome outcome)
     {
-        var isHealthyDism = step is { Kind: RepairStepKind.Dism, Mode: RepairMode.Repair }
+        return step is { Kind: RepairStepKind.Dism, Mode: RepairMode.Repair }
             && outcome.Status is StepStatus.Succeeded or StepStatus.Attention
             && ((outcome.RestartRequiredByWindows)
                 || (_restartSignal?.IsRestartPending() == true));
-        return isHealthyDism;
     }
 }
