@@ -27,7 +27,7 @@ public sealed class WindowsArea : IHealthArea
     public HealthArea Area => HealthArea.Windows;
 
     /// <summary>
-    /// <see cref="HealthDepth.Standard"/> only reads what is already known, so it's quick.
+    /// A check that isn't <see cref="HealthContext.Deep"/> only reads what is already known, so it's quick.
     /// A deep check runs the full check-only repair sequence, which takes much longer.
     /// </summary>
     public TimeSpan Timeout(HealthContext context) => context.Deep

@@ -61,7 +61,7 @@ public static class NetworkExplainer
             new("What it does", "Someone set this PC to use particular DNS servers, and they aren't answering. This switches back to the DNS servers your router hands out."),
             new("Can I undo it?", "Yes. The old servers are saved, and an Undo button puts them back."),
         ],
-        _ => // ResetInternetSettings
+        _ => // ResetStack
         [
             new("What it does", "Resets Windows' core network settings (Winsock and TCP/IP) to how they were when Windows was installed. This clears damage left behind by VPNs, security software or malware."),
             new("Good to know", "It needs a restart to take effect. Maintenance Machine checks the connection again after you restart. VPN or security software may need to be reinstalled afterwards."),
