@@ -8,17 +8,17 @@ using Microsoft.Extensions.DependencyInjection;
 namespace MaintenanceMachine.App.Services;
 
 /// <summary>
-/// Registration for the help-and-feedback surface (#111 help pane, #49 diagnostic report).
+/// Registration for the help-and-feedback surface: the help pane and the diagnostic report.
 /// </summary>
 public static class FeedbackServiceCollection
 {
     /// <summary>
     /// Singletons, and only those. FeedbackViewModel holds half-typed input; a new instance per call
-    /// would lose what the user had typed when the pane is reopened (#111).
+    /// would lose what the user had typed when the pane is reopened.
     /// </summary>
     public static IServiceCollection AddHelpAndFeedback(this IServiceCollection services)
     {
-        // The build travels in the report header (#49) and the User-Agent (#109).
+        // The build travels in the report header and the User-Agent.
         var appVersion = typeof(FeedbackViewModel).Assembly.GetName().Version?.ToString(3) ?? "unknown";
         return services
             .AddSingleton<IFeedbackSender>(_ => new HttpFeedbackSender(

@@ -13,7 +13,7 @@ namespace MaintenanceMachine.App.Services;
 
 /// <summary>
 /// Watches the window from a separate thread and reports, once per freeze, what the window was doing when
-/// it stopped (#32, #52, #54). It needs no action from the user at the moment it is collected.
+/// it stopped. It needs no action from the user at the moment it is collected.
 /// </summary>
 public sealed class FreezeDetector : IDisposable
 {
@@ -73,7 +73,7 @@ public sealed class FreezeDetector : IDisposable
     public void NotePage(string page) => _page = page;
 
     /// <summary>
-    /// What the user pressed and when, so a freeze can name its likely cause (#137).
+    /// What the user pressed and when, so a freeze can name its likely cause.
     /// </summary>
     public void NoteAction(string action)
     {
@@ -90,7 +90,7 @@ public sealed class FreezeDetector : IDisposable
         DispatcherHookEventHandler started = (_, e) => _running.Push((e.Operation, Stopwatch.GetTimestamp()));
         _dispatcher.Hooks.OperationStarted += started;
 
-        // Pops up to the finished operation and records it if it took long enough (#74).
+        // Pops up to the finished operation and records it if it took long enough.
         void Finished(DispatcherOperation operation)
         {
             while (_running.TryPop(out var top))
@@ -111,7 +111,7 @@ public sealed class FreezeDetector : IDisposable
         DispatcherHookEventHandler finished = (_, e) => Finished(e.Operation);
         _dispatcher.Hooks.OperationCompleted += finished;
 
-        // An aborted task would otherwise stay on _running and a later stall would name the wrong cause (#74).
+        // An aborted task would otherwise stay on _running and a later stall would name the wrong cause.
         _dispatcher.Hooks.OperationAborted += finished;
 
         MouseButtonEventHandler clicked = (_, e) => Note(e.OriginalSource as DependencyObject);
@@ -143,7 +143,7 @@ public sealed class FreezeDetector : IDisposable
         var name = method is null ? "?" : $"{Owner(method.Method.DeclaringType)}.{method.Method.Name}";
 
         // Dispatcher.Invoke and BeginInvoke wrap the work in a closure whose DeclaringType is the
-        // anonymous class (#74). When the arguments object is of a generic type, its last type argument
+        // anonymous class. When the arguments object is of a generic type, its last type argument
         // names the work instead.
         if (ArgsField?.GetValue(operation)?.GetType() is { IsGenericType: true } generic
             && generic.GetGenericArguments().LastOrDefault() is { } work)
@@ -156,7 +156,7 @@ public sealed class FreezeDetector : IDisposable
     /// A task dispatched as a lambda takes its declaring type from the class it wraps: invoking
     /// `() => RefreshSystemAsync()` on the screen thread records the task as
     /// '&lt;LoadAsync&gt;b__6_1 (Normal)' — a compiler-generated name with a counter the user then
-    /// quotes back at us (#100). The nesting is walked out to the named type a method is written in.
+    /// quotes back at us. The nesting is walked out to the named type a method is written in.
     /// </summary>
     private static string Owner(Type? type)
     {
@@ -167,7 +167,7 @@ public sealed class FreezeDetector : IDisposable
 
     private void Note(DependencyObject? source)
     {
-        // Only what a person asked for — a decoration under the pointer would otherwise replace it (#74).
+        // Only what a person asked for — a decoration under the pointer would otherwise replace it.
         var name = DescribeControl(source);
         if (name is not null)
             NoteAction(name);
@@ -237,7 +237,7 @@ public sealed class FreezeDetector : IDisposable
 
         parts.Add(_busy() is { Length: > 0 } busy ? $"working: {busy}" : "no tools working");
 
-        // The slowest screen-thread tasks that finished since the stall began, longest first (#74).
+        // The slowest screen-thread tasks that finished since the stall began, longest first.
         var slow = _slow
             .Where(t => t.At >= stallStart)
             .OrderByDescending(t => t.Took).Take(4)
@@ -253,7 +253,7 @@ public sealed class FreezeDetector : IDisposable
 
     /// <summary>
     /// Walks up from the click's origin to the control a person clicked — the link under the pointer, not
-    /// the decorations inside it (#74).
+    /// the decorations inside it.
     /// </summary>
     public static string? DescribeControl(DependencyObject? source)
     {
@@ -274,7 +274,7 @@ public sealed class FreezeDetector : IDisposable
         return null;
     }
 
-    // LogicalTreeHelper alone cannot leave a template (#74), so each step up is tried against the
+    // LogicalTreeHelper alone cannot leave a template, so each step up is tried against the
     // visual tree first.
     private static DependencyObject? Parent(DependencyObject element)
         => element is Visual or System.Windows.Media.Media3D.Visual3D

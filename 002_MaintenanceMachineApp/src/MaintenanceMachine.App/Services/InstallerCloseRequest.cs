@@ -9,7 +9,7 @@ using System.Text;
 namespace MaintenanceMachine.App.Services;
 
 /// <summary>
-/// The one way the installer can ask a running copy of this app to close (see #152).
+/// The one way the installer can ask a running copy of this app to close.
 ///
 /// A named event needs no window, session or desktop. The app listens on it for as long as it is open;
 /// the installer sets it and then waits a bounded time for the event to go before carrying on.
@@ -56,7 +56,7 @@ public static class InstallerCloseRequest
         security.AddAccessRule(new EventWaitHandleAccessRule(
             new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
             EventWaitHandleRights.FullControl, AccessControlType.Allow));
-        // The installer may run under a different account than the one that started the app (#176),
+        // The installer may run under a different account than the one that started the app,
         // so any authenticated user may open and set the event.
         security.AddAccessRule(new EventWaitHandleAccessRule(
             new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
