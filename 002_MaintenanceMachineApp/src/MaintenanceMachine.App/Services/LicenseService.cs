@@ -43,7 +43,7 @@ public interface ILicenseService
     Task<LicenseResult> StartTrialAsync(string email);
 
     /// <summary>
-    /// Sends the last trial's key again, to the address the first request used. Callers name no address (#72).
+    /// Sends the last trial's key again, to the address the first request used. Callers name no address.
     /// </summary>
     Task<LicenseResult> ResendTrialAsync();
 
@@ -51,7 +51,7 @@ public interface ILicenseService
     event EventHandler? Changed;
 
     /// <summary>
-    /// Builds the renew URL for the currently stored key from a payment link (#67).
+    /// Builds the renew URL for the currently stored key from a payment link.
     /// </summary>
     string RenewUrl(string paymentLink);
 
