@@ -3,7 +3,7 @@ using Wpf.Ui.Controls;
 namespace MaintenanceMachine.App.Services;
 
 /// <summary>
-/// A small seam so WpfUi.MessageBox stays out of ViewModels — they test without a Window.
+/// A small seam so Wpf.Ui.Controls.MessageBox stays out of ViewModels — they test without a Window.
 /// </summary>
 public interface IConfirmService
 {
