@@ -134,8 +134,7 @@ public partial class ProgressPanel : UserControl
         Show(StepLabelText, c.StepLabel?.ToUpperInvariant() ?? "IN PROGRESS");
         Show(TimeRemainingText, c.TimeRemaining);
         // Elapsed time and time since the last activity, repainted on every beat.
-        var heartbeat = HeartbeatText.Format(tracker.Elapsed, tracker.SinceLastActivity, tracker.IsQuiet);
-        Show(HeartbeatLine, heartbeat);
+        Show(HeartbeatLine, HeartbeatText.Format(tracker.Elapsed, tracker.SinceLastActivity, tracker.IsQuiet));
     }
 
     private static void Show(TextBlock line, string? text)

@@ -42,8 +42,7 @@ public sealed class ConfirmService : IConfirmService
             // Nine DIPs a character, twice over, on top of 200, kept between 420 and 760.
             MinWidth = Math.Clamp(200 + longest * 2 * 9, 420, 760)
         };
-        var result = await box.ShowDialogAsync();
-        return result == MessageBoxResult.Primary;
+        return await box.ShowDialogAsync() == MessageBoxResult.Primary;
     }
 
     /// <summary>
