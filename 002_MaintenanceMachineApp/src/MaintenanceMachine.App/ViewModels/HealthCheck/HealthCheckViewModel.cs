@@ -141,7 +141,7 @@ public sealed partial class HealthCheckViewModel : ObservableObject
                 Fixes.Add(new FixRow(fix));
             }
 
-            Headline = Sum(report.Areas);
+            Headline = Summarize(report.Areas);
             _activity?.Record(ActivityKind.CheckMyPc, (deep ? "Check my PC, with Windows files: " : "Check my PC: ") + Headline);
             Stage = HealthStage.Summary;
         }
@@ -288,7 +288,7 @@ public sealed partial class HealthCheckViewModel : ObservableObject
     {
         var result = await _runner.RecheckAsync(HealthArea.Printers);
         Row(HealthArea.Printers)?.Show(result);
-        Headline = Sum(Areas.Select(a => a.Result).OfType<AreaResult>().ToList());
+        Headline = Summarize(Areas.Select(a => a.Result).OfType<AreaResult>().ToList());
         foreach (var stale in Fixes.Where(f => f.Fix.Area == HealthArea.Printers).ToList())
         {
             Fixes.Remove(stale);
@@ -323,7 +323,7 @@ public sealed partial class HealthCheckViewModel : ObservableObject
     };
 
     /// <summary>The check in one line: how many areas need something, and how many couldn't be checked.</summary>
-    private static string Sum(IReadOnlyList<AreaResult> areas)
+    private static string Summarize(IReadOnlyList<AreaResult> areas)
     {
         var trouble = areas.Count(a => a.Status is AreaStatus.NeedsAttention or AreaStatus.ActNow);
         var unknown = areas.Count(a => a.Status == AreaStatus.CouldNotCheck);
