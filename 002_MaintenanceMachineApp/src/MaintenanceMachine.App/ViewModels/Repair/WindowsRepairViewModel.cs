@@ -366,7 +366,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
             Steps.Add(new RepairStepItem(update.Step));
         }
 
-        var item = Steps[update.Index].Step == update.Step ? Steps[update.Index] : Replace(update);
+        var item = Steps[update.Index].Step == update.Step ? Steps[update.Index] : InsertRow(update);
         item.Status = update.Status;
         if (update.Outcome is { } outcome)
         {
@@ -393,7 +393,7 @@ public sealed partial class WindowsRepairViewModel : ObservableObject
         item.Duration = result.Duration > TimeSpan.Zero ? HeartbeatText.FormatDuration(result.Duration) : null;
     }
 
-    private RepairStepItem Replace(RepairStepUpdate update)
+    private RepairStepItem InsertRow(RepairStepUpdate update)
     {
         var item = new RepairStepItem(update.Step);
         Steps.Insert(update.Index, item);
