@@ -28,7 +28,7 @@ public sealed partial class NetworkFixCard : ObservableObject
     public string Description { get; }
 
     /// <summary>
-    /// The name of the step, shown alongside its explanation.
+    /// The fix's name, the command parameter of its "Run this fix" button.
     /// </summary>
     public string Parameter => Fix.ToString();
 

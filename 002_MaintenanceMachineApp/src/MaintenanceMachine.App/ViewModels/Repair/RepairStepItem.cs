@@ -3,7 +3,7 @@ using MaintenanceMachine.Core.Repair;
 
 namespace MaintenanceMachine.App.ViewModels.Repair;
 
-/// <summary>Un paso de reparación para la lista de progreso de la página.</summary>
+/// <summary>One repair step for the page's progress list.</summary>
 public sealed partial class RepairStepItem : ObservableObject
 {
 
@@ -12,14 +12,14 @@ public sealed partial class RepairStepItem : ObservableObject
         Step = step;
     }
 
-    /// <summary>El paso del motor que esta fila representa.</summary>
+    /// <summary>The runner's step this row stands for.</summary>
     public RepairStep Step { get; }
 
     public string Title => Step.Title;
 
     public string ToolName => Step.ToolName;
 
-    /// <summary>La explicación del tipo de paso de esta fila.</summary>
+    /// <summary>The explanation of this row's kind of step.</summary>
     public System.Collections.Generic.IReadOnlyList<ExplanationSection> Explanation =>
         RepairExplainer.For(Step.Kind);
 
@@ -30,11 +30,11 @@ public sealed partial class RepairStepItem : ObservableObject
     [ObservableProperty]
     private string? _summary;
 
-    /// <summary>Las líneas de detalle de esta herramienta.</summary>
+    /// <summary>This tool's detail lines.</summary>
     [ObservableProperty]
     private System.Collections.Generic.IReadOnlyList<string> _details = System.Array.Empty<string>();
 
-    /// <summary>El detalle técnico de la herramienta.</summary>
+    /// <summary>The tool's technical detail.</summary>
     [ObservableProperty]
     private System.Collections.Generic.IReadOnlyList<string>? _technical;
 

@@ -4,13 +4,13 @@ using MaintenanceMachine.Core.Repair;
 
 namespace MaintenanceMachine.App.ViewModels.Repair;
 
-/// <summary>Una tarjeta de "Reparación de Windows": una herramienta, con su título, descripción, avisos y sus dos botones.</summary>
-/// <param name="Tool">La herramienta que representa la tarjeta.</param>
-/// <param name="Title">El título de la tarjeta.</param>
-/// <param name="Description">Una línea que la describe.</param>
-/// <param name="OrderNote">El aviso de orden, si lo tiene; si no, <see langword="null"/>.</param>
-/// <param name="CheckLabel">Texto del botón de verificación, o <see langword="null"/>.</param>
-/// <param name="RepairLabel">Texto del botón de reparación; <see langword="null"/> si no hay reparación.</param>
+/// <summary>A card of "Windows repair": one tool, with its title, description, notes and its two buttons.</summary>
+/// <param name="Tool">The tool the card stands for.</param>
+/// <param name="Title">The card's title.</param>
+/// <param name="Description">One line that describes it.</param>
+/// <param name="OrderNote">The note on order, if it has one; otherwise <see langword="null"/>.</param>
+/// <param name="CheckLabel">The check button's text, or <see langword="null"/>.</param>
+/// <param name="RepairLabel">The repair button's text; <see langword="null"/> when there is no repair.</param>
 public sealed record RepairToolCard(
     RepairTool Tool,
     string Title,
@@ -20,15 +20,15 @@ public sealed record RepairToolCard(
     string? RepairLabel)
 {
 
-    /// <summary>Cierto si la tarjeta tiene un botón de reparación que mostrar.</summary>
+    /// <summary>True when the card has a repair button to show.</summary>
     public bool CanRepair => RepairLabel is not null;
 
-    /// <summary>La explicación de esta herramienta.</summary>
+    /// <summary>This tool's explanation.</summary>
     public IReadOnlyList<ExplanationSection> Explanation => RepairExplainer.For(Tool);
 
-    /// <summary>El parámetro de comando del botón de comprobación.</summary>
+    /// <summary>The check button's command parameter.</summary>
     public string CheckParameter => $"{Tool}:check";
 
-    /// <summary>El parámetro de comando del botón de reparación.</summary>
+    /// <summary>The repair button's command parameter.</summary>
     public string RepairParameter => $"{Tool}:repair";
 }

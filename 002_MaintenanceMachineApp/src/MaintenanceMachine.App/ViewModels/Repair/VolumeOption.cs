@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace MaintenanceMachine.App.ViewModels.Repair;
 
-/// <summary>Un volumen elegible para la verificación de disco de la página: la letra y su rótulo.</summary>
+/// <summary>A volume the page's disk check can pick: its letter and its label.</summary>
 public sealed partial class VolumeOption : ObservableObject
 {
 
@@ -12,10 +12,10 @@ public sealed partial class VolumeOption : ObservableObject
         Label = label;
     }
 
-    /// <summary>La letra de la unidad.</summary>
+    /// <summary>The drive letter.</summary>
     public string Letter { get; }
 
-    /// <summary>El rótulo que se muestra para el volumen.</summary>
+    /// <summary>The label shown for the volume.</summary>
     public string Label { get; }
 
     [ObservableProperty]
