@@ -6,10 +6,9 @@ public sealed record UserAdvice(string Text);
 /// <summary>
 /// Everything the page needs.
 ///
-/// Separate from <c>NetworkReading</c> on purpose: that one holds what the
-/// machine looked like when we checked, this one holds conclusions and is safe
-/// to hand to other code. The viewmodel asks this whole question once, so the
-/// page, a future ticket's bundle, and any test all see the same answer.
+/// It holds conclusions, not what the probe read, and is safe to hand to other
+/// code. The viewmodel asks this whole question once, so the page and any test
+/// see the same answer.
 /// </summary>
 public sealed record NetworkReport(
     NetworkVerdict Verdict,

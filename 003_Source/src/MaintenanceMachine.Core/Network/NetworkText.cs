@@ -14,8 +14,8 @@ namespace MaintenanceMachine.Core.Network;
 public static class NetworkText
 {
     /// <summary>
-    /// The headline and the sentence under it. Same shape as Sync and
-    /// InstallHealth, so the page reads all three the same way.
+    /// The headline and the sentence under it. Same shape as
+    /// <see cref="Printers.PrinterText.Verdict"/>, so the pages read both the same way.
     /// </summary>
     public static (string Headline, string Explanation) Verdict(
         NetworkVerdict verdict, NetworkAdapter? adapter, NetworkAdapter? vpn)
